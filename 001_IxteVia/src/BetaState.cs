@@ -1,0 +1,15 @@
+namespace IxteVia;
+
+public enum BetaState
+{
+    /// <summary>
+    /// Zero is the default, so an unset state reads as NotBeta.
+    /// </summary>
+    NotBeta = 0,
+
+    Running =1,
+
+    Ending = 2,
+
+    Ended = 3,
+}

@@ -1,0 +1,17 @@
+using System.IO.Pipelines;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace IxteVia;
+
+/// <summary>
+/// Something that can report how it is being authenticated.
+/// </summary>
+public interface IAuthenticatedConnector
+{
+    /// <summary>
+    /// Null when the connector has no authentication to report.
+    /// </summary>
+    AiAuthentication? Authentication { get; }
+}

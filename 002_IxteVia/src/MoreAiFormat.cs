@@ -1,0 +1,10 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace IxteVia;
+
+/// <summary>
+/// Selects the request and response shape used with the endpoint.
+/// </summary>
+public enum MoreAiFormat { Responses, Chat }

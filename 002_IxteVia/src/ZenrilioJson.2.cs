@@ -1,0 +1,24 @@
+using System.Text.Json.Serialization;
+using Checks;
+using ClaudeSessions;
+using RefereeBoards;
+using StepStore;
+using Reminders;
+
+namespace IxteVia;
+
+[JsonSourceGenerationOptions(WriteIndented = true)]
+[JsonSerializable(typeof(List<Check>), TypeInfoPropertyName = "CheckList")]
+[JsonSerializable(typeof(List<ClaudeSessions.Entry>), TypeInfoPropertyName = "ClaudeSessionList")]
+[JsonSerializable(typeof(List<RefereeBoards.Entry>), TypeInfoPropertyName = "BoardList")]
+[JsonSerializable(typeof(List<StepStore.Entry>), TypeInfoPropertyName = "StepTickList")]
+[JsonSerializable(typeof(ClaudeSessions.Entry), TypeInfoPropertyName = "ClaudeSessionEntry")]
+[JsonSerializable(typeof(RefereeBoards.Entry), TypeInfoPropertyName = "BoardEntry")]
+[JsonSerializable(typeof(List<Reminders.Reminder>), TypeInfoPropertyName = "ReminderList")]
+[JsonSerializable(typeof(List<ContextProposal>), TypeInfoPropertyName = "ProposalList")]
+[JsonSerializable(typeof(List<IxteVia.Analysis.AnalysisResult>), TypeInfoPropertyName = "AnalysisList")]
+[JsonSerializable(typeof(SavedRooms))]
+[JsonSerializable(typeof(System.Text.Json.JsonElement))]
+[JsonSerializable(typeof(string))]
+[JsonSerializable(typeof(string?[]), TypeInfoPropertyName = "StringArray")]
+internal sealed partial class ZenrilioJson : JsonSerializerContext;
