@@ -201,7 +201,7 @@ internal sealed partial class ChatView : UserControl
         // empty name fails the "+" in SafeName and opens nothing.
         if (!SafeName().IsMatch(name) || !File.Exists(file)) return;
         var kind = Attachments.Of(file);
-        if (kind == Attachments.Kind.Empty) return;
+        if (kind == Attachments.Kind.Other) return;
         try
         {
             // ArgumentList passes the path as a single quoted argument, so a path with spaces

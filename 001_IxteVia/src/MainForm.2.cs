@@ -219,7 +219,7 @@ sealed partial class MainForm : Form
             BorderStyle = BorderStyle.FixedSingle, BackColor = _p.Window, ForeColor = _p.Text, Font = _code,
         };
         _allow = Flat("Allow", () => _answer?.TrySetResult(Answer.Allow), true);
-        _allowHere = Flat("Allow for this discussion", () => _answer?.TrySetResult(Answer.AllowHere), false);
+        _allowHere = Flat("Allow for this discussion", () => _answer?.TrySetResult(Answer.AllowForDiscussion), false);
         _deny = Flat("Deny", () => _answer?.TrySetResult(Answer.Deny), false);
         var approvalButtons = new FlowLayoutPanel
         {

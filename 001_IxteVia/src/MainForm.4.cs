@@ -480,7 +480,7 @@ internal sealed partial class MainForm : Form
             }
             // Square brackets would end the Markdown link text early, so they become round ones.
             string label = file.Replace("[", "(").Replace("]", ")");
-            string link = Attachments.Of(file) == Attachments.Kind.Image
+            string link = Attachments.Of(file) == Attachments.Kind.Picture
                 ? $"![{label}](attachments/{saved})" : $"[📎 {label}](attachments/{saved})";
             while (_busy || _symposium.Busy) await Task.Delay(500);
             _symposium.AddQuietly(guest, "Shared a file: " + link);

@@ -138,7 +138,7 @@ public static class AgentLocator
             IEnumerable<string> dirs = new[] { Environment.GetFolderPath(folder) };
             // Every part except the last narrows the folder set: "*" widens it to all subfolders,
             // and any other name keeps only the folders where that child exists.
-            foreach (string part in parts[..^1]) dirs = part == "*"
+            foreach (string part in parts.Take(parts.Length - 1)) dirs = part == "*"
                 ? dirs.SelectMany(SafeFolders)
                 : dirs.Select(f => Path.Combine(f, part)).Where(Directory.Exists);
             found.AddRange(dirs.Select(f => Path.Combine(f, exe)).Where(File.Exists));

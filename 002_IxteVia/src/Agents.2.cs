@@ -35,30 +35,28 @@ public interface IAgentConnector
     Task<AgentReply> AskAsync(string prompt, string? folder, AgentAccess access, CancellationToken cancel);
 
     /// <summary>Whether <see cref="AskAsync"/> pays attention to <paramref name="access"/> at all.</summary>
-    bool CanEdit => true;
+    bool CanEdit { get; }
 
     /// <summary>Whether the caller may carry a reply's session into the next <see cref="AskAsync"/>.</summary>
-    bool KeepsSessions => false;
+    bool KeepsSessions { get; }
 
     /// <summary>A tool this connector offers that it cannot honour, or null when the description is the truth.</summary>
-    string? NoToolsGap => null;
+    string? NoToolsGap { get; }
 
     /// <summary>Whether this tool has tools of its own to act with.</summary>
-    bool HasTools => true;
+    bool HasTools { get; }
 
     /// <summary>Whether this tool is carried from inside a web page.</summary>
-    bool UsesBrowser => false;
+    bool UsesBrowser { get; }
 
     /// <summary>Whether <see cref="AskAsync"/> runs small helper processes that can outlive a failure.</summary>
-    bool UsesHelpers => false;
+    bool UsesHelpers { get; }
 
     /// <summary>The command that sets this tool up on this operating system, while it is not signed in.</summary>
-    (string Label, string Command)? SignInCommand => null;
+    (string Program, string Arguments)? SignInCommand { get; }
 
     /// <summary>Whether the tool is signed in: yes, no, or null when it cannot be told without asking.</summary>
-#pragma warning disable IDE0060
-    public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
-#pragma warning restore IDE0060 
+    Task<bool?> SignedInAsync(CancellationToken cancel);
 }
 
 /// <summary>A reason to tell the user rather than to crash.</summary>

@@ -6,15 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-/// A service QuaveRio can talk to that isn't one of the four built-in ones. Each is an API address, a key and a model name, so a new one is
-/// a few lines of configuration rather than another connection path. The built-in four keep their own paths.
-public sealed record MoreAi(string Id, string Name, string Vendor, MoreAiFormat Format, string Endpoint,
-                            string? ModelsUrl, string KeysUrl, string Default, string Quick,
-                            IReadOnlyList<ModelChoice> Models, string Note, bool Images, bool WebSearch,
-                            bool QuickWithoutThinking, bool StreamUsage);
-
-public enum MoreAiFormat { Responses, Chat }
-
 /// The other services QuaveRio can talk to. All on their own API key.
 public static class MoreAis
 {
@@ -97,7 +88,7 @@ public static class MoreAis
                     $"{ai.Vendor} didn't accept that key. Check it was copied whole, or create a new one.",
                 HttpStatusCode.PaymentRequired =>
                     $"{ai.Vendor} accepted the key, but the account has no credit yet. Add some on {ai.Vendor}'s site, then try again.",
-                HttpStatusCode.TooManyRequests =>
+                (HttpStatusCode)429 =>
                     $"{ai.Vendor} says this key has reached its limit for now. Try again later.",
                 _ => $"{ai.Vendor} answered {(int)response.StatusCode} ({response.ReasonPhrase}). Try again in a minute."
             };
@@ -133,7 +124,7 @@ public sealed class ChatApiConnector : ApiConnector
         // Streaming is chosen only when someone is listening for partial text; otherwise the whole
         // reply is read at once.
         bool stream = access.Partial is not null;
-        (IReadOnlyList<Attached> files, string skipped) = Supported(AttachedFiles(access), _ai.Images, reasoning: false);
+        (IReadOnlyList<Attached> files, string skipped) = Supported(AttachedFiles(access), _ai.Images, pdfs: false);
         // The note about attachments that couldn't be sent is added to the prompt, so the model
         // knows they are missing.
         prompt += skipped;
@@ -330,7 +321,7 @@ public static class MoreAiKeys
             // The file holds the key encrypted by the same routine as the Gemini key and is
             // decrypted on read.
             string? key = File(ai) is var f && System.IO.File.Exists(f)
-                ? Encoding.UTF8.GetString(GeminiKey.Protect(System.IO.File.ReadAllBytes(f), protect: false))
+                ? Encoding.UTF8.GetString(GeminiKey.Protect(System.IO.File.ReadAllBytes(f), encrypt: false))
                 : null;
             // An empty key counts as no key.
             return string.IsNullOrEmpty(key) ? null : key;
@@ -346,7 +337,7 @@ public static class MoreAiKeys
         Directory.CreateDirectory(AppInfo.Data);
         // The folder is made first, since the data folder may not exist on first save. The key is
         // trimmed before encrypting.
-        System.IO.File.WriteAllBytes(File(ai), GeminiKey.Protect(Encoding.UTF8.GetBytes(key.Trim()), protect: true));
+        System.IO.File.WriteAllBytes(File(ai), GeminiKey.Protect(Encoding.UTF8.GetBytes(key.Trim()), encrypt: true));
     }
 
     public static void Remove(MoreAi ai)

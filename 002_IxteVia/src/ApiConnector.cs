@@ -51,6 +51,12 @@ public abstract class ApiConnector : IAgentConnector
 
     public bool CanEdit => false;
     public bool HasTools => false;
+    public bool KeepsSessions => false;
+    public string? NoToolsGap => null;
+    public bool UsesBrowser => false;
+    public bool UsesHelpers => false;
+    public (string Program, string Arguments)? SignInCommand => null;
+    public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
 
     /// <summary>
     /// A failed reply turned into the one thing a person can act on: what to do next, so nobody has
@@ -75,7 +81,7 @@ public abstract class ApiConnector : IAgentConnector
                 $"{Vendor} didn't accept the API key. Check it in Settings, or make a new one on {Vendor}'s site.",
             // 429 is several different things, and saying "too many requests" at someone whose real
             // fault is a negative balance is the exact dead end a good error message avoids.
-            HttpStatusCode.TooManyRequests =>
+            (HttpStatusCode)429 =>
                 $"{Vendor} says too many requests, or the key's credit has run out. "
                 + $"Wait a minute and send again, or check the key's billing on {Vendor}'s site.",
             HttpStatusCode.PaymentRequired =>
@@ -199,7 +205,7 @@ public abstract class ApiConnector : IAgentConnector
 
             try
             {
-                await using var stream = await response.Content.ReadAsStreamAsync(cancel);
+                using var stream = await response.Content.ReadAsStreamAsync(cancel);
                 using var lines = new StreamReader(stream);
                 while (await lines.ReadLineAsync(cancel) is { } line)
                 {

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -47,7 +48,7 @@ public sealed class BrowserTool : IAsyncDisposable
             : $"The browser tool isn't installed (it goes in {Home}).";
 
     private readonly Process _playwright;
-    private readonly WebApplication _web;
+    private readonly IWebHost _web;
     private readonly SemaphoreSlim _one = new(1, 1);
 
     /// <summary>The address the browser's tools are served on; empty until started.</summary>
@@ -58,7 +59,7 @@ public sealed class BrowserTool : IAsyncDisposable
     private Turn? _turn;
     private JsonArray _tools = [];
 
-    private BrowserTool(Process playwright, WebApplication web)
+    private BrowserTool(Process playwright, IWebHost web)
     {
         _playwright = playwright;
         _web = web;
@@ -79,7 +80,7 @@ public sealed class BrowserTool : IAsyncDisposable
             WorkingDirectory = work,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, CreateNoWindow = true,
-            StandardOutputEncoding = new UTF8Encoding(false), StandardInputEncoding = new UTF8Encoding(false),
+            StandardOutputEncoding = new UTF8Encoding(false),
         };
         foreach (var a in new[]
         {
@@ -92,23 +93,22 @@ public sealed class BrowserTool : IAsyncDisposable
         // A web port of their own, bound to this computer alone and reachable
         // only by the tools' own address, which holds a long random number.
         var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0));
-        var web = builder.Build();
+        BrowserTool? tool = null;
+        var web = new WebHostBuilder()
+            .ConfigureLogging(logging => logging.ClearProviders())
+            .UseKestrel(k => k.Listen(IPAddress.Loopback, 0))
+            .Configure(app => app.Run(ctx => tool!.RouteAsync(ctx, $"/{secret}/mcp")))
+            .Build();
 
         // The tool speaks JSON-RPC down its standard input and is answered on its
         // standard output; its calls are carried over HTTP, where each is checked first.
-        var tool = new BrowserTool(playwright, web);
+        tool = new BrowserTool(playwright, web);
         tool.ReadAsync();
         playwright.StandardError.ReadToEndAsync();
 
-        web.MapPost($"/{secret}/mcp", tool.HandleAsync);
-        web.MapMethods($"/{secret}/mcp", ["GET"], () => Results.StatusCode(StatusCodes.Status405MethodNotAllowed));
-        web.MapDelete($"/{secret}/mcp", () => Results.Ok());
-
         await web.StartAsync();
-        tool.Url = $"http://127.0.0.1:{new Uri(web.Urls.First()).Port}/{secret}/mcp";
+        var bound = web.ServerFeatures.Get<IServerAddressesFeature>()!.Addresses.First();
+        tool.Url = $"http://127.0.0.1:{new Uri(bound).Port}/{secret}/mcp";
 
         await tool.CallAsync("initialize", new JsonObject
         {
@@ -153,7 +153,8 @@ public sealed class BrowserTool : IAsyncDisposable
         }
         catch (Exception) { try { _playwright.Kill(true); } catch (InvalidOperationException) { } }
         _playwright.Dispose();
-        await _web.DisposeAsync();
+        await _web.StopAsync();
+        _web.Dispose();
     }
 
     // ----------------------------------------------------------------- the server
@@ -163,6 +164,14 @@ public sealed class BrowserTool : IAsyncDisposable
     /// decided here, before anything goes across: nothing upstream of this is
     /// trusted to block the dangerous ones.
     /// </summary>
+    private Task RouteAsync(HttpContext ctx, string path)
+    {
+        if (ctx.Request.Path != path) ctx.Response.StatusCode = StatusCodes.Status404NotFound;
+        else if (HttpMethods.IsPost(ctx.Request.Method)) return HandleAsync(ctx);
+        else if (!HttpMethods.IsDelete(ctx.Request.Method)) ctx.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;
+        return Task.CompletedTask;
+    }
+
     private async Task HandleAsync(HttpContext ctx)
     {
         JsonElement m;

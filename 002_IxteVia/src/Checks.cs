@@ -177,7 +177,7 @@ public sealed class ClaudeSessions
     }
 
     /// <summary>Every conversation id on disk.</summary>
-    public static IReadOnlySet<string> Ids(string file) =>
+    public static HashSet<string> Ids(string file) =>
         Load(file).Select(e => e.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>A short SHA-256 digest of the text, in hex.</summary>

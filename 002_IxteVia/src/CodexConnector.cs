@@ -28,6 +28,10 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
 
     public AiAuthentication Authentication { get; } = new("Codex");
     public bool KeepsSessions => true;
+    public bool CanEdit => true;
+    public bool HasTools => true;
+    public bool UsesBrowser => false;
+    public bool UsesHelpers => false;
 
     /// <summary>
     /// No sign-in command when an API key is used or Codex isn't installed.

@@ -249,12 +249,17 @@ public static class ContentUpdates
 
     private static bool Valid(byte[] content, string signature)
     {
-        using var key = System.Security.Cryptography.ECDsa.Create();
-        // A malformed key or signature throws FormatException or CryptographicException; Verified
-        // catches the first, CheckAsync both.
-        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKey), out _);
-        return key.VerifyData(content, Convert.FromBase64String(signature.Trim()),
-                              System.Security.Cryptography.HashAlgorithmName.SHA256);
+        // net48 has no ImportSubjectPublicKeyInfo: BouncyCastle reads the SPKI key and checks the
+        // signature in the same IEEE P1363 (r||s) form that ECDsa.VerifyData takes. Base64 that
+        // doesn't decode throws FormatException, which Verified and CheckAsync catch.
+        var key = Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(PublicKey));
+        var signed = Convert.FromBase64String(signature.Trim());
+        var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        verifier.Init(false, key);
+        verifier.BlockUpdate(content, 0, content.Length);
+        // A signature of the wrong length is no signature, as for ECDsa.VerifyData.
+        try { return verifier.VerifySignature(signed); }
+        catch (ArgumentException) { return false; }
     }
 
     /// <summary>Fetches the signed content and, when it is newer than what the program has, keeps it

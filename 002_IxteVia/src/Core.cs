@@ -51,7 +51,6 @@ internal static class CliRunner
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardInputEncoding = new UTF8Encoding(false),
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         };
@@ -141,7 +140,7 @@ internal static class CliRunner
             string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder))
                           + Path.DirectorySeparatorChar;
             // A relative path is resolved against the folder, not the current directory.
-            string item = Path.GetFullPath(path, folder);
+            string item = Path.GetFullPath(Path.Combine(folder, path));
             // A separator is appended to both sides so a sibling such as "work2" does not pass as
             // inside "work", while the folder itself still matches. Comparison ignores case on
             // every platform.
@@ -224,7 +223,6 @@ internal sealed class JsonLines : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
-            StandardInputEncoding = new UTF8Encoding(false),
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         };

@@ -143,7 +143,7 @@ public sealed class GeminiApiConnector : ApiConnector
                 Long(u, "cachedContentTokenCount") ?? 0,
                 Long(u, "candidatesTokenCount"),
                 Long(u, "thoughtsTokenCount") ?? 0,
-                Cost: null);
+                CostUsd: null);
         if (r.TryGetProperty("promptFeedback", out var feedback) && feedback.TryGetProperty("blockReason", out var reason))
             into.Blocked = reason.GetString();
         return added;

@@ -63,6 +63,13 @@ public sealed class GeminiConnector : IAgentConnector
 
     public bool UsesBrowser => true;
 
+    public bool CanEdit => true;
+    public string? NoToolsGap => null;
+    public bool HasTools => true;
+    public bool UsesHelpers => false;
+    public (string Program, string Arguments)? SignInCommand => null;
+    public Task<bool?> SignedInAsync(CancellationToken cancel) => Task.FromResult<bool?>(null);
+
     public async Task<AgentReply> AskAsync(string prompt, string folder, AgentAccess access, CancellationToken cancel)
     {
         if (Problem is { } missing)
@@ -441,7 +448,7 @@ public sealed class GeminiConnector : IAgentConnector
             case "fetch":
             {
                 // Repeats are allowed per site when the request names a single one, otherwise per page
-                var hosts = Regex.Matches(title + " " + string.Join(" ", items.Select(i => i.ToString())), @"https?://[^\s""'<>)\]]+")
+                var hosts = Regex.Matches(title + " " + string.Join(" ", items.Select(i => i.ToString())), @"https?://[^\s""'<>)\]]+").Cast<Match>()
                     .Select(m => Uri.TryCreate(m.Value.TrimEnd('.', ','), UriKind.Absolute, out var page) ? page.Host.ToLowerInvariant() : null)
                     .Distinct().ToList();
                 // Two hosts, or none, fall back to per-page approval, so one "yes" never spreads

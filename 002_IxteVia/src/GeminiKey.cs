@@ -86,7 +86,7 @@ public static class GeminiKey
     /// </summary>
     /// <remarks>
     /// Uses the model list rather than a generation request. A key that has reached its limit
-    /// (<see cref="HttpStatusCode.TooManyRequests"/>) is not reported here as a key being refused.
+    /// (<see cref="(HttpStatusCode)429"/>) is not reported here as a key being refused.
     /// </remarks>
     public static async Task<string?> CheckAsync(string key, CancellationToken cancel = default)
     {
@@ -110,7 +110,7 @@ public static class GeminiKey
                 HttpStatusCode.OK => null,
                 HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
                     => "Google didn't accept that key. Check it was copied whole (it starts with AIza), or create a new one.",
-                HttpStatusCode.TooManyRequests
+                (HttpStatusCode)429
                     => "Google says this key has reached its limit for now. Try again later, or use another key.",
                 _ => $"Google answered {(int)reply.StatusCode} ({reply.ReasonPhrase}). Try again in a minute.",
             };
@@ -132,8 +132,8 @@ public static class GeminiKey
         {
             System.Runtime.InteropServices.Marshal.Copy(data, 0, input.Data, data.Length);
             bool ok = encrypt
-                ? CryptProtectData(ref input, "ZenrilioAI Gemini key", nint.Zero, nint.Zero, nint.Zero, 0x01 /* UI_FORBIDDEN */, ref output)
-                : CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 0x01, ref output);
+                ? CryptProtectData(ref input, "ZenrilioAI Gemini key", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0x01 /* UI_FORBIDDEN */, ref output)
+                : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0x01, ref output);
             // Read the Win32 error before any other call can overwrite it; SetLastError on the
             // import is what makes it available.
             if (!ok) throw new InvalidOperationException($"Windows couldn't {(encrypt ? "encrypt" : "decrypt")} the key (error {System.Runtime.InteropServices.Marshal.GetLastWin32Error()}).");
@@ -146,7 +146,7 @@ public static class GeminiKey
             System.Runtime.InteropServices.Marshal.FreeHGlobal(input.Data);
             // DPAPI allocates the output buffer and the caller frees it with LocalFree, not
             // FreeHGlobal; it stays zero when the call fails before allocating.
-            if (output.Data != nint.Zero) LocalFree(output.Data);
+            if (output.Data != IntPtr.Zero) LocalFree(output.Data);
         }
     }
 }

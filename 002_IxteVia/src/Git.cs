@@ -282,7 +282,7 @@ public static class Git
     /// <summary>Runs git in the repository with the options in <see cref="Always"/> put first.</summary>
     private static async Task<(int Code, string Output, string Error)>
         RunAsync(string git, string repo, IEnumerable<string> args, string input = "") =>
-        await CliRunner.RunAsync(git, [..Always, ..args], input, repo);
+        await CliRunner.RunAsync(git, [..Always, ..args], input, repo, CancellationToken.None);
 
     private static async Task<string?> ConfigAsync(string git, string repo, string key)
     {

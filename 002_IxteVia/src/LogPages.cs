@@ -67,7 +67,7 @@ public static class LogPages
         {
             int code;
             string trouble;
-            try { (code, _, trouble) = await CliRunner.RunAsync(command, args, input: "", workingDirectory: folder, cancel: cancel); }
+            try { (code, _, trouble) = await CliRunner.RunAsync(command, args, prompt: "", folder: folder, cancel: cancel); }
             catch (System.ComponentModel.Win32Exception) { continue; } // the launcher isn't installed
             // 9009 is the exit code the Windows shell gives for an unknown command, so it is
             // treated like a missing launcher and the next command is tried.

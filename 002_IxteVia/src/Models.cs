@@ -1,8 +1,5 @@
 namespace IxteVia;
 
-/// Who a line in the transcript was said by.
-public enum MessageKind { Member, System, User }
-
 /// One line of the transcript shown in the app window.
 public sealed record ChatMessage(
     DateTime At,

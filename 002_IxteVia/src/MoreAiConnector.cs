@@ -1,9 +1,8 @@
 namespace IxteVia;
 
-/// <summary>Which protocol a provider expects: each speaks only its own.</summary>
-public enum MoreAiFormat { Anthropic, OpenAI }
-
 /// <summary>One assistant reached over its own web API rather than a command-line program.</summary>
+/// A service QuaveRio can talk to that isn't one of the four built-in ones. Each is an API address, a key and a model name, so a new one is
+/// a few lines of configuration rather than another connection path. The built-in four keep their own paths.
 public sealed record MoreAi(
     string Id,
     string Name,
@@ -19,4 +18,5 @@ public sealed record MoreAi(
     bool Images  = true,
     bool WebSearch = false,
     bool QuickWithoutThinking = false,
-    bool StreamUsage = false);
+    bool StreamUsage = false,
+    bool VendorGiven = false);

@@ -41,7 +41,7 @@ public static class Search
 {
     /// <summary>The words and quoted phrases a query asks for.</summary>
     public static IReadOnlyList<string> Terms(string query) =>
-        Regex.Matches(query, "\"([^\"]+)\"|(\\S+)")
+        Regex.Matches(query, "\"([^\"]+)\"|(\\S+)").Cast<Match>()
              .Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
              .Where(t => t.Length > 0)
              .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -210,7 +210,7 @@ public static class Search
         // JSON may escape "/" and non-ASCII characters in the raw line, so only a
         // run of ASCII letters and digits is safe to look for there.
         return terms
-            .SelectMany(t => Regex.Matches(t, "[A-Za-z0-9]{2,}").Select(m => m.Value))
+            .SelectMany(t => Regex.Matches(t, "[A-Za-z0-9]{2,}").Cast<Match>().Select(m => m.Value))
             .OrderByDescending(w => w.Length)
             .FirstOrDefault();
     }
@@ -371,7 +371,7 @@ public sealed class StandingContext
 
     /// <summary>The proposals a reply contains, in order.</summary>
     public static IReadOnlyList<string> FindProposals(string reply) =>
-        Block.Matches(reply)
+        Block.Matches(reply).Cast<Match>()
              .Select(m => m.Groups[1].Value.Trim())
              .Where(t => t.Length > 0)
              .ToList();

@@ -262,7 +262,7 @@ public static class Steps
         return a.Count(b.Contains) >= 0.85 * Math.Min(a.Count, b.Count);
     }
 
-    static HashSet<string> Words(string text) => Regex.Matches(text.ToLowerInvariant(), "[\\p{L}\\p{N}]+")
+    static HashSet<string> Words(string text) => Regex.Matches(text.ToLowerInvariant(), "[\\p{L}\\p{N}]+").Cast<Match>()
         .Select(m => m.Value).ToHashSet(StringComparer.Ordinal);
 
     public static string Key(string list, string step) => Norm(list) + "\n" + Norm(step);

@@ -1239,8 +1239,8 @@ public sealed partial class Symposium
             Note($"{agent.Name} asked to {request.Action}; you allowed it, and {request.RepeatMeans} for the rest of this discussion: {what}");
             return true;
         }
-        Note($"{agent.Name} asked to {request.Action}; you {(answer != Answer.Decline ? "allowed" : "declined")} it: {what}");
-        return answer != Answer.Decline;
+        Note($"{agent.Name} asked to {request.Action}; you {(answer != Answer.Deny ? "allowed" : "declined")} it: {what}");
+        return answer != Answer.Deny;
     }
 
     /// <summary>The AIs a message is for: those @mentioned, everyone for @all, otherwise those addressed last.</summary>
@@ -1469,7 +1469,7 @@ public sealed partial class Symposium
         var pictures = new List<string>();
         if (AttachmentFolder is { } pictureFolder)
             foreach (var line in Enumerable.Reverse(lines))
-                foreach (var match in PictureLink.Matches(line).Reverse())
+                foreach (var match in PictureLink.Matches(line).Cast<Match>().Reverse())
                 {
                     var path = Path.Combine(pictureFolder, match.Groups[1].Value);
                     // Links are walked newest first, so the cap keeps the newest MaxImages
@@ -1498,14 +1498,14 @@ public sealed partial class Symposium
         var texts = new List<(string, string)>();
         if (AttachmentFolder is { } documentFolder)
             foreach (var line in Enumerable.Reverse(lines))
-                foreach (var match in Attachments.FileLink.Matches(line).Reverse())
+                foreach (var match in Attachments.FileLink.Matches(line).Cast<Match>().Reverse())
                 {
                     var path = Path.Combine(documentFolder, match.Groups[2].Value);
                     if (!File.Exists(path)) continue;
                     var kind = Attachments.Of(path);
                     if (kind == Attachments.Kind.Pdf && pdfs.Count < MaxDocuments && !pdfs.Contains(path, StringComparer.OrdinalIgnoreCase))
                         pdfs.Add(path);
-                    else if (kind is Attachments.Kind.Text or Attachments.Kind.Word or Attachments.Kind.Spreadsheet
+                    else if (kind is Attachments.Kind.Text or Attachments.Kind.Word or Attachments.Kind.Excel
                              && texts.Count < MaxImages && !texts.Any(t => string.Equals(t.Item2, path, StringComparison.OrdinalIgnoreCase)))
                         texts.Add((match.Groups[1].Value, path));
                 }

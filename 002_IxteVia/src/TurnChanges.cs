@@ -66,7 +66,7 @@ public static class TurnChanges
                     if (w.Hash == a.Hash) continue;     // finished exactly as it was: forget the whole thing
                     string kind = a.Hash == "-" ? "deleted" : w.Hash == "-" ? "added" : "changed";
                     record.Add(new TurnRecord.Entry(repo, p, full,
-                        w.Hash == "-" ? TurnRecord.Was.Absent : w.Bytes == null ? TurnRecord.Was.Unreadable : TurnRecord.Was.Content,
+                        w.Hash == "-" ? TurnRecord.Was.Absent : w.Bytes == null ? TurnRecord.Was.Unknown : TurnRecord.Was.Snapshot,
                         w.Bytes, a.Hash));
                     // A null Text with a hash other than "-" means large, binary or unreadable; an
                     // absent file has null Text too but diffs as empty.
@@ -95,7 +95,7 @@ public static class TurnChanges
                     bool tracked = (await RunAsync(snapshot.Git, repo, new[] { "ls-files", "--error-unmatch", "--", p })).Item1 == 0;
                     string kind = !tracked ? "added" : a.Hash == "-" ? "deleted" : "changed";
                     record.Add(new TurnRecord.Entry(repo, p, full,
-                        tracked ? TurnRecord.Was.Recorded : TurnRecord.Was.Absent, null, a.Hash));
+                        tracked ? TurnRecord.Was.Committed : TurnRecord.Was.Absent, null, a.Hash));
                     string text = a.Text == null && a.Hash != "-"
                         ? "(too large or not text to show)"
                         : tracked
@@ -125,7 +125,7 @@ public static class TurnChanges
     /// repository; renames and copies include their old name. "null" = git failed.</summary>
     private static async Task<List<string>?> DirtyAsync(string git, string repo, string folder)
     {
-        var (code, o) = await RunAsync(git, repo, new[] { "status", "--porcelain=v1", "-z", "--untracked-files=all" });
+        var (code, o, _) = await RunAsync(git, repo, new[] { "status", "--porcelain=v1", "-z", "--untracked-files=all" });
         if (code != 0) return null;
         var fName = new List<string>();
         string[] f = o.Split('\0');
@@ -199,9 +199,9 @@ public static class TurnChanges
     /// <summary>What the undo step compares a file against to decide whether it can be put back.</summary>
     internal static string HashNow(string path) => Read(path).Hash;
 
-    internal static async Task<(int Code, string Out)> RunAsync(string git, string repo, IEnumerable<string> args)
+    internal static async Task<(int Code, string Out, string Err)> RunAsync(string git, string repo, IEnumerable<string> args)
     {
         var r = await CliRunner.RunAsync(git, Always.Concat(args), "", repo, CancellationToken.None);
-        return (r.ExitCode, r.Stdout);
+        return (r.Code, r.Out, r.Err);
     }
 }

@@ -78,7 +78,7 @@ public sealed class TurnRecord
                     case Was.Committed:
                         // Only this one path is checked out from HEAD, so other changes in the
                         // repository are left as they are.
-                        var (rc, err) = await TurnChanges.RunAsync(_git!, e.Repo!, ["checkout", "HEAD", "--", e.Path]);
+                        var (rc, _, err) = await TurnChanges.RunAsync(_git!, e.Repo!, ["checkout", "HEAD", "--", e.Path]);
                         if (rc == 0) restored.Add(e.Shown);
                         else failed.Add($"{e.Shown} (git couldn't restore it: {CliRunner.Tail(err, 2)})");
                         break;

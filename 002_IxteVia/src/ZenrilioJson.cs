@@ -82,13 +82,6 @@ namespace IxteVia
 
         private const global::System.Reflection.BindingFlags InstanceMemberBindingFlags = global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic;
 
-        /// <summary>
-        /// Creates a JSON array containing the specified string items.
-        /// </summary>
-        public static global::System.Text.Json.Nodes.JsonArray Strings(global::System.Collections.Generic.IEnumerable<string> items)
-        {
-            return new global::System.Text.Json.Nodes.JsonArray(global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(items, (i) => (global::System.Text.Json.Nodes.JsonNode)i)));
-        }
 
         /// <summary>
         /// Gets the <see cref="global::System.Text.Json.Serialization.Metadata.JsonTypeInfo{T}"/> for <see cref="bool"/>.

@@ -4,21 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-/// <summary>What a reviewer says about one file the editor changed this turn.</summary>
-/// <param name="Path">The repository path, as the editor wrote it.</param>
-/// <param name="Ok">False only for a concern the reviewer is reporting.</param>
-/// <param name="Note">One line of explanation; empty when there is nothing to add.</param>
-public sealed record FileVerdict(string Path, bool Ok, string Note);
-
-/// <summary>One reviewer's opinion on one turn's worth of file changes.</summary>
-/// <param name="By">The reviewer's short name, as on its lane.</param>
-/// <param name="Files">One verdict per file in the asked-about set.</param>
-/// <param name="Summary">What the reviewer wants to say about the change as a whole.</param>
-/// <param name="Issues">How many files came back as concerns, for the line in the transcript.</param>
-/// <param name="Failed">True when the reviewer could not give an answer at all.</param>
-public sealed record ReviewResult(string By, IReadOnlyList<FileVerdict> Files, string Summary, int Issues,
-    bool Failed);
-
 public static class Reviews
 {
     /// <summary>Asks a reviewer for a review rather than for an edit.</summary>
@@ -108,7 +93,7 @@ public static class Reviews
                     ? new FileVerdict(f.Path, match.Ok, match.Note)
                     : new FileVerdict(f.Path, false, "not reviewed");
             }).ToList();
-            // Issues is left at -1 here; the count of concerns is not worked out in this method,
+            // Note is left at -1 here: the transcript line it points to is added by the caller,
             // and Failed stays false because a parsed reply is an answer.
             return new ReviewResult(reviewer, verdicts, Text(root, "summary"), -1, false);
         }

@@ -1,4 +1,3 @@
-using IxteVia.Agents.Anthropic;
 
 namespace IxteVia.Analysis;
 

@@ -172,15 +172,15 @@ public static class AnalysisRun
         return new AnalysisPlan(
             snapshot,
             Judge: judge.Name,
-            SpeakerIsJudge: snapshot.Speakers.Contains(judge.Name, StringComparer.OrdinalIgnoreCase),
+            JudgeTookPart: snapshot.Speakers.Contains(judge.Name, StringComparer.OrdinalIgnoreCase),
             Depth: request.Depth,
             Recommended: AnalysisDepths.Recommend(estimated, request.Type.MinDepth),
-            EstimatedTokens: estimated,
+            EstimatedInputTokens: estimated,
             OutputCeiling: AnalysisDepths.OutputCeiling(request.Depth),
             CeilingEnforced: ceilingEnforced,
             SuggestExhaustive: AnalysisDepths.SuggestExhaustive(estimated),
             // Not priced here.
-            EstimatedCost: null);
+            EstimatedCostUsd: null);
     }
 
     /// Run it. The token cancels the judge's request; nothing is stored here.
@@ -231,7 +231,7 @@ public static class AnalysisRun
         // The id is the first 12 hex characters of a new Guid, so it is short enough to show in a
         // list.
         return new AnalysisResult(Guid.NewGuid().ToString("N")[..12], DateTime.Now, request, judge.Name, spoke,
-            Blind: mapping.IsActive,
+            NamesHidden: mapping.IsActive,
             Snapshot: snapshot,
             Verdict: verdict,
             Usage: reply.Usage,

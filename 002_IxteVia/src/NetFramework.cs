@@ -1,0 +1,17 @@
+using System.Text;
+
+namespace IxteVia;
+
+/// <summary>Members that newer .NET has and .NET Framework 4.8 (and Polyfill) lacks, for the calls written against them.</summary>
+internal static class NetFramework
+{
+    /// <summary>Every occurrence of <paramref name="oldValue"/>, found with <paramref name="comparison"/>, replaced.</summary>
+    public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparison)
+    {
+        var result = new StringBuilder();
+        int from = 0;
+        for (int at; (at = text.IndexOf(oldValue, from, comparison)) >= 0; from = at + oldValue.Length)
+            result.Append(text, from, at - from).Append(newValue);
+        return result.Append(text, from, text.Length - from).ToString();
+    }
+}
