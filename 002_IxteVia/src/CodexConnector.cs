@@ -81,7 +81,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
         if (Exe is not { } exe) return null;
         var status = await SignIn.StatusAsync(exe, ["login", "status"], cancel, Authentication.EnvironmentOverrides());
         // A status that couldn't be run at all is unknown, not signed out.
-        return status == null ? null : Authentication.SubscriptionStatus(status.Value.Text, status.Value.Code);
+        return status == null ? null : Authentication.SubscriptionStatus(status.Value.Output, status.Value.Code);
     }
 
     private readonly ToolPath _path = new(() => AgentLocator.Codex() is { } codex ? [codex] : null);

@@ -286,7 +286,7 @@ public sealed class GuestHost : IAsyncDisposable
         while (!_stop.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(_stop.Token); }
+            try { client = await _listener.AcceptTcpClientAsync(); } // Stop() ends the wait
             catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { break; }
             // The count is raised before the check, so it never stays above 64. An extra
             // connection is dropped without any response.
