@@ -33,6 +33,15 @@ public sealed class Content
     public IReadOnlyList<ContentPlace> ClaudePlaces { get; private init; } = [];
     public IReadOnlyList<ContentPlace> CodexPlaces { get; private init; } = [];
 
+    public string CancelButton { get; private init; } = "";
+    public string CheckAndSaveButton { get; private init; } = "";
+    public string GeminiKeyAddTitle { get; private init; } = "";
+    public string GeminiKeyReplaceTitle { get; private init; } = "";
+    public string GeminiKeyStepGoogle { get; private init; } = "";
+    public string GeminiKeyInstruction { get; private init; } = "";
+    public string GeminiKeyStepPaste { get; private init; } = "";
+    public string GeminiKeyPrivacy { get; private init; } = "";
+
     /// <summary>Where this content came from: built in, updated, and/or with the user's changes.</summary>
     public string Source { get; private init; } = "built in";
 
@@ -188,6 +197,14 @@ public sealed class Content
             AboutFooter = ps(j["about"]?["footer"]),
             ClaudePlaces = pt(j["tools"]?["claude"]),
             CodexPlaces = pt(j["tools"]?["codex"]),
+            CancelButton = ps(j["words"]?["cancel"], "Cancel"),
+            CheckAndSaveButton = ps(j["words"]?["checkAndSave"], "Check and save"),
+            GeminiKeyAddTitle = ps(j["words"]?["geminiKeyAddTitle"]),
+            GeminiKeyReplaceTitle = ps(j["words"]?["geminiKeyReplaceTitle"]),
+            GeminiKeyStepGoogle = ps(j["words"]?["geminiKeyStepGoogle"]),
+            GeminiKeyInstruction = ps(j["words"]?["geminiKeyInstruction"]),
+            GeminiKeyStepPaste = ps(j["words"]?["geminiKeyStepPaste"]),
+            GeminiKeyPrivacy = ps(j["words"]?["geminiKeyPrivacy"]),
             More = (j["more"]?.DeepClone()) as JsonObject,
             Source = source,
             OverrideProblem = problem,
