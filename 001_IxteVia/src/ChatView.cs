@@ -215,8 +215,9 @@ internal sealed partial class ChatView : UserControl
     /// <summary>
     /// Letters, digits, dot, underscore and hyphen only; no slash, backslash, colon or space.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9._-]+$")]
+    private static readonly Regex SafeNameRegex = new(@"^[A-Za-z0-9._-]+$");
     private static partial Regex SafeName();
+    private static partial Regex SafeName() => SafeNameRegex;
 
     public void Append(ChatMessage m, int index, bool live = false) =>
         Run($"add({Web.Json(Html(m, index, live && m.Kind == MessageKind.System && ChangeNote().IsMatch(m.Text)))})");
@@ -248,8 +249,9 @@ internal sealed partial class ChatView : UserControl
 
     /// <summary>A turn's closing note: the message that gets the Undo and See changes
     /// buttons.</summary>
-    [GeneratedRegex(@"^\S+ changed \d+ files? this turn:")]
+    private static readonly Regex ChangeNoteRegex = new(@"^\S+ changed \d+ files? this turn:");
     private static partial Regex ChangeNote();
+    private static partial Regex ChangeNote() => ChangeNoteRegex;
 
     /// <summary>Brings the message with this number — its data-n attribute — on screen and
     /// highlights it briefly. Nothing when no such message is shown.</summary>
@@ -306,8 +308,9 @@ internal sealed partial class ChatView : UserControl
     private static string Body(string text) => Markdig.Markdown.ToHtml(
         FileLink().Replace(text, "<$0>").Replace("](attachments/", $"]({PictureHost}", StringComparison.Ordinal), Markdown);
 
-    [GeneratedRegex(@"(?<![<(\[])\bfile:///[^\s<>)]+")]
+    private static readonly Regex FileLinkRegex = new(@"(?<![<(\[])\bfile:///[^\s<>)]+");
     private static partial Regex FileLink();
+    private static partial Regex FileLink() => FileLinkRegex;
 
     /// <summary>
     /// DisableHtml makes raw HTML in a message show as text. Soft line breaks become hard ones, so

@@ -10,6 +10,9 @@ namespace IxteVia;
 /// tokens through small WebView2 pages.</summary>
 internal abstract class WebBar : UserControl
 {
+    /// <summary>Mono's WinForms has no per-monitor DPI: the bar is laid out at 96 dpi.</summary>
+    private int DeviceDpi => 96;
+
     protected readonly Palette P;
     private readonly string _style;
     private bool _ready;
@@ -83,7 +86,7 @@ internal abstract class WebBar : UserControl
                 int D(string name) => (int)Math.Round(root.GetProperty(name).GetDouble() * scale);
 
                 // A message with a height is a size report and is never also treated as a click.
-                if (root.TryGetProperty("height", out _)) { HeightNeeded?.Invoke(D("height")); return; }
+                if (root.TryGetProperty("height", out var _)) { HeightNeeded?.Invoke(D("height")); return; }
                 if (root.TryGetProperty("act", out var act) && act.GetString() is { } a)
                     Clicked?.Invoke(a, Rect());
             }
