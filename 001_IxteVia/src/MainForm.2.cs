@@ -321,7 +321,7 @@ sealed partial class MainForm : Form
             _reminderClock.Start();
             ActiveControl = _input;
         };
-        FormClosing += SaveOnClosing;
+        FormClosing += WindowClosing;
     }
 
     private static string AttachmentFolder => Path.Combine(Settings.TranscriptFolder, "attachments");
@@ -346,7 +346,7 @@ sealed partial class MainForm : Form
             // Pictures are numbered 1, 2, 3 in the order attached; other files are not numbered.
             // Two images and a PDF become "picture 1", "picture 2" and a clip link.
             int picture = 0;
-            text = text + (text.Length > 0 ? "\n\n" : "") + string.Join("\n", attached.Select(a => a.IsImage
+            text = text + (text.Length > 0 ? "\n\n" : "") + string.Join("\n", attached.Select(a => a.Picture
                 ? $"![picture {++picture}](attachments/{a.File})"
                 : $"[📎 {a.Name.Replace("[", "(").Replace("]", ")")}](attachments/{a.File})"));
         }

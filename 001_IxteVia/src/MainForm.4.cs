@@ -82,11 +82,13 @@ internal sealed partial class MainForm : Form
         return menu;
     }
 
-    private ToolStripMenuItem Add(ToolStripItemCollection items, string text, Action? click,
-        bool check = false, bool enabled = true, string? tip = null)
+    private ToolStripMenuItem Add(ToolStripItemCollection items, string text, Action? click = null,
+        bool check = false, bool enabled = true, string? tip = null, bool ticksOnly = false)
     {
         ToolStripMenuItem item = new(text) { Checked = check, Enabled = enabled, ToolTipText = tip,
             ForeColor = _p.Text };
+        // A menu of ticks only: an item is marked by its tick, never by a picture.
+        if (ticksOnly) item.DisplayStyle = ToolStripItemDisplayStyle.Text;
         if (click is not null) item.Click += (_, _) => click();
         items.Add(item);
         return item;

@@ -365,7 +365,7 @@ internal sealed partial class MainForm : Form
         _chat.Clear();
         IReadOnlyList<ChatMessage> all = _symposium.Messages;
         for (int i = 0; i < all.Count; i++)
-            if (all[i].Room == roomId) _chat.Append(all[i], i, andSelect: false);
+            if (all[i].Room == roomId) _chat.Append(all[i], i, live: false);
         // The rooms control stays visible whenever the person is outside the main room or any room
         // is open.
         _chat.SetRooms(roomId != "main" || _symposium.Rooms.Open.Count > 0);
@@ -443,11 +443,8 @@ internal sealed partial class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         Add(menu.Items, "Separate: each AI on its own", () =>
         {
-            bool made = ChangeRooms(() => _symposium.OpenSeparateRooms()) is null;
-            // Consolidating runs only when separate rooms were actually made and more than one
-            // room is already closed.
-            string? closed = made && _symposium.Rooms.Closed.Count > 1 ? _symposium.Consolidate() : null;
-            if (closed != null) _symposium.Note(closed);
+            // Separating notes, in the main room, which rooms that were open it closed.
+            ChangeRooms(() => _symposium.SeparateEveryone());
         }, ticksOnly: true, tip: "Each AI that's ticked (not the referee) goes into a room of its own with you, and starts fresh there. Good for first takes nobody else has seen.");
         Add(menu.Items, "New room…", () => ChangeRooms(() =>
         {
@@ -457,7 +454,7 @@ internal sealed partial class MainForm : Form
         }), ticksOnly: true, tip: "Take some of the AIs into a room of their own with you.");
 
         if (_symposium.Rooms.Open.Count > 0)
-            Add(menu.Items, "Everyone together", () => ChangeRooms(() => _symposium.CollectIn()), ticksOnly: true,
+            Add(menu.Items, "Everyone together", () => ChangeRooms(() => _symposium.Together()), ticksOnly: true,
                 tip: "Every room closes and its AIs come back to the main room. What was said in them stays there unless you shared it.");
 
         Room current = _symposium.GetRoom(here);
@@ -467,11 +464,11 @@ internal sealed partial class MainForm : Form
             if (current.Group is not null)
                 Add(menu.Items, "Send to each room", () => _toEach = !_toEach, check: _toEach, ticksOnly: true,
                     tip: "Your next messages go to every room of this separate set, one room after another, so each AI answers the same thing on its own.");
-            Add(menu.Items, "Tools in this room", () => ChangeRooms(() => _symposium.GetRoom(here).Tools = !_symposium.GetRoom(here).Tools),
+            Add(menu.Items, "Tools in this room", () => ChangeRooms(() => _symposium.SetRoomTools(here, !_symposium.GetRoom(here).Tools)),
                 check: current.Tools, ticksOnly: true, tip: "Off: the AIs here answer only from what's said in this room. On: they can read the project folder too, and what they read becomes part of this room.");
             Add(menu.Items, "Close this room", () =>
             {
-                if (ChangeRooms(() => _symposium.Close(here)) is null) _symposium.Note($"\"{current.Name}\" is closed: its AIs are back in the main room, and its messages are set aside where you click.");
+                if (ChangeRooms(() => _symposium.CloseRoom(here)) is null) _symposium.Note($"\"{current.Name}\" is closed: its AIs are back in the main room, and its messages are set aside where you click.");
             }, ticksOnly: true);
         }
         return menu;

@@ -10,6 +10,8 @@ public sealed class Agent
     public required IAgentConnector Connector { get; init; }
     /// Disabled agents sit the round out and aren't asked to confirm.
     public bool Enabled { get; set; } = true;
+    /// Whether its CLI said it is signed out, when the program last asked.
+    public bool SignedOut { get; set; }
 }
 
 /// What an agent is let do around a call, and what the call carries with it.
