@@ -944,6 +944,203 @@ public sealed partial class Symposium
     /// <summary>The key an AI's own session is kept under: the discussion, and the room outside the main one.</summary>
     private string? SessionKey => Discussion == null ? null : RoomNow == "main" ? Discussion : $"{Discussion}#room-{RoomNow}";
 
+    /// <summary>The turn: the message goes into the room, then the AIs it is for answer one after another.
+    /// An AI that addresses others with @Name hands them the floor next, up to <see cref="HandOffLimit"/> times a turn.</summary>
+    private async Task SendInRoomAsync(string text, string? from)
+    {
+        if (Refused()) return;
+        _stopAfter = false;
+        _cancel = new CancellationTokenSource();
+        _finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var cancel = _cancel.Token;
+        var room = RoomNow;
+        var answered = false;
+        try
+        {
+            Add(ChatMessage.Now(from ?? UserName, text, MessageKind.User));
+            var queue = Addressed(text).ToList();
+            // A check names its runners; that doesn't change who the person's next message is for.
+            if (_check == null) _lastAddressed = queue.ToList();
+            if (queue.Count == 0)
+            {
+                Note("Nobody answered: no AI is ticked and available here.");
+                return;
+            }
+            var handOffs = 0;
+            var waiting = new List<Agent>();
+            try
+            {
+                while (queue.Count > 0)
+                {
+                    waiting = queue.ToList();
+                    var agent = queue[0];
+                    queue.RemoveAt(0);
+                    // Unticked or moved to another room since the turn began: it sits the rest out.
+                    if (!Active.Contains(agent)) continue;
+                    cancel.ThrowIfCancellationRequested();
+                    var reply = await AnswerAsync(agent, text, cancel);
+                    answered |= reply != null;
+                    if (_stopAfter)
+                    {
+                        if (queue.Count > 0) Note($"Stopped after {agent.Name}, as you asked: {string.Join(" and ", queue.Select(a => a.Name))} didn't answer.");
+                        break;
+                    }
+                    // "Nothing to add" passes the floor to nobody, even as "+1 to @Name".
+                    if (reply == null || NothingNew(reply)) continue;
+                    // Those the reply addresses answer next. Only bringing in an AI that wasn't
+                    // waiting anyway counts as a hand-off.
+                    var named = MentionedAgents(reply).Where(a => a != agent).ToList();
+                    var added = named.Where(a => !queue.Contains(a)).ToList();
+                    if (added.Count > 0 && handOffs >= HandOffLimit)
+                    {
+                        Note($"{string.Join(" and ", added.Select(a => a.Name))} didn't answer {agent.Name}: the AIs may pass the floor to each other " +
+                             $"{HandOffLimit} time{(HandOffLimit == 1 ? "" : "s")} a turn (Settings).");
+                        named = named.Except(added).ToList();
+                    }
+                    else if (added.Count > 0) handOffs++;
+                    queue.RemoveAll(named.Contains);
+                    queue.InsertRange(0, named);
+                }
+            }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested)
+            {
+                Note("Stopped" + (waiting.Count > 0 ? $": {string.Join(" and ", waiting.Select(a => a.Name))} didn't answer." : "."));
+                // Stop ends the round as well, so SendToEachAsync doesn't go on to the next room.
+                _stopAfter = true;
+            }
+        }
+        finally
+        {
+            _cancel.Dispose();
+            _cancel = null;
+            // The copies shared with the last prompt's AI are for this turn only.
+            Unshare();
+            Speaking?.Invoke(null);
+            var finished = _finished;
+            _finished = null;
+            finished?.TrySetResult();
+        }
+        // The referee's board is updated after each round in the main room.
+        if (answered && room == "main") _ = UpdateBoardAsync();
+    }
+
+    /// <summary>One AI's part of the turn: its prompt, in its own session where it keeps one, then its reply in
+    /// the transcript with what the reply carries. The reply, or null when it gave none.</summary>
+    private async Task<string?> AnswerAsync(Agent agent, string request, CancellationToken cancel)
+    {
+        // No tools in an isolated room, nor for a connector without any: nobody edits or browses there.
+        var isolated = Isolated(RoomNow) || !agent.Connector.HasTools;
+        var runner = _check is { } check && Runners(check).Contains(agent);
+        // A check changes no files, whoever runs it.
+        var editing = !isolated && _check == null && Editors.Contains(agent);
+        var key = Sessions != null && agent.Connector.KeepsSessions ? SessionKey : null;
+        var started = DateTime.UtcNow;
+        TurnChanges.Snapshot? snapshot = null;
+        if (editing)
+        {
+            try { snapshot = await TurnChanges.BeforeAsync(Folder); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or AgentException) { }
+            if (snapshot == null && !_toldNoReview)
+            {
+                _toldNoReview = true;
+                Note($"{agent.Name}'s changes get no second opinion and can't be undone here: {Folder} isn't in a git project (or git wasn't found).");
+            }
+        }
+        Speaking?.Invoke(agent);
+        try
+        {
+            var signedIn = false;
+            while (true)
+            {
+                var entry = key != null ? Sessions!.Find(key, agent.Name, Folder) : null;
+                var hash = ClaudeSessions.Hash(ContextForHash);
+                // Carrying on its session, an AI is sent only what's new since it was last asked.
+                var prompt = BuildPrompt(agent, entry?.Sent, entry?.ContextHash == hash);
+                if (entry == null && LeftOut > 0 && !_toldLeftOut)
+                {
+                    _toldLeftOut = true;
+                    Note($"This discussion is now longer than the AIs are sent: they see its newest part, and the oldest {LeftOut} message{(LeftOut == 1 ? " is" : "s are")} left out. " +
+                         "The standing context still goes to them in full.");
+                }
+                var sent = _messages.Count;
+                var session = key == null ? null : entry?.Id ?? Guid.NewGuid().ToString();
+                var browser = !isolated && agent.Connector.UsesBrowser ? Browser : null;
+                var access = new AgentAccess(editing, ReadAnywhere && Editors.Count == 0,
+                    editing && AskFirst || runner ? (r, c) => AskPersonAsync(agent, r, c) : null,
+                    isolated, PromptImages, editing && AskFirst && Tools.Count > 0 ? Tools : null, session, entry != null,
+                    runner, PromptDocuments, runner, browser?.Url, !isolated && Helpers && agent.Connector.UsesHelpers, null, false,
+                    partial => ReplyGrowing?.Invoke(agent, partial));
+                AgentReply reply;
+                try
+                {
+                    using (browser?.Begin(new BrowserTool.Turn(agent.Name, r => AskPersonAsync(agent, r, cancel),
+                               k => _allowedHere.Contains($"{agent.Name}|{k}"), UserName)))
+                        reply = await agent.Connector.AskAsync(prompt, Folder, access, cancel);
+                }
+                catch (SessionLostException e) when (entry != null)
+                {
+                    // The session is gone: it starts afresh, with the discussion so far.
+                    Sessions!.Forget(key!, agent.Name, Folder);
+                    Note($"{e.Message} {agent.Name} starts afresh, with the discussion so far.");
+                    continue;
+                }
+                catch (SignInNeededException e)
+                {
+                    // Signed in again, the message is sent to it once more.
+                    if (!signedIn && SignInAgain != null && await SignInAgain(agent, cancel))
+                    {
+                        signedIn = true;
+                        continue;
+                    }
+                    Add(ChatMessage.Now(agent.Name, e.Message, MessageKind.Error));
+                    return null;
+                }
+                if (key != null) Sessions!.Save(new ClaudeSessions.Entry(key, agent.Name, Folder, reply.Session ?? session!, sent, hash, DateTime.Now));
+                var said = reply.Text.Trim();
+                Add(ChatMessage.Now(agent.Name, said, MessageKind.Agent));
+                Used(reply.Usage, true);
+                if (reply.Refused.Count > 0) Note($"Not done in {agent.Name}'s turn: {string.Join("; ", reply.Refused)}.");
+                TakeUp(agent, said);
+                return said;
+            }
+        }
+        catch (Exception e) when (e is AgentException or IOException or UnauthorizedAccessException
+                                  || e is OperationCanceledException && !cancel.IsCancellationRequested)
+        {
+            Add(ChatMessage.Now(agent.Name, e.Message, MessageKind.Error));
+            return null;
+        }
+        finally
+        {
+            if (editing)
+            {
+                EditTurnFinished?.Invoke(agent, started);
+                // The second opinion runs on after the turn; a newer one makes it give way.
+                if (snapshot != null) _ = ReviewTurnAsync(agent, snapshot, request);
+            }
+        }
+    }
+
+    /// <summary>What a reply carries besides its words: reminders to set and suggestions for the standing
+    /// context. Its steps need nothing here: <see cref="StepLists"/> reads them from the transcript.</summary>
+    private void TakeUp(Agent agent, string reply)
+    {
+        if (Reminders is { } reminders)
+            foreach (var (when, what) in Reminders.Find(reply))
+                if (when is { } due)
+                {
+                    reminders.Add(due, what, agent.Name, Folder);
+                    Note($"⏰ {agent.Name} set a reminder for {due:ddd d MMM, HH:mm}: {what} (Reminders… to see it).");
+                }
+                else Note($"{agent.Name}'s reminder \"{what}\" wasn't set: its date couldn't be read.");
+        if (Context is { } context && StandingContext.FindProposals(reply) is { Count: > 0 } proposals)
+        {
+            foreach (var text in proposals) ContextProposed?.Invoke(context.Propose(agent.Name, text));
+            Note($"{agent.Name} suggested {(proposals.Count == 1 ? "an addition" : $"{proposals.Count} additions")} to the standing context. " +
+                 "It's waiting for you in Context: approve, edit or reject it. Nothing is used until you do.");
+        }
+    }
+
     /// <summary>Have an AI sum up an earlier conversation as a suggested addition to the standing context.</summary>
     public async Task<bool> BringInAsync(Agent agent, string title, string conversation, int maxChars, bool several = false)
     {
