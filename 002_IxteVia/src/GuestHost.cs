@@ -148,7 +148,7 @@ public sealed class GuestHost : IAsyncDisposable
     }
 
     /// <summary>The saved discussions table, as the chairperson's own page shows it.</summary>
-    public void Board(string html)
+    public void Board(string? html)
     {
         if (html == _board) return;
         _board = html;
@@ -173,12 +173,7 @@ public sealed class GuestHost : IAsyncDisposable
     public IReadOnlyList<(string Name, bool Here)> Guests()
     {
         var present = Here;
-        lock (_lock)
-        {
-            return _keys.Keys.Select(k => _keys.Names.TryGetValue(k, out var n) ? n : _fallback)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Select(n => (n, present.Contains(n, StringComparer.OrdinalIgnoreCase))).ToList();
-        }
+        lock (_lock) return _keys.JoinedGuests(_fallback, present);
     }
 
     /// <summary>Forgets one person by name: their key, and a page they still hold. They join
@@ -190,15 +185,8 @@ public sealed class GuestHost : IAsyncDisposable
         Code = GuestPage.NewCode();
         lock (_lock)
         {
-            // ToList copies the keys so entries can be removed while looping. A key with no name
-            // counts under _fallback, the same rule NameOf uses.
-            foreach (var k in _keys.Keys.ToList())
-                if ((_keys.Names.TryGetValue(k, out var n) ? n : _fallback).Equals(name, StringComparison.OrdinalIgnoreCase))
-                {
-                    _keys.Keys.Remove(k);
-                    _keys.Names.Remove(k);
-                }
-            _keys.Save();
+            // A key with no name counts under _fallback, the same rule NameOf uses.
+            _keys.Forget(_fallback, name);
             foreach (var page in _pages.Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 page.Page.Writer.TryComplete();
@@ -323,7 +311,10 @@ public sealed class GuestHost : IAsyncDisposable
         // The 30-second deadline covers only reading the request. An event stream stays open past
         // it.
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
-        var request = await ReadRequest(stream, from!, timeout.Token);
+        Request? request;
+        // A read that is already waiting doesn't watch the token on net48, so the deadline
+        // closes the connection under it instead.
+        using (timeout.Token.Register(client.Close)) request = await ReadRequest(stream, from!, timeout.Token);
         if (request == null) return;
         await Route(stream, request);
     }

@@ -45,6 +45,28 @@ public sealed class GuestKeys
 		}
 	}
 
+	/// <summary>Everyone who has joined, each name once (compared without case), marked for whether
+	/// they are among <paramref name="here"/>. A key stored without a name counts under
+	/// <paramref name="fallback"/>.</summary>
+	public IReadOnlyList<(string Name, bool Here)> JoinedGuests(string fallback, IReadOnlyList<string> here) =>
+		Keys.Select(k => Names.TryGetValue(k, out string? n) ? n : fallback)
+			.Distinct(StringComparer.OrdinalIgnoreCase)
+			.Select(n => (n, here.Contains(n, StringComparer.OrdinalIgnoreCase))).ToList();
+
+	/// <summary>Forgets every key of this name, since one name can have joined from several
+	/// devices, and saves.</summary>
+	public void Forget(string fallback, string name)
+	{
+		// ToList copies the keys so entries can be removed while looping.
+		foreach (string k in Keys.ToList())
+			if ((Names.TryGetValue(k, out string? n) ? n : fallback).Equals(name, StringComparison.OrdinalIgnoreCase))
+			{
+				Keys.Remove(k);
+				Names.Remove(k);
+			}
+		Save();
+	}
+
 	private sealed record Saved(List<string> Keys, Dictionary<string, string> Names);
 
 	public void Save()
