@@ -702,7 +702,7 @@ internal sealed partial class MainForm : Form
         {
             // Said once.
             var claude = _symposium.Agents.FirstOrDefault(a =>
-                a.Enabled && a.Connector.Problem is null && a.Connector.Id == ClaudeConnector.Provider)?.Connector as IAuthenticatedConnector;
+                a.Enabled && a.Connector.Problem is null && a.Connector is ClaudeCodeConnector)?.Connector as IAuthenticatedConnector;
 
             var managed = claude?.Authentication.ClaudeManagedWarning();
 
