@@ -50,7 +50,7 @@ public static class MoreAis
         // tools, stored state and site capture turned off.
         ApiConnector connector = ai.Format == MoreAiFormat.Chat
             ? new ChatApiConnector(ai, key, handler)
-            : new ResponsesApiConnector(ai.Vendor, ai.Endpoint, key, handler, captureSite: false, serverTools: false,
+            : new ResponsesApiConnector(ai.Vendor, AppInfo.Reached(ai.Endpoint), key, handler, captureSite: false, serverTools: false,
                                         keepsState: false, images: ai.Images, webSearch: ai.WebSearch);
         // The model choices come from the service's entry, so the connector starts on its default
         // and quick models.
@@ -66,8 +66,8 @@ public static class MoreAis
     {
         using HttpClient http = handler is null ? new HttpClient { Timeout = TimeSpan.FromSeconds(30) } : new HttpClient(handler);
         using HttpRequestMessage request = ai.ModelsUrl is { } listing
-            ? new HttpRequestMessage(HttpMethod.Get, listing)
-            : new HttpRequestMessage(HttpMethod.Post, ai.Endpoint)
+            ? new HttpRequestMessage(HttpMethod.Get, AppInfo.Reached(listing))
+            : new HttpRequestMessage(HttpMethod.Post, AppInfo.Reached(ai.Endpoint))
               {
                   // Without a models listing, a short request to the service itself shows whether the key works.
                   Content = new StringContent(new JsonObject { ["model"] = ai.Quick, ["input"] = "Hi", ["max_output_tokens"] = 16 }
@@ -185,7 +185,7 @@ public sealed class ChatApiConnector : ApiConnector
             }
         });
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, _ai.Endpoint) { Content = body };
+        using var request = new HttpRequestMessage(HttpMethod.Post, AppInfo.Reached(_ai.Endpoint)) { Content = body };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
 
         if (!stream)

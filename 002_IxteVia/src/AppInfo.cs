@@ -24,6 +24,25 @@ public static class AppInfo
 	/// <summary>Scratch files.</summary>
 	public static string Temp => Path.Combine(Path.GetTempPath(), Name);
 
+	/// <summary>Names an address on this machine (e.g. <c>http://127.0.0.1:8787</c>) where the vendors' web services are reached
+	/// instead: a stand-in for them. Unset, or naming anything but this machine, it changes nothing.</summary>
+	public const string ServicesVariable = "ZENRILIOAI_SERVICES";
+
+	/// <summary>
+	/// A vendor's web address as the program reaches it: as it is, or at the address <see cref="ServicesVariable"/> names on this machine
+	/// (127.0.0.0/8, localhost, [::1]), with the vendor's host kept in the path so one server can tell the vendors apart:
+	/// <c>https://api.x.ai/v1/responses</c> becomes <c>http://127.0.0.1:8787/api.x.ai/v1/responses</c>.
+	/// </summary>
+	public static string Reached(string address)
+	{
+		var at = Environment.GetEnvironmentVariable(ServicesVariable);
+		if (string.IsNullOrEmpty(at) || !Uri.TryCreate(at!.Contains("://") ? at : "http://" + at, UriKind.Absolute, out var local) ||
+		    !(local.Host == "localhost" || System.Net.IPAddress.TryParse(local.DnsSafeHost, out var ip) && System.Net.IPAddress.IsLoopback(ip)))
+			return address;
+		var vendor = new Uri(address);
+		return local.GetLeftPart(UriPartial.Authority) + "/" + vendor.Host + vendor.PathAndQuery;
+	}
+
 	/// <summary>
 	/// Moves the folders of the earlier names to the current ones, and renames old discussion files (their names begin <c>Symposium </c>) to
 	/// begin <c>Discussion </c>.

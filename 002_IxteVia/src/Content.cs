@@ -287,9 +287,9 @@ public static class ContentUpdates
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            var bytes = await http.GetByteArrayAsync(Address, cancel);
+            var bytes = await http.GetByteArrayAsync(AppInfo.Reached(Address), cancel);
             // The signature is fetched separately and must match these exact bytes.
-            var signature = await http.GetStringAsync(Address + ".sig", cancel);
+            var signature = await http.GetStringAsync(AppInfo.Reached(Address + ".sig"), cancel);
 
             if (!Valid(bytes, signature))
                 return "The update on symposium.example isn't signed by DalneVia, so it was ignored.";

@@ -65,7 +65,7 @@ public sealed class GeminiApiConnector : ApiConnector
         var streaming = access.Partial is not null;
         // The streaming method is used only when a partial callback is given. alt=sse asks for the
         // answer as Server-Sent Events.
-        var url = "https://generativelanguage.googleapis.com/v1beta/models/" + model + ":" + (streaming ? "streamGenerateContent?alt=sse" : "generateContent");
+        var url = AppInfo.Reached("https://generativelanguage.googleapis.com/v1beta/models/" + model + ":" + (streaming ? "streamGenerateContent?alt=sse" : "generateContent"));
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = body };
         // The key travels in a header, so the URL itself never carries it.
         request.Headers.Add("x-goog-api-key", key);

@@ -93,7 +93,7 @@ public static class GeminiKey
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         // Listing one model checks the key without a generation request, so no generation quota is
         // spent.
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://generativelanguage.googleapis.com/v1beta/models?pageSize=1");
+        using var request = new HttpRequestMessage(HttpMethod.Get, AppInfo.Reached("https://generativelanguage.googleapis.com/v1beta/models?pageSize=1"));
         request.Headers.Add("x-goog-api-key", key.Trim());
         HttpResponseMessage reply;
         // A timeout surfaces as TaskCanceledException, so a caller's cancellation also gets the

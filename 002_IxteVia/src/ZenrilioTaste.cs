@@ -81,7 +81,7 @@ public static class ZenrilioTaste
             ? new HttpClient { Timeout = TimeSpan.FromSeconds(20) }
             : new HttpClient(handler);
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, Server + "/zenrilio-taste");
+        using var request = new HttpRequestMessage(HttpMethod.Get, AppInfo.Reached(Server + "/zenrilio-taste"));
         // The fingerprint goes as the bearer token; it is what the server counts this seat's
         // allowance against.
         request.Headers.Authorization =
@@ -169,7 +169,7 @@ public static class ZenrilioTaste
         try
         {
             using var response = await http.PostAsync(
-                Server + "/zenrilio-key-check",
+                AppInfo.Reached(Server + "/zenrilio-key-check"),
                 new StringContent(body, Encoding.UTF8, "application/json"),
                 cancel);
 
