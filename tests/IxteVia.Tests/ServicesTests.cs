@@ -65,7 +65,7 @@ public class ServicesTests : IClassFixture<ServicesTests.StandIn>
         Assert.True(streamed.Usage?.Output > 0);
     }
 
-    [Fact(Skip = "until ResponsesApiConnector lands")]
+    [Fact]
     public async Task GrokAnswersThroughTheResponsesApiWithUsage()
     {
         var grok = MoreAis.Connector(MoreAis.Find("grok")!, () => Key);
