@@ -348,7 +348,7 @@ internal sealed partial class MainForm : Form
     private void OpenShare()
     {
         using ShareForm form = new(
-            () => _share, StartSharingAsync, StopSharingAsync, () => _settings.ShareKeys.Count,
+            () => _share, StartSharingAsync, StopSharingAsync, () => _guestKeys.Keys.Count,
             // Forgets every browser that joined: through the live server, or in the settings while sharing is off.
             () =>
             {
@@ -357,18 +357,19 @@ internal sealed partial class MainForm : Form
                 if (_share is { } live) live.ForgetDevices();
                 else
                 {
-                    _settings.ShareKeys.Clear();
-                    _settings.Save();
+                    _guestKeys.Keys.Clear();
+                    _guestKeys.Names.Clear();
+                    _guestKeys.Save();
                 }
                 _symposium.Note("Every browser that joined is forgotten: each needs the code again.");
             },
             // The guests: from the live server, or those that joined before.
-            () => _share?.Guests() ?? ShareServer.JoinedGuests(_settings, _settings.GuestName, Array.Empty<string>()),
+            () => _share?.Guests() ?? _guestKeys.JoinedGuests(_settings.GuestName, Array.Empty<string>()),
             // Removes a guest: through the live server, or from the settings while sharing is off.
             name =>
             {
                 if (_share is { } live) live.Remove(name);
-                else ShareServer.Forget(_settings, _settings.GuestName, name);
+                else _guestKeys.Forget(_settings.GuestName, name);
                 _symposium.Note(_share is null ? name + " was removed: their devices are forgotten."
                     : name + " was removed from the discussion, and the code changed.");
                 ShowHeader();
@@ -382,9 +383,9 @@ internal sealed partial class MainForm : Form
         if (_share is not null) return null;
         try
         {
-            ShareServer share = await ShareServer.StartAsync(
+            GuestHost share = GuestHost.Start(
                 _settings.SharePort, _symposium.UserName, _settings.GuestName,
-                _symposium.Agents.Select(a => a.Name).ToList(), AttachmentFolder, _settings);
+                _symposium.Agents.Select(a => a.Name).ToList(), AttachmentFolder, _guestKeys);
             // The new page is filled with the main discussion so far before any handler is
             // attached.
             foreach (ChatMessage message in _symposium.MessagesIn("main")) share.Add(message);
@@ -435,13 +436,13 @@ internal sealed partial class MainForm : Form
         catch (Exception error)
         {
             return "Sharing didn't start: " + error.Message
-                + (error is IOException ? $" (Is another program using port {_settings.SharePort}?)" : "");
+                + (error is IOException or System.Net.Sockets.SocketException ? $" (Is another program using port {_settings.SharePort}?)" : "");
         }
     }
 
     // A file for the discussion, from a guest. It isn't in the meeting until this PC's own user agrees;
     // if they don't add it, it's discarded.
-    private async Task OfferUploadAsync(ShareServer share, string guest, string file, byte[] bytes)
+    private async Task OfferUploadAsync(GuestHost share, string guest, string file, byte[] bytes)
     {
         // Only one guest upload is offered at a time, so two question boxes never stack; the
         // finally block always releases it, even after a refusal or a failed save.
@@ -510,7 +511,7 @@ internal sealed partial class MainForm : Form
     }
 
     // The board on the shared page: sent when it has something for guests to see, otherwise none.
-    private void ShareBoard(ShareServer? share = null)
+    private void ShareBoard(GuestHost? share = null)
     {
         if ((share ?? _share) is not { } shared) return;
         shared.Board(_board.HasGuestContent(_symposium.Guests) ? _board.GuestHtml(_symposium.UserName) : null);

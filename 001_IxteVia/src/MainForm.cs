@@ -18,7 +18,9 @@ internal sealed partial class MainForm : Form
     Tour? _tour;
     readonly MessageInput _input;
     NotifyIcon? _tray;
-    ShareServer? _share;
+    GuestHost? _share;
+    // The browsers that joined the shared page, and their guests' names, kept between sessions.
+    readonly GuestKeys _guestKeys = new(Path.Combine(AppInfo.Data, "guest-keys.json"));
     readonly Button _send;
     readonly Button _stop;
     readonly Button _stopAfter;

@@ -14,7 +14,7 @@ namespace IxteVia;
 internal sealed class ShareForm : Form
 {
     private readonly Palette _p = Palette.Current;
-    private readonly Func<ShareServer?> _server;
+    private readonly Func<GuestHost?> _server;
     private readonly Func<Task<string?>> _start;
     private readonly Func<Task> _stop;
     private readonly Func<int> _devices;
@@ -35,7 +35,7 @@ internal sealed class ShareForm : Form
     private readonly FlowLayoutPanel _send;
     private string _shownGuests = "";
 
-    public ShareForm(Func<ShareServer?> server, Func<Task<string?>> start, Func<Task> stop, Func<int> devices,
+    public ShareForm(Func<GuestHost?> server, Func<Task<string?>> start, Func<Task> stop, Func<int> devices,
         Action forget, Func<IReadOnlyList<(string Name, bool HereNow)>> guests, Action<string> remove)
     {
         _guests = guests;
@@ -194,7 +194,7 @@ internal sealed class ShareForm : Form
 
     private void ShowState()
     {
-        ShareServer? server = _server();
+        GuestHost? server = _server();
         if (server is not null)
         {
             _what.Text = server.Here.Count == 0
