@@ -7,7 +7,7 @@ public enum BetaState
     /// </summary>
     NotBeta = 0,
 
-    Running =1,
+    Active = 1,
 
     Ending = 2,
 

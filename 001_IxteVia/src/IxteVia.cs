@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.Data.Sqlite;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -15,8 +13,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Channels;
 
 namespace IxteVia;
-
-enum BetaState { NotBeta, Active, Ending, Ended }
 
 sealed record BetaStatus(BetaState State, DateTime? StartedUtc, DateTime? EndsUtc, int DaysLeft);
 

@@ -27,7 +27,7 @@ namespace IxteVia;
         /// <summary>The reason to show someone whose key can't be used any more, or null.</summary>
         public static string? Refused(Settings settings) => Current(settings) == null ? null :
             settings.KeyRefused switch { "refunded" => ZenrilioTaste.Why(ZenrilioTaste.KeyAnswer.Refunded),
-                "too_many" => ZenrilioTaste.Why(ZenrilioTaste.KeyAnswer.TooManyPcs), _ => null };
+                "too_many" => ZenrilioTaste.Why(ZenrilioTaste.KeyAnswer.TooMany), _ => null };
 
         /// <summary>Checks a key on this PC and keeps it if it's good.</summary>
         public static (DalneViaKeyInfo? key, string? error) Save(Settings settings, string key)
@@ -77,7 +77,7 @@ namespace IxteVia;
             settings.KeyRefused = answer switch
             {
                 ZenrilioTaste.KeyAnswer.Refunded => "refunded",
-                ZenrilioTaste.KeyAnswer.TooManyPcs => "too_many",
+                ZenrilioTaste.KeyAnswer.TooMany => "too_many",
                 _ => null,
             };
             settings.KeyChecked = DateTime.Now;

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using IxteVia.Analysis;
-using IxteVia.Search;
 
 namespace IxteVia;
 

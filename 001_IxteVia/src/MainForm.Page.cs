@@ -1,4 +1,3 @@
-using IxteVia.Core;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -278,7 +277,7 @@ internal sealed partial class MainForm
         };
         // A beta with no end date gets no row. The row goes just under the version row, at index
         // 1, so it sits beside the version it is about.
-        if (_beta.State != BetaState.None && _beta.EndsUtc is { } ends)
+        if (_beta.State != BetaState.NotBeta && _beta.EndsUtc is { } ends)
         {
             // BetaLine's own wording takes priority; the date and days left are the fallback. The
             // 45 and 90 day rules are added either way.

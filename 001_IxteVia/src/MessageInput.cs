@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using IxteVia.Core;
 namespace IxteVia;
 /// <summary>What you type: a live web box that turns pasted tables into Markdown and takes pictures and files by paste, drag or the 📎 button.</summary>
 internal sealed class MessageInput : UserControl

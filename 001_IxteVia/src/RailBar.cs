@@ -105,9 +105,9 @@ internal sealed class RailBar : WebBar
     {
         // Icons are drawn at 16px.
         var ic = Icons.TryGetValue(i.Act, out var p) ? Icon(p, 16) : "";
-        // A null Badge renders no badge. BadgeKind is added as a class, so "accent" or "warn" pick
+        // A null Badge renders no badge. Kind is added as a class, so "accent" or "warn" pick
         // a colour and any other value gets the plain style.
-        var b = i.Badge is { } bd ? $"<span class=\"badge {i.BadgeKind}\">{E(bd)}</span>" : "";
+        var b = i.Badge is { } bd ? $"<span class=\"badge {i.Kind}\">{E(bd)}</span>" : "";
         // With help off, no help line is rendered, not just hidden.
         var d = help ? $"<span class=\"d\">{E(i.Help)}</span>" : "";
         // A disabled item gets "dis", which only turns off the hover background. The data-act
