@@ -99,10 +99,15 @@ public sealed class SupportTests : IDisposable
     {
         // The trial is also kept in the registry (Mono keeps one per user): cleared for the test
         // and put back after.
-        const string where = @"Software\DalneVia\ZenrilioAI";
-        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(where);
-        var kept = key.GetValue("TrialDiscussions");
-        key.DeleteValue("TrialDiscussions", false);
+        object? Keep(object? value)
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DalneVia\ZenrilioAI");
+            var was = key.GetValue("TrialDiscussions");
+            if (value is null) key.DeleteValue("TrialDiscussions", false);
+            else key.SetValue("TrialDiscussions", value, Microsoft.Win32.RegistryValueKind.MultiString);
+            return was;
+        }
+        var kept = Keep(null);
         try
         {
             var settings = Settings.Load();
@@ -117,11 +122,7 @@ public sealed class SupportTests : IDisposable
             Assert.NotNull(Licence.Status(settings, "f.md").Blocked);
             Assert.Null(Licence.Status(settings, "C.md").Blocked);
         }
-        finally
-        {
-            if (kept is null) key.DeleteValue("TrialDiscussions", false);
-            else key.SetValue("TrialDiscussions", kept, Microsoft.Win32.RegistryValueKind.MultiString);
-        }
+        finally { Keep(kept); }
     }
 
     [Fact]
