@@ -29,8 +29,8 @@ internal sealed class AnalysisForm : Form
         _type = Combo(240, ComboBoxStyle.DropDownList);
         foreach (AnalysisType type in AnalysisTypes.All) _type.Items.Add(new Choice(type.Name, type));
         _scope = Combo(220, ComboBoxStyle.DropDownList);
-        _scope.Items.Add(new Choice("Opening answers", AnalysisScope.Opening));
-        _scope.Items.Add(new Choice("The whole discussion", AnalysisScope.Whole));
+        _scope.Items.Add(new Choice("Opening answers", AnalysisScope.OpeningAnswers));
+        _scope.Items.Add(new Choice("The whole discussion", AnalysisScope.WholeDiscussion));
         _judge = Combo(160, ComboBoxStyle.DropDownList);
         // Agents whose connector reports a problem can't be picked as analyzer.
         foreach (Agent agent in symposium.Agents.Where(a => a.Connector.Problem is null))
@@ -217,7 +217,7 @@ internal sealed class AnalysisForm : Form
         // This line is shown only when the answers were independent. Answers that saw each other
         // are covered by the rooms hint instead.
         if (!plan.Snapshot.AnswersSawEachOther)
-            lines.Add($"Reads: the {_picked.Count} separate rooms' {(Request().Scope is AnalysisScope.Opening ? "first answers" : "answers")}. They didn't see each other.");
+            lines.Add($"Reads: the {_picked.Count} separate rooms' {(Request().Scope is AnalysisScope.OpeningAnswers ? "first answers" : "answers")}. They didn't see each other.");
         lines.AddRange([
             $"Reads about {plan.EstimatedInputTokens:N0} tokens ({plan.Snapshot.Answers.Count} AI{(plan.Snapshot.Answers.Count is 1 ? "" : "s")}). " +
             $"Depth {plan.Depth} (recommended: {plan.Recommended})" + (plan.CeilingEnforced

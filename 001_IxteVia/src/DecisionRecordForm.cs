@@ -156,7 +156,7 @@ internal sealed class DecisionRecordForm : Form
         // Save has no DialogResult of its own; Commit sets OK only after the title check, so an
         // empty title keeps the dialog open.
         var save = Button("Save", true, Commit);
-        buttons.Controls.AddRange(cancel, save);
+        buttons.Controls.AddRange(new Control[] { cancel, save });
         layout.Controls.Add(buttons);
 
         Controls.Add(layout);

@@ -178,7 +178,7 @@ internal sealed partial class MainForm : Form
         _symposium.Note("Rebuilding the pages with " + generator + "…");
         // RebuildAsync reports failure as a null page plus an error text rather than by throwing,
         // so the log stays saved either way.
-        var (page, error) = await LogPages.RebuildAsync(generator, file);
+        var (page, error) = await LogPages.RebuildAsync(generator, file, CancellationToken.None);
         _symposium.Note(page != null
             ? "Page rebuilt: " + new Uri(page).AbsoluteUri
             : what + " is saved, but its page wasn't rebuilt: " + error + ".");
@@ -613,7 +613,7 @@ internal sealed partial class MainForm : Form
         string head = parts.Length > 2 ? parts[0] + "\\" + parts[1] + "\\" : parts[0] + "\\";
         for (int tail = parts.Length > 2 ? 2 : 1; tail < parts.Length; tail++)
         {
-            string shown = head + "…\\" + string.Join("\\", parts[tail..]);
+            string shown = head + "…\\" + string.Join("\\", parts.Skip(tail));
             if (shown.Length <= room) return shown;
         }
         // When even the last part with the head is too long, only the last part is shown after the

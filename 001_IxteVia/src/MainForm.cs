@@ -50,6 +50,13 @@ internal sealed partial class MainForm : Form
     [DllImport("user32.dll", EntryPoint = "FlashWindow")]
     static extern bool FlashWindow(nint hwnd, bool invert);
 
+    // Mono's WinForms has no per-monitor DPI scaling: the window is laid out at 96 dpi, where a
+    // logical unit is a pixel.
+    private int LogicalToDeviceUnits(int value) => value;
+
+    // Mono's Control has only the untyped Invoke(Delegate).
+    private T Invoke<T>(Func<T> method) => (T)Invoke((Delegate)method);
+
     bool AuthenticationBusy => _busy || _refereeUpdating;
 
     List<SettingRow> AuthenticationRows(string name)
