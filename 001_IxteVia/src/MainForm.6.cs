@@ -45,7 +45,7 @@ internal sealed partial class MainForm : Form
             string note = $"catch-up since {since:MMM d, h:mm tt}: {chosen.Count} conversation{(chosen.Count == 1 ? "" : "s")}";
             // LastCatchUp moves only when the bring-in reports success; if it fails or is refused,
             // the same window is offered again next time.
-            if (await _symposium.BringInAsync(summariser, note, text, max, fromCatchUp: true))
+            if (await _symposium.BringInAsync(summariser, note, text, max, several: true))
             {
                 // The next catch-up starts where this one was started, unless something was left unticked --
                 // then it starts a second before the earliest of those, so they're offered again.
@@ -99,7 +99,7 @@ internal sealed partial class MainForm : Form
         {
             string name = _symposium.UserName;
             int max = summariser.Connector is ClaudeCodeConnector ? 700_000 : 300_000;
-            IReadOnlyList<CatchUpItem> today = await Task.Run(() => CatchUp.Gather(_symposium, day, name));
+            IReadOnlyList<CatchUpItem> today = await Task.Run(() => CatchUp.Since(day, name, Settings.TranscriptFolder, _symposium.Parse, null, CancellationToken.None));
             // A log for today may already exist. Its text goes to the drafter so the new entry can
             // take account of it; with no file, an empty string is sent.
             string existing = File.Exists(file) ? await File.ReadAllTextAsync(file) : "";
@@ -327,7 +327,7 @@ internal sealed partial class MainForm : Form
             if (text.Length == 0) { _symposium.Note($"\"{chosen.Title}\" has nothing anyone wrote in it to bring in."); return; }
 
             int max = summariser.Connector is ClaudeCodeConnector ? 700_000 : 300_000;
-            await _symposium.BringInAsync(summariser, chosen.Source + ": " + chosen.Title, text, max, fromCatchUp: false);
+            await _symposium.BringInAsync(summariser, chosen.Source + ": " + chosen.Title, text, max, several: false);
         }
         finally { SetBusy(false); ShowContextButton(); }
     }
@@ -451,9 +451,9 @@ internal sealed partial class MainForm : Form
         }, ticksOnly: true, tip: "Each AI that's ticked (not the referee) goes into a room of its own with you, and starts fresh there. Good for first takes nobody else has seen.");
         Add(menu.Items, "New room…", () => ChangeRooms(() =>
         {
-            using RoomForm form = new(_symposium.Agents.Where(a => a.Enabled && a is not null && !ReferenceEquals(a, _symposium.Referee)).Select(a => a.Name), null);
+            using NewRoomForm form = new(_symposium);
             if (form.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
-                _symposium.CreateRoom(form.Ais, form.Humans.Select(h => h.Name));
+                _symposium.OpenBreakout(form.Chosen, form.RoomName);
         }), ticksOnly: true, tip: "Take some of the AIs into a room of their own with you.");
 
         if (_symposium.Rooms.Open.Count > 0)
