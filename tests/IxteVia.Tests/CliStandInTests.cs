@@ -1,6 +1,6 @@
 namespace IxteVia.Tests;
 
-/// <summary>Codex and Gemini through their own connectors and the stand-ins in stubs/bin, found on PATH as the program finds the real tools.</summary>
+/// <summary>Claude Code, Codex and Gemini through their own connectors and the stand-ins in stubs/bin, found on PATH as the program finds the real tools.</summary>
 public class CliStandInTests : IDisposable
 {
     static readonly string Home = Path.Combine(Path.GetTempPath(), "cli-stand-ins-" + Guid.NewGuid().ToString("N"));
@@ -11,6 +11,7 @@ public class CliStandInTests : IDisposable
         var dir = Path.GetDirectoryName(typeof(CliStandInTests).Assembly.Location);
         while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", Path.Combine(Home, "claude"));
         Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(Home, "codex"));
         Environment.SetEnvironmentVariable("GEMINI_CLI_HOME", Home);
         Environment.SetEnvironmentVariable("GEMINI_API_KEY", "stand-in-key");
@@ -45,6 +46,29 @@ public class CliStandInTests : IDisposable
         Assert.StartsWith("first line\n", File.ReadAllText(notes));
         Assert.Contains("was asked: Please add a line to notes.txt.", File.ReadAllText(notes));
         Assert.Contains("I changed", allowed.Text);
+    }
+
+    [Fact]
+    public async Task ClaudeStandInAnswersResumesAndAsksBeforeItsEdit()
+    {
+        var claude = new ClaudeCodeConnector();
+        var folder = Folder();
+        Assert.Null(claude.Problem);
+        Assert.True(await claude.SignedInAsync(CancellationToken.None));
+
+        var first = await claude.AskAsync("What is 6 * 7?", folder, new AgentAccess(false, false, Session: "keep"), CancellationToken.None);
+        Assert.Contains("Claude (stand-in)", first.Text);
+        Assert.Contains("6 * 7 is 42", first.Text);
+        Assert.NotNull(first.Usage?.CostUsd);
+        Assert.NotNull(first.Session);
+
+        var again = await claude.AskAsync("And 2 + 2?", folder, new AgentAccess(false, false, Session: first.Session, Resume: true), CancellationToken.None);
+        Assert.Equal(first.Session, again.Session);
+        Assert.Contains("earlier you asked \"What is 6 * 7?\"", again.Text);
+        await Assert.ThrowsAsync<SessionLostException>(() =>
+            claude.AskAsync("Still there?", folder, new AgentAccess(false, false, Session: "gone", Resume: true), CancellationToken.None));
+
+        await AskFirstEdit(claude, folder, first.Session);
     }
 
     [Fact]
