@@ -5,6 +5,7 @@ namespace IxteVia.Tests;
 
 /// <summary>The program's own support types. AppInfo.Data sits in a folder of this test's own
 /// (Mono finds the settings folder through XDG_CONFIG_HOME).</summary>
+[Collection("Trial")]
 public sealed class SupportTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "support-" + Guid.NewGuid().ToString("N"));

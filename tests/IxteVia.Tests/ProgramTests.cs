@@ -1,0 +1,123 @@
+using System.Reflection;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace IxteVia.Tests;
+
+/// <summary>The program's own main window, under Xvfb (the README's test command), with the stand-ins in stubs/bin.</summary>
+[Collection("Trial")]
+public class ProgramTests
+{
+    static ProgramTests()
+    {
+        var dir = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location);
+        while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("GEMINI_API_KEY", "stand-in-key");
+    }
+
+    /// <summary>Mono's WinForms keeps to one UI thread: every window of these tests is made on it, as Main does.</summary>
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Ui = StartUi();
+
+    static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>Runs <paramref name="test"/> with a new main window on the UI thread, on a fresh trial: its record
+    /// in the settings is emptied, and the registry's copy (Mono keeps one per user) is set aside and put back after.</summary>
+    static void WithWindow(Action<MainForm> test)
+    {
+        object? Keep(object? value)
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DalneVia\ZenrilioAI");
+            var was = key.GetValue("TrialDiscussions");
+            if (value is null) key.DeleteValue("TrialDiscussions", false);
+            else key.SetValue("TrialDiscussions", value, Microsoft.Win32.RegistryValueKind.MultiString);
+            return was;
+        }
+        var kept = Keep(null);
+        var settings = Settings.Load();
+        settings.TrialDiscussions.Clear();
+        settings.Save();
+        try { OnUi(test); }
+        finally { Keep(kept); }
+    }
+
+    static void OnUi(Action<MainForm> test)
+    {
+        Exception? failed = null;
+        using var done = new ManualResetEventSlim();
+        Ui.Add(() =>
+        {
+            try
+            {
+                using var form = new MainForm();
+                form.Show();
+                Pump(() => Field<RailBar>(form, "_rail").Controls.OfType<WebView2>().Any(w => w.CoreWebView2 is not null));
+                try { test(form); }
+                // The discussion is saved as it goes, in the person's own folder: the test's is taken away.
+                finally { File.Delete(Field<string>(form, "_transcriptFile")); }
+            }
+            catch (Exception e) { failed = e; }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        if (failed is not null) throw new Exception("The window failed: " + failed.Message, failed);
+    }
+
+    /// <summary>Lets the window work until <paramref name="done"/>, for a minute at most.</summary>
+    static void Pump(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddMinutes(1);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    static T Field<T>(MainForm form, string name) =>
+        (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+
+    static CoreWebView2Of Page(Control bar) => new(bar.Controls.OfType<WebView2>().Single().CoreWebView2);
+
+    sealed record CoreWebView2Of(Microsoft.Web.WebView2.Core.CoreWebView2 Core)
+    {
+        public void Post(string message) => Core.PostWebMessageFromPage(message);
+    }
+
+    [Fact]
+    public void TheMainWindowHasItsHeaderRailAndSettingsPage() => WithWindow(form =>
+    {
+        Assert.True(Field<HeaderBar>(form, "_header").Visible);
+        var rail = Field<RailBar>(form, "_rail");
+        Assert.True(rail.Visible);
+        var page = Field<SettingsView>(form, "_page");
+        Assert.False(page.Visible);
+
+        // The rail's page posts the click on Settings, as the real page would.
+        Page(rail).Post("{\"act\":\"settings\",\"x\":0,\"y\":0,\"w\":10,\"h\":10}");
+        Pump(() => page.Visible);
+        Assert.Equal("settings", page.Showing);
+    });
+
+    [Fact]
+    public void AQuestionSentFromTheMessageBoxIsAnsweredByTheAIs() => WithWindow(form =>
+    {
+        var symposium = Field<Symposium>(form, "_symposium");
+        Page(Field<MessageInput>(form, "_input")).Post("text:What is 2+3?");
+        Field<Button>(form, "_send").PerformClick();
+        Pump(() => !symposium.Busy && symposium.Messages.Count(m => m.Kind == MessageKind.Agent) >= 3);
+
+        Assert.Contains(symposium.Messages, m => m.Kind == MessageKind.User && m.Text == "What is 2+3?");
+        var replies = symposium.Messages.Where(m => m.Kind == MessageKind.Agent).ToList();
+        Assert.Contains(replies, m => m.Speaker == "Claude" && m.Text.Contains("5"));
+        Assert.Contains(replies, m => m.Speaker == "Codex" && m.Text.Contains("5"));
+        Assert.Contains(replies, m => m.Speaker == "Gemini" && m.Text.Contains("5"));
+    });
+}
