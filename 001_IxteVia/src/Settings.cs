@@ -73,8 +73,6 @@ internal sealed class Settings
     /// <summary>What a guest who gave no name is called.</summary>
     public string GuestName { get; set; } = "Guest";
     /// <summary>The guests' devices, as hashed keys, and the name each joined under.</summary>
-    public List<string> ShareKeys { get; set; } = [];
-    public Dictionary<string, string> ShareNames { get; set; } = [];
 
     // Updates, the licence, the taste and the beta.
     public bool CheckUpdates { get; set; } = true;
