@@ -86,7 +86,7 @@ public static class GeminiKey
     /// </summary>
     /// <remarks>
     /// Uses the model list rather than a generation request. A key that has reached its limit
-    /// (<see cref="(HttpStatusCode)429"/>) is not reported here as a key being refused.
+    /// (<see cref="HttpStatusCode"/> 429, too many requests) is not reported here as a key being refused.
     /// </remarks>
     public static async Task<string?> CheckAsync(string key, CancellationToken cancel = default)
     {
