@@ -64,7 +64,7 @@ internal sealed class ChangesForm : Form
         layout.Controls.Add(right, 1, 1);
 
         var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, Margin = new Padding(0, 8, 0, 0) };
-        var close = Button("Close", accent: false);
+        var close = _p.Button("Close", accent: false);
         close.DialogResult = DialogResult.Cancel;
         buttons.Controls.Add(close);
         layout.Controls.Add(buttons, 0, 2);
@@ -103,18 +103,5 @@ internal sealed class ChangesForm : Form
         _verdicts.ForeColor = verdicts.Any(v => !v.Verdict.Ok) ? _p.WarningText : _p.Text;
         // Diffs come with bare \n line breaks; the box needs CRLF to show them.
         _diff.Text = file.Diff.Length > 0 ? file.Diff.Replace("\r\n", "\n").Replace("\n", Environment.NewLine) : "(no diff to show)";
-    }
-
-    private Button Button(string text, bool accent)
-    {
-        var button = new Button
-        {
-            Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat,
-            BackColor = accent ? _p.Accent : _p.SurfaceAlt, ForeColor = accent ? Color.White : _p.Text,
-            Margin = new Padding(3), Padding = new Padding(8, 2, 8, 2), MinimumSize = new Size(0, 30),
-            Cursor = Cursors.Hand,
-        };
-        button.FlatAppearance.BorderColor = accent ? _p.Accent : _p.Border;
-        return button;
     }
 }

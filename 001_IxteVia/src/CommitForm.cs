@@ -79,9 +79,9 @@ internal sealed class CommitForm : Form
         layout.Controls.Add(_message);
 
         var buttons = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Right, FlowDirection = FlowDirection.RightToLeft, Margin = new Padding(0, 8, 0, 0) };
-        var close = Button("Close", accent: false);
+        var close = _p.Button("Close", accent: false);
         close.DialogResult = DialogResult.Cancel;
-        _commit = Button("Commit", accent: true);
+        _commit = _p.Button("Commit", accent: true);
         _commit.Enabled = false;
         _commit.Click += async (_, _) => await CommitAsync();
         buttons.Controls.AddRange(new Control[] { close, _commit });
@@ -166,18 +166,5 @@ internal sealed class CommitForm : Form
         if (_repos.Count == 1) { DialogResult = DialogResult.OK; return; }
         await LoadAsync();
         _status.Text = $"Committed {hash}.\n" + _status.Text;
-    }
-
-    private Button Button(string text, bool accent)
-    {
-        var button = new Button
-        {
-            Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat,
-            BackColor = accent ? _p.Accent : _p.SurfaceAlt, ForeColor = accent ? Color.White : _p.Text,
-            Margin = new Padding(3), Padding = new Padding(8, 2, 8, 2), MinimumSize = new Size(0, 30),
-            Cursor = Cursors.Hand,
-        };
-        button.FlatAppearance.BorderColor = accent ? _p.Accent : _p.Border;
-        return button;
     }
 }

@@ -37,9 +37,9 @@ internal sealed class RenameForm : Form
             AutoSize = true, Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft,
             Padding = new Padding(12, 0, 12, 12),
         };
-        var cancel = Button("Cancel", accent: false);
+        var cancel = _p.Button("Cancel", accent: false);
         cancel.DialogResult = DialogResult.Cancel;
-        var rename = Button("Rename", accent: true);
+        var rename = _p.Button("Rename", accent: true);
         rename.Click += (_, _) =>
         {
             // The name becomes a file name in the transcripts folder, so an empty one, or one with a
@@ -65,17 +65,4 @@ internal sealed class RenameForm : Form
 
     /// <summary>The name as typed, trimmed.</summary>
     public string NewName => _name.Text.Trim();
-
-    private Button Button(string text, bool accent)
-    {
-        var button = new Button
-        {
-            Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat,
-            BackColor = accent ? _p.Accent : _p.SurfaceAlt, ForeColor = accent ? Color.White : _p.Text,
-            Margin = new Padding(3), Padding = new Padding(8, 2, 8, 2), MinimumSize = new Size(0, 30),
-            Cursor = Cursors.Hand,
-        };
-        button.FlatAppearance.BorderColor = accent ? _p.Accent : _p.Border;
-        return button;
-    }
 }
