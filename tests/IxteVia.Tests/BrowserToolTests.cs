@@ -31,11 +31,9 @@ public sealed class BrowserFixture : IAsyncLifetime
         if (!File.Exists("/usr/bin/chromium"))
             throw new InvalidOperationException("Debian's chromium isn't installed (apt-get install chromium).");
         // The tests' own data folder gets the launcher that stubs/browser/install.sh put in place.
-        var repo = Path.GetDirectoryName(typeof(BrowserFixture).Assembly.Location);
-        while (!File.Exists(Path.Combine(repo!, "IxteVia.sln"))) repo = Path.GetDirectoryName(repo);
         var launcher = Path.Combine(AppInfo.LocalData, "browser", "node_modules", "@playwright", "mcp");
         Directory.CreateDirectory(launcher);
-        if (!File.Exists(Path.Combine(launcher, "cli.js"))) Symlink(Path.Combine(repo, "stubs", "browser", "cli.js"), Path.Combine(launcher, "cli.js"));
+        if (!File.Exists(Path.Combine(launcher, "cli.js"))) Symlink(Repository.Stubs("browser", "cli.js"), Path.Combine(launcher, "cli.js"));
         if (BrowserTool.Problem is { } problem)
             throw new InvalidOperationException(problem + " Run stubs/browser/install.sh first.");
 

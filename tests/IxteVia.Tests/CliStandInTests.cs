@@ -7,10 +7,7 @@ public class CliStandInTests : IDisposable
 
     static CliStandInTests()
     {
-        // The repository holds IxteVia.sln; the test assembly lies below it.
-        var dir = Path.GetDirectoryName(typeof(CliStandInTests).Assembly.Location);
-        while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Repository.Stubs("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", Path.Combine(Home, "claude"));
         Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(Home, "codex"));
         Environment.SetEnvironmentVariable("GEMINI_CLI_HOME", Home);

@@ -19,6 +19,22 @@ internal static class ScratchProfile
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N")[..8])).FullName;
 }
 
+/// <summary>The repository's own files, found from the test assembly, which lies below IxteVia.sln.</summary>
+internal static class Repository
+{
+    public static readonly string Root = Find();
+
+    static string Find()
+    {
+        var dir = Path.GetDirectoryName(typeof(Repository).Assembly.Location);
+        while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
+        return dir!;
+    }
+
+    /// <summary>A path under stubs/.</summary>
+    public static string Stubs(params string[] parts) => Path.Combine([Root, "stubs", .. parts]);
+}
+
 public class ContentTests
 {
     [Fact]

@@ -7,16 +7,8 @@ namespace IxteVia.Tests;
 /// <summary>FileSquirrelLink against the stand-in in stubs/filesquirrel: its schema, with the rows FileSquirrel would write.</summary>
 public class FileSquirrelTests : IDisposable
 {
-    static readonly string Stubs = StubsFolder();
+    static readonly string Stubs = Repository.Stubs("filesquirrel");
     readonly string _temp = Path.Combine(Path.GetTempPath(), "filesquirrel-" + Guid.NewGuid().ToString("N"));
-
-    static string StubsFolder()
-    {
-        // The repository holds IxteVia.sln; the test assembly lies below it.
-        var dir = Path.GetDirectoryName(typeof(FileSquirrelTests).Assembly.Location);
-        while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
-        return Path.Combine(dir, "stubs", "filesquirrel");
-    }
 
     public FileSquirrelTests() => Directory.CreateDirectory(_temp);
 

@@ -9,9 +9,7 @@ public class ProgramTests
 {
     static ProgramTests()
     {
-        var dir = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location);
-        while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PATH", Repository.Stubs("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("GEMINI_API_KEY", "stand-in-key");
     }
 
@@ -31,20 +29,12 @@ public class ProgramTests
     /// in the settings is emptied, and the registry's copy (Mono keeps one per user) is set aside and put back after.</summary>
     static void WithWindow(Action<MainForm> test)
     {
-        object? Keep(object? value)
-        {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DalneVia\ZenrilioAI");
-            var was = key.GetValue("TrialDiscussions");
-            if (value is null) key.DeleteValue("TrialDiscussions", false);
-            else key.SetValue("TrialDiscussions", value, Microsoft.Win32.RegistryValueKind.MultiString);
-            return was;
-        }
-        var kept = Keep(null);
+        var kept = TrialRecord.Keep(null);
         var settings = Settings.Load();
         settings.TrialDiscussions.Clear();
         settings.Save();
         try { OnUi(test); }
-        finally { Keep(kept); }
+        finally { TrialRecord.Keep(kept); }
     }
 
     static void OnUi(Action<MainForm> test)

@@ -16,10 +16,8 @@ public class ServicesTests : IClassFixture<ServicesTests.StandIn>
 
         public StandIn()
         {
-            var dir = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
-            while (!File.Exists(Path.Combine(dir!, "IxteVia.sln"))) dir = Path.GetDirectoryName(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-            _server = Process.Start(new ProcessStartInfo("node", $"\"{Path.Combine(dir, "stubs", "services", "server.js")}\" --port 0 --keys {Key}")
+            _server = Process.Start(new ProcessStartInfo("node", $"\"{Repository.Stubs("services", "server.js")}\" --port 0 --keys {Key}")
             { RedirectStandardOutput = true, UseShellExecute = false })!;
             var said = _server.StandardOutput.ReadLineAsync();
             Assert.True(said.Wait(TimeSpan.FromSeconds(20)), "the stand-in server didn't start");

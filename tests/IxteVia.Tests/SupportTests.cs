@@ -98,17 +98,8 @@ public sealed class SupportTests : IDisposable
     [Fact]
     public void TheTrialCountsFiveDiscussionsAndBlocksTheSixth()
     {
-        // The trial is also kept in the registry (Mono keeps one per user): cleared for the test
-        // and put back after.
-        object? Keep(object? value)
-        {
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DalneVia\ZenrilioAI");
-            var was = key.GetValue("TrialDiscussions");
-            if (value is null) key.DeleteValue("TrialDiscussions", false);
-            else key.SetValue("TrialDiscussions", value, Microsoft.Win32.RegistryValueKind.MultiString);
-            return was;
-        }
-        var kept = Keep(null);
+        // The trial's registry copy is cleared for the test and put back after.
+        var kept = TrialRecord.Keep(null);
         try
         {
             var settings = Settings.Load();
@@ -123,7 +114,7 @@ public sealed class SupportTests : IDisposable
             Assert.NotNull(Licence.Status(settings, "f.md").Blocked);
             Assert.Null(Licence.Status(settings, "C.md").Blocked);
         }
-        finally { Keep(kept); }
+        finally { TrialRecord.Keep(kept); }
     }
 
     [Fact]
@@ -140,5 +131,19 @@ public sealed class SupportTests : IDisposable
         var late = BetaExpiry.Evaluate("beta", start, start.AddDays(-80), start.AddDays(9));
         Assert.Equal((BetaState.Ending, 1, start.AddDays(10)), (late.State, late.DaysLeft, late.EndsUtc));
         Assert.Equal(BetaState.Ended, BetaExpiry.Evaluate("beta", start, start.AddDays(-80), start.AddDays(10)).State);
+    }
+}
+
+/// <summary>The trial's copy in the registry (Mono keeps one per user), which the tests of the trial set aside.</summary>
+internal static class TrialRecord
+{
+    /// <summary>Puts <paramref name="value"/> there (null: nothing) and gives back what was there.</summary>
+    public static object? Keep(object? value)
+    {
+        using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DalneVia\ZenrilioAI");
+        var was = key.GetValue("TrialDiscussions");
+        if (value is null) key.DeleteValue("TrialDiscussions", false);
+        else key.SetValue("TrialDiscussions", value, Microsoft.Win32.RegistryValueKind.MultiString);
+        return was;
     }
 }
