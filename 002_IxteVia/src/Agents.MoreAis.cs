@@ -314,14 +314,18 @@ public static class MoreAiKeys
 {
     private static string File(MoreAi ai) => Path.Combine(AppInfo.Data, ai.Id + "-key.bin");
 
-    public static string? Get(MoreAi ai)
+    public static string? Get(MoreAi ai) => Read(File(ai));
+
+    /// <summary>The key saved in <paramref name="file"/>, or null when there is none or it can't be opened on this
+    /// account; <see cref="AiAuthentication"/> keeps its keys the same way.</summary>
+    internal static string? Read(string file)
     {
         try
         {
             // The file holds the key encrypted by the same routine as the Gemini key and is
             // decrypted on read.
-            string? key = File(ai) is var f && System.IO.File.Exists(f)
-                ? Encoding.UTF8.GetString(GeminiKey.Protect(System.IO.File.ReadAllBytes(f), encrypt: false))
+            string? key = System.IO.File.Exists(file)
+                ? Encoding.UTF8.GetString(GeminiKey.Protect(System.IO.File.ReadAllBytes(file), encrypt: false))
                 : null;
             // An empty key counts as no key.
             return string.IsNullOrEmpty(key) ? null : key;
@@ -332,12 +336,16 @@ public static class MoreAiKeys
         }
     }
 
-    public static void Save(MoreAi ai, string key)
+    public static void Save(MoreAi ai, string key) => Write(File(ai), key);
+
+    /// <summary>Saves a key encrypted in <paramref name="file"/>; the encrypting comes before the file is touched,
+    /// so a failure leaves the previous key as it was.</summary>
+    internal static void Write(string file, string key)
     {
         Directory.CreateDirectory(AppInfo.Data);
         // The folder is made first, since the data folder may not exist on first save. The key is
         // trimmed before encrypting.
-        System.IO.File.WriteAllBytes(File(ai), GeminiKey.Protect(Encoding.UTF8.GetBytes(key.Trim()), encrypt: true));
+        System.IO.File.WriteAllBytes(file, GeminiKey.Protect(Encoding.UTF8.GetBytes(key.Trim()), encrypt: true));
     }
 
     public static void Remove(MoreAi ai)

@@ -27,24 +27,7 @@ public sealed class AiAuthentication
     private string KeyFile => Path.Combine(AppInfo.Data, Agent.ToLowerInvariant() + "-key.bin");
 
     /// <summary>The saved key, or null when none is saved or it can't be opened on this account.</summary>
-    public string? Key
-    {
-        get
-        {
-            try
-            {
-                string? key = File.Exists(KeyFile)
-                    ? Encoding.UTF8.GetString(GeminiKey.Protect(File.ReadAllBytes(KeyFile), encrypt: false))
-                    : null;
-                // An empty key counts as no key.
-                return string.IsNullOrEmpty(key) ? null : key;
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
-            {
-                return null;
-            }
-        }
-    }
+    public string? Key => MoreAiKeys.Read(KeyFile);
 
     /// <summary>
     /// Encrypts and saves a key. Something that isn't a key of this vendor's throws
@@ -58,10 +41,7 @@ public sealed class AiAuthentication
             throw new ArgumentException("Paste the key first.");
         if (!key.StartsWith(Prefix, StringComparison.Ordinal) || key.Any(char.IsWhiteSpace))
             throw new ArgumentException($"That isn't an {Vendor} API key: those start with {Prefix} and have no spaces. Copy it again from {Vendor}'s site.");
-        // Encrypted before the file is touched, so a failure to encrypt leaves the old key as it was.
-        var encrypted = GeminiKey.Protect(Encoding.UTF8.GetBytes(key), encrypt: true);
-        Directory.CreateDirectory(AppInfo.Data);
-        File.WriteAllBytes(KeyFile, encrypted);
+        MoreAiKeys.Write(KeyFile, key);
     }
 
     /// <summary>Why the chosen method can't be used, or null when it can.</summary>
