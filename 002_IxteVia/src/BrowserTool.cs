@@ -80,7 +80,7 @@ public sealed class BrowserTool : IAsyncDisposable
             WorkingDirectory = work,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false, CreateNoWindow = true,
-            StandardOutputEncoding = new UTF8Encoding(false),
+            StandardOutputEncoding = new UTF8Encoding(false), StandardInputEncoding = new UTF8Encoding(false),
         };
         foreach (var a in new[]
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 
 namespace IxteVia;
@@ -13,5 +14,19 @@ internal static class NetFramework
         for (int at; (at = text.IndexOf(oldValue, from, comparison)) >= 0; from = at + oldValue.Length)
             result.Append(text, from, at - from).Append(newValue);
         return result.Append(text, from, text.Length - from).ToString();
+    }
+
+    extension(ProcessStartInfo start)
+    {
+        /// <summary>
+        /// The encoding a child's standard input is written in. net48 has no such setting: it writes every child's
+        /// input in <see cref="Console.InputEncoding"/>, which under Mono follows the locale and is often ASCII, so
+        /// that is what this sets, for every child started after it.
+        /// </summary>
+        public Encoding StandardInputEncoding
+        {
+            get => Console.InputEncoding;
+            set => Console.InputEncoding = value;
+        }
     }
 }

@@ -356,3 +356,20 @@ public class GitTests
         Assert.Equal("Test", state.Name);
     }
 }
+
+public class CliRunnerTests
+{
+    [Fact]
+    public async Task APromptReachesTheToolInUtf8WhateverTheLocale()
+    {
+        // Mono takes the console's encoding from the locale: without one, it is ASCII.
+        var was = Console.InputEncoding;
+        Console.InputEncoding = System.Text.Encoding.ASCII;
+        try
+        {
+            var (code, output, _) = await CliRunner.RunAsync("cat", [], "Café → 5 — ok", Path.GetTempPath(), CancellationToken.None);
+            Assert.Equal((0, "Café → 5 — ok"), (code, output));
+        }
+        finally { Console.InputEncoding = was; }
+    }
+}
