@@ -151,10 +151,11 @@ internal sealed class FindForm : Form
         _terms = Search.Terms(query);
         if (_terms.Count == 0) return;
 
-        _searching = new CancellationTokenSource();
+        var searching = _searching = new CancellationTokenSource();
         _find.Text = "Stop";
         UseWaitCursor = true;
-        var progress = new Progress<string>(what => _status.Text = "Searching " + what);
+        // A report that arrives once its search has ended leaves the result line as it is.
+        var progress = new Progress<string>(what => { if (_searching == searching) _status.Text = "Searching " + what; });
         var started = DateTime.Now;
         IReadOnlyList<SearchHit> hits;
         try

@@ -150,8 +150,11 @@ sealed partial class MainForm : Form
             Path.GetFileNameWithoutExtension(_transcriptFile),
             _symposium.Agents.Where(a => a != referee).Select(a => new RoomChip(
                 a.Name, _p.For(a.Name, MessageKind.Ai), a.Enabled,
-                null, a.Connector.Problem != null,
-                _leftOut == a.Name ? "waiting for the update" : null)).ToList(),
+                a.Connector.Problem ?? (a.SignedOut ? a.Name + " needs you to sign in again: send it a message and QuaveRio offers the sign-in." : null),
+                a == _speaking,
+                a.Connector is GeminiConnector g
+                    ? Content.Current.GeminiModels.FirstOrDefault(m => m.Id == g.Model)?.Name ?? g.Model
+                    : ApiModelName(a))).ToList(),
             referee is null || _shown != "main" ? null : new RoomChip(
                 referee.Name, _p.For(referee.Name, MessageKind.Ai),
                 !_busy, null, false, (_refereeUpdating || referee == _speaking)
@@ -395,7 +398,9 @@ sealed partial class MainForm : Form
         if (agent?.Connector is not { Problem: null }) return;         // can't: needs signing in
         agent.Enabled = !agent.Enabled;
         // The full list of disabled names is rebuilt from every agent, not patched.
-        _settings.Disabled = _symposium.Agents.Where(a => !a.Enabled).Select(a => a.Name).ToList();
+        // An AI out only for want of a working tool or key isn't one the person left out.
+        _settings.Disabled = _symposium.Agents.Where(a => !a.Enabled
+            && (a.Connector.Problem is null || _settings.Disabled.Contains(a.Name))).Select(a => a.Name).ToList();
         _settings.Save();
         ShowHeader();
     }

@@ -692,6 +692,7 @@ internal sealed partial class MainForm : Form
                 {
                     agent.SignedOut = true;
                     ShowRail();
+                    ShowHeader();
                 });
             }
         }
@@ -777,7 +778,9 @@ internal sealed partial class MainForm : Form
 
         // Where the CLI can't say whether the login happened, the window
         // finishing cleanly is all there is to go on.
-        return await agent.Connector.SignedInAsync(cancel) ?? (signIn.ExitCode == 0);
+        var signedIn = await agent.Connector.SignedInAsync(cancel) ?? (signIn.ExitCode == 0);
+        if (signedIn) OnUi(() => { agent.SignedOut = false; ShowHeader(); });
+        return signedIn;
     }
 
     /// <summary>

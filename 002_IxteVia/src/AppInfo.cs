@@ -90,9 +90,9 @@ public static class AppInfo
             {
                 var discussions = In(Environment.SpecialFolder.MyDocuments, oldName);
                 var discussionsMoved = Move(discussions, Discussions);
-                // The trailing backslash stops the old path matching a sibling folder whose name
+                // The trailing separator stops the old path matching a sibling folder whose name
                 // merely begins the same way.
-                if (Move(In(Environment.SpecialFolder.ApplicationData, oldName), Data)) RewritePaths(discussions + "\\", Discussions + "\\");
+                if (Move(In(Environment.SpecialFolder.ApplicationData, oldName), Data)) RewritePaths(discussions + Path.DirectorySeparatorChar, Discussions + Path.DirectorySeparatorChar);
                 Move(In(Environment.SpecialFolder.LocalApplicationData, oldName), LocalData);
                 // This runs after the settings rewrite, so the file renames find paths already
                 // pointing into the new folder.

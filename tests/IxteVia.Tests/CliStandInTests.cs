@@ -1,6 +1,8 @@
 namespace IxteVia.Tests;
 
-/// <summary>Claude Code, Codex and Gemini through their own connectors and the stand-ins in stubs/bin, found on PATH as the program finds the real tools.</summary>
+/// <summary>Claude Code, Codex and Gemini through their own connectors and the stand-ins in stubs/bin, found on PATH as the program finds the real tools.
+/// Apart from the program's window (the "Trial" collection), whose AIs are these stand-ins with the same login.</summary>
+[Collection("Trial")]
 public class CliStandInTests : IDisposable
 {
     static readonly string Home = Path.Combine(Path.GetTempPath(), "cli-stand-ins-" + Guid.NewGuid().ToString("N"));
@@ -109,5 +111,35 @@ public class CliStandInTests : IDisposable
             gemini.AskAsync("Still there?", folder, new AgentAccess(false, false, Session: "gone", Resume: true), CancellationToken.None));
 
         await AskFirstEdit(gemini, folder, session);
+    }
+
+    [Fact]
+    public async Task ASignedOutStandInAsksForTheSignInAndAnswersOnceSignedInAgain()
+    {
+        var folder = Folder();
+        foreach (var (agent, logout) in new[] { (new Agent { Name = "Claude", Connector = new ClaudeCodeConnector() }, "auth logout"),
+                                                (new Agent { Name = "Codex", Connector = new CodexConnector() }, "logout") })
+        {
+            var (exe, login) = agent.Connector.SignInCommand!.Value;
+            var signIn = false;
+            // As the program does: the connector's sign-in command runs, unless the person cancels it.
+            var room = new Symposium("Ann", [agent])
+            {
+                Folder = folder,
+                SignInAgain = async (_, cancel) => signIn && (await CliRunner.RunAsync(exe, login.Split(' '), "", folder, cancel)).Code == 0,
+            };
+            await CliRunner.RunAsync(exe, logout.Split(' '), "", folder, CancellationToken.None);
+            Assert.False(await agent.Connector.SignedInAsync(CancellationToken.None));
+
+            await room.SendAsync("What is 17 * 3?");
+            Assert.Contains(agent.Name + " needs you to sign in again", room.Messages.Last().Text);
+            Assert.Equal(MessageKind.Error, room.Messages.Last().Kind);
+
+            signIn = true;
+            await room.SendAsync("What is 17 * 3?");
+            Assert.Contains("51", room.Messages.Last().Text);
+            Assert.Equal(MessageKind.Agent, room.Messages.Last().Kind);
+            Assert.True(await agent.Connector.SignedInAsync(CancellationToken.None));
+        }
     }
 }

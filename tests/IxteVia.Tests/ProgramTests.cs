@@ -110,4 +110,33 @@ public class ProgramTests
         Assert.Contains(replies, m => m.Speaker == "Codex" && m.Text.Contains("5"));
         Assert.Contains(replies, m => m.Speaker == "Gemini" && m.Text.Contains("5"));
     });
+
+    [Fact]
+    public void TheHeaderShowsEachAisModelAndAnAiWhoseKeyIsAddedJoinsWhileAnotherIsLeftOut() => WithWindow(form =>
+    {
+        var symposium = Field<Symposium>(form, "_symposium");
+        var header = Field<HeaderBar>(form, "_header");
+        string Shown() => header.Controls.OfType<WebView2>().Single().Controls.OfType<TextBox>().Single().Text;
+        Agent Named(string name) => symposium.Agents.Single(a => a.Name == name);
+        var grok = MoreAis.Find("grok")!;
+        Assert.Contains("Flash ▾", Shown());
+
+        // Codex is left out by its chip, then Grok's key is added, as Settings → More AIs does once the key is accepted.
+        Page(header).Post("{\"act\":\"agent:Codex\",\"x\":0,\"y\":0,\"w\":10,\"h\":10}");
+        try
+        {
+            Assert.False(Named("Codex").Enabled);
+            MoreAiKeys.Save(grok, "stand-in-key");
+            typeof(MainForm).GetMethod("MoreAiChanged", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [Named("Grok"), true]);
+            Assert.True(Named("Grok").Enabled);
+            Assert.False(Named("Codex").Enabled);
+            Assert.Contains("Grok 4.7 ▾", Shown());
+        }
+        finally
+        {
+            MoreAiKeys.Remove(grok);
+            Page(header).Post("{\"act\":\"agent:Codex\",\"x\":0,\"y\":0,\"w\":10,\"h\":10}");
+        }
+        Assert.True(Named("Codex").Enabled);
+    });
 }

@@ -195,4 +195,13 @@ function memory(folder) {
   };
 }
 
-module.exports = { reply, question, mayEdit, change, command, run, memory };
+/** A command-line stand-in's login, kept in its folder beside its sessions: signed in unless `stand-in-signed-out` is there. */
+function login(folder) {
+  const file = path.join(folder, 'stand-in-signed-out');
+  return {
+    signedIn: () => !fs.existsSync(file),
+    set: signedIn => { fs.mkdirSync(folder, { recursive: true }); signedIn ? fs.rmSync(file, { force: true }) : fs.writeFileSync(file, ''); },
+  };
+}
+
+module.exports = { reply, question, mayEdit, change, command, run, memory, login };
