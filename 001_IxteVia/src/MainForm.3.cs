@@ -152,9 +152,7 @@ sealed partial class MainForm : Form
                 a.Name, _p.For(a.Name, MessageKind.Ai), a.Enabled,
                 a.Connector.Problem ?? (a.SignedOut ? a.Name + " needs you to sign in again: send it a message and QuaveRio offers the sign-in." : null),
                 a == _speaking,
-                a.Connector is GeminiConnector g
-                    ? Content.Current.GeminiModels.FirstOrDefault(m => m.Id == g.Model)?.Name ?? g.Model
-                    : ApiModelName(a))).ToList(),
+                a.Connector is GeminiConnector g ? Content.Current.GeminiName(g.Model) : ApiModelName(a))).ToList(),
             referee is null || _shown != "main" ? null : new RoomChip(
                 referee.Name, _p.For(referee.Name, MessageKind.Ai),
                 !_busy, null, false, (_refereeUpdating || referee == _speaking)
