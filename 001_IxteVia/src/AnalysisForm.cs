@@ -280,9 +280,10 @@ internal sealed class AnalysisForm : Form
             AnalysisResult? result = rerun is null
                 ? await _symposium.AnalyseAsync(judge, Request(), _running.Token, null, PickedRooms)
                 : await _symposium.RerunAsync(rerun, judge, _running.Token, null);
-            // A null result without an exception shows the symposium's stop reason if it has one.
-            if (result is null) _result.Text = _symposium.Stopped ?? "Nothing to analyse.";
             FillEarlier(result);
+            // A null result without an exception shows the symposium's stop reason if it has one,
+            // after the list is filled, so selecting an earlier analysis there doesn't replace it.
+            if (result is null) _result.Text = _symposium.Stopped ?? "Nothing to analyse.";
         }
         catch (OperationCanceledException)
         {

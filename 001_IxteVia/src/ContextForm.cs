@@ -356,7 +356,11 @@ sealed class ContextForm : Form
             // _ownTab is null when the form was not opened for a discussion.
             if (button == null) continue;
             button.ForeColor = selected ? _p.Text : _p.Muted;
+            // A tab that has been shown before (its Tag is set) holds a font of its own from then,
+            // which is let go once the new one is in place.
+            var old = button.Tag is bool ? button.Font : null;
             button.Font = new Font(Font, selected ? FontStyle.Bold : FontStyle.Regular);
+            old?.Dispose();
             // Tag is read by the tab's Paint handler, and Invalidate makes the rule under the tab
             // redraw right away.
             button.Tag = selected;

@@ -180,7 +180,8 @@ internal sealed partial class MainForm : Form
         switch (act)
         {
             case "tick" when item is not null:
-                string key = Steps.Key(current.Title, item.Do);
+                // A step with only text to paste is known by that text, as it is on the board.
+                string key = Steps.Key(current.Title, item.Do.Length > 0 ? item.Do : item.Copy);
                 // The tick toggles: if the key was there it is removed, otherwise it is added.
                 if (!state.Done.Remove(key)) state.Done.Add(key);
                 break;

@@ -18,15 +18,23 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task StartBrowserAsync(bool quiet = false)
     {
-        // Never started in the free taste, and a second call while one is running does nothing.
-        if (_symposium.Browser is not null || _settings.Taste)
+        // Never started in the free taste, and a second call while one is running or starting does nothing.
+        if (_symposium.Browser is not null || _settings.Taste || _browserStarting)
         {
             return;
         }
 
+        _browserStarting = true;
         try
         {
-            _symposium.Browser = await BrowserTool.StartAsync();
+            var browser = await BrowserTool.StartAsync();
+            // Turned off in Settings while it started: it is closed again, not handed to the AIs.
+            if (!_settings.Browser)
+            {
+                await browser.DisposeAsync();
+                return;
+            }
+            _symposium.Browser = browser;
 
             if (!quiet)
             {
@@ -41,6 +49,7 @@ internal sealed partial class MainForm : Form
         {
             _symposium.Note("The browser didn't start: " + error.Message);
         }
+        finally { _browserStarting = false; }
     }
 
     /// <summary>Closes the AIs' browser window and takes it from them, and says so.</summary>
@@ -723,9 +732,10 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task<bool> SignInAgainAsync(Agent agent, CancellationToken cancel)
     {
-        // Returns false with nothing shown when the connector has no console sign-in or the window
-        // is gone.
-        if (agent.Connector.SignInCommand is not (var exe, var arguments) || IsDisposed)
+        // Returns false with nothing shown when the connector has no console sign-in, works over an
+        // API key, which has none, or the window is gone.
+        if (agent.Connector.SignInCommand is not (var exe, var arguments) || IsDisposed
+            || agent.Connector is IAuthenticatedConnector { Authentication.UseApiKey: true })
         {
             return false;
         }

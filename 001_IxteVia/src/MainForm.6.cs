@@ -515,8 +515,9 @@ internal sealed partial class MainForm : Form
             return;
 
         string newFile = Path.Combine(Settings.TranscriptFolder, form.NewName + ".md");
-        // An existing file with the new name is refused rather than overwritten.
-        if (File.Exists(newFile))
+        // An existing file with the new name is refused rather than overwritten; a new name that
+        // differs only in case finds the discussion's own file where names ignore case.
+        if (File.Exists(newFile) && !string.Equals(newFile, currentFile, StringComparison.OrdinalIgnoreCase))
         {
             MessageBox.Show(this, $"There's already a saved discussion called \"{form.NewName}\". Choose another name.",
                 "Rename discussion", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -587,8 +588,15 @@ internal sealed partial class MainForm : Form
                 || File.Exists(RoomsFile(_transcriptFile)))
                 RoomStore.Save(RoomsFile(_transcriptFile), _symposium.SaveRooms());
             Remember(_transcriptFile);
+            _saveFailed = false;
         }
-        catch (Exception) { /* Not being able to write isn't worth interrupting anyone over. */ }
+        // The person is told, once until a save works again, since the note itself is saved too.
+        catch (Exception e)
+        {
+            if (_saveFailed) return;
+            _saveFailed = true;
+            _symposium.Note("This discussion couldn't be saved: " + e.Message);
+        }
     }
 
     private void ShowFolder() => ShowHeader();

@@ -377,7 +377,7 @@ internal sealed partial class MainForm
             Process.Start(new ProcessStartInfo("notepad.exe", "\"" + Content.OverrideFile + "\"")
             {
                 UseShellExecute = false,
-            });
+            })?.Dispose();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
         {

@@ -43,6 +43,8 @@ internal sealed partial class MainForm : Form
     Agent? _speaking;
     DateTime _speakingSince;
     bool _checkingUpdates;
+    bool _browserStarting;
+    bool _saveFailed;
     string? _updateResult;
     string? _betaStop;
     int? _tasteLeft;

@@ -59,7 +59,8 @@ internal sealed class MessageInput : UserControl
         function show(){const on=pics.children.length>0;pics.classList.toggle('on',on);if(on!==tall){tall=on;post('tall:'+(on?1:0));}}
         const accepted=new Set(ACCEPTED.split(',')),note=document.getElementById('note');let noteTimer;
         function say(t){note.textContent=t;note.classList.add('on');clearTimeout(noteTimer);noteTimer=setTimeout(()=>note.classList.remove('on'),8000);}
-        const ext=n=>{const i=(n||'').lastIndexOf('.');return i<0?'':n.slice(i).toLowerCase();};
+        // The accepted extension a name ends with, two-part ones such as .env.example included.
+        const ext=n=>{n=(n||'').toLowerCase();return [...accepted].find(e=>n.endsWith(e))||'';};
         function item(id,inner,name){
           const d=document.createElement('div'),x=document.createElement('button');
           d.className='pic';d.id=id;x.textContent='×';x.title='Remove '+name;
@@ -70,7 +71,7 @@ internal sealed class MessageInput : UserControl
           if(!file)return;
           if(pics.children.length>=MAXPICS){say('Not attached: '+(file.name||'that')+' (up to MAXPICS pictures and files a message).');return;}
           if(file.type.startsWith('image/')){
-            let url;try{url=await shrink(file);}catch{return;}
+            let url;try{url=await shrink(file);}catch{say('Not attached: '+(file.name||'that picture')+' (not a picture this box can read).');return;}
             const id='p'+(++next),img=document.createElement('img');img.src=url;img.title=file.name||'Pasted picture';
             item(id,img,'this picture');post('image:'+id+'|'+url);box.focus();return;
           }

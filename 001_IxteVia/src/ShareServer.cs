@@ -38,8 +38,7 @@ internal sealed class ShareServer : IAsyncDisposable
     private string _status = "", _title = "";
     private string? _board;
     /// <summary>
-    /// _wrong and _wrongTotal are changed without the lock, so two wrong tries at once can be
-    /// counted as one.
+    /// _wrong, _wrongTotal and _lockedUntil are changed under the lock, with the code compared.
     /// </summary>
     private int _wrong;                         // tries at the current code
     private int _wrongTotal;                    // try at every code, since it was last new
@@ -274,26 +273,38 @@ internal sealed class ShareServer : IAsyncDisposable
                 return Page(GuestPage.JoinBody(_person, name + " is already in the discussion. Type your own name.", ""), "");
 
             var code = (form["code"].ToString() ?? "").Replace(" ", "");
-            // Only a six-character code is compared, so FixedTimeEquals sees equal lengths, as a
-            // six-digit Code always is; the time spent doesn't tell how many digits were right.
-            if (code.Length != 6 || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(code), Encoding.ASCII.GetBytes(Code)))
+            bool locked, wrong, renewed = false;
+            // The lock is checked again, the code compared and the tries counted under one lock,
+            // so tries sent at once can't all pass the check while their forms are read.
+            lock (_lock)
             {
-                // Every fifth wrong try locks the form for a minute and starts the count again.
-                // _wrongTotal keeps counting across lockouts, so by its limit of twenty the code
-                // has seen four lockouts, then it is replaced.
-                if (++_wrong >= 5) { _wrong = 0; _lockedUntil = DateTime.Now.AddMinutes(1); }
-                if (++_wrongTotal >= 20)
+                locked = DateTime.Now < _lockedUntil;
+                // Only a six-character code is compared, so FixedTimeEquals sees equal lengths, as a
+                // six-digit Code always is; the time spent doesn't tell how many digits were right.
+                wrong = !locked && (code.Length != 6 || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(code), Encoding.ASCII.GetBytes(Code)));
+                if (wrong)
                 {
-                    _wrongTotal = 0;
-                    Code = GuestPage.NewCode();
-                    CodeChanged?.Invoke(ctx.Connection.RemoteIpAddress?.ToString() ?? "");
+                    // Every fifth wrong try locks the form for a minute and starts the count again.
+                    // _wrongTotal keeps counting across lockouts, so by its limit of twenty the code
+                    // has seen four lockouts, then it is replaced.
+                    if (++_wrong >= 5) { _wrong = 0; _lockedUntil = DateTime.Now.AddMinutes(1); }
+                    if (++_wrongTotal >= 20)
+                    {
+                        _wrongTotal = 0;
+                        Code = GuestPage.NewCode();
+                        renewed = true;
+                    }
                 }
+                // Only the per-code count resets on success; the total keeps running, so a right guess
+                // now and then doesn't buy more tries at the same code.
+                else if (!locked) _wrong = 0;
+            }
+            if (locked)
+                return Page(GuestPage.JoinBody(_person, "Too many wrong codes. Wait a minute, then try again.", ""), "");
+            if (renewed) CodeChanged?.Invoke(ctx.Connection.RemoteIpAddress?.ToString() ?? "");
+            if (wrong)
                 return Page(GuestPage.JoinBody(_person,
                     "That code isn't right. It's the six digits on " + _person + "'s screen.", name), "");
-            }
-            // Only the per-code count resets on success; the total keeps running, so a right guess
-            // now and then doesn't buy more tries at the same code.
-            _wrong = 0;
 
             // The cookie holds the raw token and settings keep only its hash, so the stored keys
             // alone can't be turned into a working cookie. NameOf wants exactly 64 characters,

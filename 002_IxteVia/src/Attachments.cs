@@ -46,7 +46,7 @@ public static class Attachments
 		".pdf" => Kind.Pdf,
 		".docx" => Kind.Word,
 		".xlsx" => Kind.Excel,
-		_ when TextExtensions.Contains(Path.GetExtension(file)) => Kind.Text,
+		_ when IsText(file) => Kind.Text,
 		_ => Kind.Other
 	};
 
@@ -62,9 +62,12 @@ public static class Attachments
 		".webp" => Starts(bytes, [0x52, 0x49, 0x46, 0x46]) && bytes.Length >= 12 && bytes[8..12].SequenceEqual("WEBP"u8),
 		".pdf" => Starts(bytes, [0x25, 0x50, 0x44, 0x46]),
 		".docx" or ".xlsx" => Starts(bytes, [0x50, 0x4B, 0x03, 0x04]),
-		_ when TextExtensions.Contains(Path.GetExtension(name)) => !bytes[..Math.Min(bytes.Length, 8192)].Contains((byte)0),
+		_ when IsText(name) => !bytes[..Math.Min(bytes.Length, 8192)].Contains((byte)0),
 		_ => false
 	};
+
+	/// <summary>Whether the name ends with a text extension, a two-part one such as ".env.example" too.</summary>
+	private static bool IsText(string name) => TextExtensions.Any(e => name.EndsWith(e, StringComparison.OrdinalIgnoreCase));
 
 	/// <summary>What an attachment is stored and addressed as: its lowercase extension and a cleaned name - a dropped file may have any name, but
 	/// the name reaches agents as a path argument, so it keeps to letters, digits, dots, dashes and underscores. Spaces are replaced by dashes - a path

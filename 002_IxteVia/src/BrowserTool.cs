@@ -50,6 +50,7 @@ public sealed class BrowserTool : IAsyncDisposable
     private readonly Process _playwright;
     private readonly IWebHost _web;
     private readonly SemaphoreSlim _one = new(1, 1);
+    private readonly SemaphoreSlim _writing = new(1, 1);
 
     /// <summary>The address the browser's tools are served on; empty until started.</summary>
     public string Url { get; private set; } = "";
@@ -110,18 +111,27 @@ public sealed class BrowserTool : IAsyncDisposable
         var bound = web.ServerFeatures.Get<IServerAddressesFeature>()!.Addresses.First();
         tool.Url = $"http://127.0.0.1:{new Uri(bound).Port}/{secret}/mcp";
 
-        await tool.CallAsync("initialize", new JsonObject
+        try
         {
-            ["protocolVersion"] = "2025-06-18",
-            ["capabilities"] = new JsonObject(),
-            ["clientInfo"] = new JsonObject { ["name"] = "ZenrilioAI", ["version"] = "1" },
-        });
-        await tool.NotifyAsync("notifications/initialized");
+            await tool.CallAsync("initialize", new JsonObject
+            {
+                ["protocolVersion"] = "2025-06-18",
+                ["capabilities"] = new JsonObject(),
+                ["clientInfo"] = new JsonObject { ["name"] = "ZenrilioAI", ["version"] = "1" },
+            });
+            await tool.NotifyAsync("notifications/initialized");
 
-        var listed = await tool.CallAsync("tools/list", new JsonObject());
-        tool._tools = new JsonArray(listed.GetProperty("tools").EnumerateArray()
-            .Where(t => !Refused.Contains(t.GetProperty("name").GetString() ?? ""))
-            .Select(t => JsonNode.Parse(t.GetRawText())).ToArray());
+            var listed = await tool.CallAsync("tools/list", new JsonObject());
+            tool._tools = new JsonArray(listed.GetProperty("tools").EnumerateArray()
+                .Where(t => !Refused.Contains(t.GetProperty("name").GetString() ?? ""))
+                .Select(t => JsonNode.Parse(t.GetRawText())).ToArray());
+        }
+        catch (Exception)
+        {
+            // A start that fails here leaves neither the tool's process nor the web port running.
+            await tool.DisposeAsync();
+            throw;
+        }
         return tool;
     }
 
@@ -134,13 +144,13 @@ public sealed class BrowserTool : IAsyncDisposable
     public IDisposable Begin(Turn turn)
     {
         _turn = turn;
-        _thisTurn.Clear();
+        lock (_thisTurn) _thisTurn.Clear();
         return new End(this);
     }
 
     private sealed class End(BrowserTool tool) : IDisposable
     {
-        public void Dispose() { tool._turn = null; tool._thisTurn.Clear(); }
+        public void Dispose() { tool._turn = null; lock (tool._thisTurn) tool._thisTurn.Clear(); }
     }
 
     public async ValueTask DisposeAsync()
@@ -360,12 +370,16 @@ public sealed class BrowserTool : IAsyncDisposable
                 false, "browser:" + site, "using " + site + " in the browser")))
             return false;
 
-        _thisTurn.Add(site);
+        lock (_thisTurn) _thisTurn.Add(site);
         return true;
     }
 
-    private bool Allowed(Turn turn, string site) =>
-        _thisTurn.Contains(site) || turn.AllowedHere("browser:" + site);
+    private bool Allowed(Turn turn, string site)
+    {
+        // Tool calls come in over HTTP on threads of their own, so the set is read under its lock.
+        lock (_thisTurn) if (_thisTurn.Contains(site)) return true;
+        return turn.AllowedHere("browser:" + site);
+    }
 
     private static string Site(Uri page)
     {
@@ -439,8 +453,14 @@ public sealed class BrowserTool : IAsyncDisposable
     private async Task Send(JsonObject message)
     {
         if (_playwright.HasExited) throw new AgentException("the browser tool has stopped.");
-        await _playwright.StandardInput.WriteLineAsync(message.ToJsonString());
-        await _playwright.StandardInput.FlushAsync();
+        // The reader answers the tool's own requests while a call may be writing: one line at a time.
+        await _writing.WaitAsync();
+        try
+        {
+            await _playwright.StandardInput.WriteLineAsync(message.ToJsonString());
+            await _playwright.StandardInput.FlushAsync();
+        }
+        finally { _writing.Release(); }
     }
 
     private async Task ReadAsync()
@@ -468,6 +488,9 @@ public sealed class BrowserTool : IAsyncDisposable
             }
         }
         catch (Exception) { /* it has ended */ }
+        // Nothing more will be answered, so calls still waiting fail now rather than after 3 minutes.
+        lock (_waiting)
+            foreach (var waiting in _waiting.Values) waiting.TrySetException(new AgentException("the browser tool has stopped."));
     }
 
     // ----------------------------------------------------------------- small things

@@ -109,9 +109,11 @@ public static class CatchUp
                 if (line.Length > left1)
                 {
                     // The newest message is still shown, cut to at least 400 characters, even if
-                    // that goes past the share. The total text can therefore exceed maxChars.
+                    // that goes past the share. The total text can therefore exceed maxChars. A
+                    // message no longer than that is kept whole, with no mark.
                     if (kept.Count == 0)
-                        kept.Add(line[..Math.Min(line.Length, Math.Max(left1, 400))].TrimEnd() + " […the rest of this message is left out for length]\n\n");
+                        kept.Add(line.Length <= Math.Max(left1, 400) ? line
+                            : line[..Math.Max(left1, 400)].TrimEnd() + " […the rest of this message is left out for length]\n\n");
                     break;
                 }
                 kept.Add(line);

@@ -166,8 +166,11 @@ public sealed class ClaudeSessions
     }
 
     /// <summary>Forgets that one room's conversation with that voice over that folder.</summary>
-    public void Forget(string discussion, string agent, string folder) =>
+    public void Forget(string discussion, string agent, string folder)
+    {
         _entries.RemoveAll(e => Same(e.Discussion, discussion) && e.Agent == agent && Same(e.Folder, folder));
+        Write();
+    }
 
     /// <summary>Forgets every conversation a voice has anywhere.</summary>
     public void ForgetAgent(string agent)

@@ -136,7 +136,10 @@ public sealed class Content
             {
                 // Merge happens in place on the same object, so if it throws partway, keys already
                 // merged stay in; only the source label is left without "your changes".
-                Merge(j, JsonNode.Parse(File.ReadAllText(OverrideFile))!.AsObject());
+                // A file holding only null parses to no node at all, and is left out like any other
+                // that isn't an object.
+                Merge(j, (JsonNode.Parse(File.ReadAllText(OverrideFile))
+                          ?? throw new JsonException("It holds null, not an object.")).AsObject());
                 source += " + your changes";
             }
         }

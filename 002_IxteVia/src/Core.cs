@@ -143,10 +143,10 @@ internal static class CliRunner
             // A relative path is resolved against the folder, not the current directory.
             string item = Path.GetFullPath(Path.Combine(folder, path));
             // A separator is appended to both sides so a sibling such as "work2" does not pass as
-            // inside "work", while the folder itself still matches. Comparison ignores case on
-            // every platform.
+            // inside "work", while the folder itself still matches. Comparison ignores case only on
+            // Windows, whose file names do; elsewhere "Work" is another folder than "work".
             return (item + Path.DirectorySeparatorChar).StartsWith(root,
-                StringComparison.OrdinalIgnoreCase);
+                OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         }
         catch (Exception)
         {

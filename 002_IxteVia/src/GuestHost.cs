@@ -422,28 +422,47 @@ public sealed class GuestHost : IAsyncDisposable
             return;
         }
         var code = f.GetValueOrDefault("code", "").Replace(" ", "");
-        // The length is checked first so a wrong-length entry is counted as a miss before any
-        // comparison. FixedTimeEquals keeps the time taken the same however many digits match.
-        if (code.Length != 6
-            || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(code), Encoding.ASCII.GetBytes(Code)))
+        bool locked, wrong, renewed = false;
+        // The lock is checked again, the code compared and the misses counted under one lock, so
+        // tries arriving at once can't all pass the check before any of them sets it.
+        lock (_lock)
         {
-            _wrong++;
-            // Every fifth wrong code locks joining for one minute and starts the count again. Five
-            // more misses are needed for the next lock.
-            if (_wrong >= 5) { _wrong = 0; _lockedUntil = DateTime.Now.AddMinutes(1); }
-            // This count is never reset by a correct code or by a lock. Every twentieth miss in
-            // total replaces the code, so guessing cannot keep working through one fixed code.
-            if (++_wrongTotal >= 20) // thousands of tries would get through in an evening
+            locked = DateTime.Now < _lockedUntil;
+            // The length is checked first so a wrong-length entry is counted as a miss before any
+            // comparison. FixedTimeEquals keeps the time taken the same however many digits match.
+            wrong = !locked && (code.Length != 6
+                || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(code), Encoding.ASCII.GetBytes(Code)));
+            if (wrong)
             {
-                _wrongTotal = 0;
-                Code = GuestPage.NewCode();
-                CodeChanged?.Invoke(r.From?.ToString() ?? "");
+                _wrong++;
+                // Every fifth wrong code locks joining for one minute and starts the count again. Five
+                // more misses are needed for the next lock.
+                if (_wrong >= 5) { _wrong = 0; _lockedUntil = DateTime.Now.AddMinutes(1); }
+                // This count is never reset by a correct code or by a lock. Every twentieth miss in
+                // total replaces the code, so guessing cannot keep working through one fixed code.
+                if (++_wrongTotal >= 20) // thousands of tries would get through in an evening
+                {
+                    _wrongTotal = 0;
+                    Code = GuestPage.NewCode();
+                    renewed = true;
+                }
             }
+            else if (!locked) _wrong = 0;
+        }
+        if (locked)
+        {
+            await Html(stream, GuestPage.Document(
+                GuestPage.JoinBody(_person, "Too many wrong codes. Wait a minute, then try again.", ""), ""));
+            return;
+        }
+        // Outside the lock, so the handlers it fires can't hold it up.
+        if (renewed) CodeChanged?.Invoke(r.From?.ToString() ?? "");
+        if (wrong)
+        {
             await Html(stream, GuestPage.Document(GuestPage.JoinBody(_person,
                 $"That code isn't right. It's the six digits on {_person}'s screen.", name), ""));
             return;
         }
-        _wrong = 0;
         // 32 random bytes become 64 hex characters, the exact length NameOf accepts. Only the hash
         // is stored; the raw key exists only in the browser's cookie.
         var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));

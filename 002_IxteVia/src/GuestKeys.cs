@@ -26,8 +26,8 @@ public sealed class GuestKeys
 				foreach (JsonElement el in keys.EnumerateArray())
 				{
 					string? k = el.GetString();
-					// Null or empty keys are dropped, so a "keys" array holding non-strings throws
-					// JsonException and the load falls back to an empty list.
+					// Null or empty keys are dropped, and a "keys" array holding non-strings throws
+					// InvalidOperationException, so the load falls back to an empty list.
 					if (!string.IsNullOrEmpty(k)) Keys.Add(k);
 				}
 			if (doc.RootElement.TryGetProperty("names", out JsonElement names) && names.ValueKind == JsonValueKind.Object)
@@ -39,7 +39,7 @@ public sealed class GuestKeys
 					if (!string.IsNullOrEmpty(n)) Names[p.Name] = n;
 				}
 		}
-		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
 		{
 			/* unreadable file -> start empty (and the next Save() will replace it) */
 		}

@@ -166,14 +166,21 @@ public sealed class Reminders
     {
         try
         {
-            // A missing, unreadable or malformed file starts an empty list. The next Save then
-            // overwrites that file.
+            // A missing or unreadable file starts an empty list. The next Save then overwrites that
+            // file.
             return File.Exists(file)
                 ? JsonSerializer.Deserialize(File.ReadAllText(file), ZenrilioJson.Default.ReminderList)
                   ?? new List<Reminder>()
                 : new();
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        catch (JsonException)
+        {
+            // A malformed file is set aside under a time-stamped name, so the next Save doesn't
+            // overwrite the reminders in it.
+            File.Move(file, file + $".unreadable-{DateTime.Now:yyyyMMdd-HHmmss}");
+            return new();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             return new();
         }

@@ -114,11 +114,11 @@ public static class Search
                 // The header is the first line Save writes, "<!-- ZenrilioAI standing context for
                 // {Folder} -->", so the project name is read back from it. A file without that
                 // header falls back to its own file name.
-                var where = lines.FirstOrDefault() is { } first && Regex.Match(first, @"standing context for (.+?) -->") is { Success: true } m
-                    ? m.Groups[1].Value
-                    : Path.GetFileNameWithoutExtension(file);
-                // The header comment says which project this store belongs to.
-                foreach (var line in lines.Skip(1).Where(l => Matches(l, terms)))
+                var header = lines.FirstOrDefault() is { } first ? Regex.Match(first, @"standing context for (.+?) -->") : Match.Empty;
+                var where = header.Success ? header.Groups[1].Value : Path.GetFileNameWithoutExtension(file);
+                // The header comment says which project this store belongs to; a file without it
+                // has approved text on its first line too.
+                foreach (var line in lines.Skip(header.Success ? 1 : 0).Where(l => Matches(l, terms)))
                     hits.Add(new SearchHit("Standing context", where, where, File.GetLastWriteTime(file), "approved", line.Trim()));
 
                 // Suggestions awaiting a decision are *not* injected — the model is
@@ -328,17 +328,23 @@ public sealed class StandingContext
         // the project its notes, never its conversation.
         var text = "";
         var pending = new List<ContextProposal>();
+        var pf = Path.ChangeExtension(file, ".pending.json");
         try
         {
-            // Any failure leaves the context empty with nothing pending. A later Save or Propose
-            // then writes over whatever was unreadable.
+            // Any failure leaves the context empty with nothing pending. A later Save then writes
+            // over the context if it was unreadable.
             if (System.IO.File.Exists(file)) text = Body(System.IO.File.ReadAllText(file));
-            var pf = Path.ChangeExtension(file, ".pending.json");
             if (System.IO.File.Exists(pf))
                 pending = JsonSerializer.Deserialize<List<ContextProposal>>(
                               System.IO.File.ReadAllText(pf), ZenrilioJson.Default.ProposalList) ?? [];
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // The proposals not read are set aside under a time-stamped name, so the next Save or
+            // Propose doesn't write over them.
+            try { if (System.IO.File.Exists(pf)) System.IO.File.Move(pf, pf + $".unreadable-{DateTime.Now:yyyyMMdd-HHmmss}"); }
+            catch (Exception) { }
+        }
 
         // Folder keeps the normalized path, not the hashed lower-case form, so the header shows
         // the folder as written.

@@ -71,7 +71,8 @@ public static class Steps
                 sourceIds ??= MessageIds.For(messages);
                 var marked = list with
                 {
-                    Steps = list.Steps.Select(s => s with { Done = Ticked(state, list.Title, s.Do) }).ToList(),
+                    // A step with only text to paste is ticked under that text, so such steps don't share one tick.
+                    Steps = list.Steps.Select(s => s with { Done = Ticked(state, list.Title, s.Do.Length > 0 ? s.Do : s.Copy) }).ToList(),
                     SourceId = sourceIds[i]
                 };
                 // A later list with the same title replaces the earlier one in place, so the board

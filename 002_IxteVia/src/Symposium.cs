@@ -375,7 +375,8 @@ public sealed partial class Symposium
             if (Busy) throw new InvalidOperationException("The folder can't change while an AI is answering.");
             // Naming the same folder differently, with another case or a trailing slash, changes
             // nothing and keeps the permissions.
-            if (string.Equals(Path.GetFullPath(value), Path.GetFullPath(_folder), StringComparison.OrdinalIgnoreCase)) return;
+            if (string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(value)),
+                    Path.TrimEndingDirectorySeparator(Path.GetFullPath(_folder)), StringComparison.OrdinalIgnoreCase)) return;
             _folder = value;
             // Permissions and write mode belong to a folder, so all of them are dropped when it
             // changes.
@@ -641,8 +642,9 @@ public sealed partial class Symposium
         var previous = Referee;
         Referee = agent;
         // Bumping the board round makes an update still underway for the previous referee drop its
-        // answer.
+        // answer; as it then leaves the refereeing indicator alone, it is switched off here.
         _boardRound++;
+        Refereeing?.Invoke(false);
         // A new referee loses editing rights, and write mode goes off if it was the only editor.
         if (agent != null && Editors.Contains(agent))
         {
@@ -1773,6 +1775,7 @@ public sealed partial class Symposium
         _severalAllowed = false;
         Board = null;
         _boardRound++;              // a refresh underway isn't asked about the old discussion's messages
+        Refereeing?.Invoke(false);  // and no longer switches its indicator off itself
         LastReview = null;
         _reviewRound++;             // nor a second opinion on the last turn's changes
         _toldNoReview = false;

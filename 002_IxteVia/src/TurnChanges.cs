@@ -186,9 +186,12 @@ public static class TurnChanges
             string unix = path.Replace('\\', '/');
             // The temporary file names are replaced by the real path so the diff reads as if it
             // came from the repository; an empty side becomes /dev/null, as in git's own added and
-            // deleted diffs.
+            // deleted diffs. Only the header before the first hunk is rewritten, so a removed line
+            // reading "-- x" stays a content line.
+            bool hunks = false;
             return string.Join('\n', o.Replace("\r\n", "\n").Split('\n').Select(line =>
-                line.StartsWith("diff --git ", StringComparison.Ordinal) ? "diff --git a/" + unix + " b/" + unix
+                (hunks |= line.StartsWith("@@", StringComparison.Ordinal)) ? line
+                : line.StartsWith("diff --git ", StringComparison.Ordinal) ? "diff --git a/" + unix + " b/" + unix
                 : line.StartsWith("--- ", StringComparison.Ordinal) ? (before.Length == 0 ? "--- /dev/null" : "--- a/" + unix)
                 : line.StartsWith("+++ ", StringComparison.Ordinal) ? (after.Length == 0 ? "+++ /dev/null" : "+++ b/" + unix)
                 : line));

@@ -60,6 +60,11 @@ public class ContentTests
             Assert.Equal("built in", Content.Current.Source);
             Assert.StartsWith("Your content.json was left out", Content.Current.OverrideProblem);
             Assert.Equal("Cancel", Content.Current.CancelButton);
+
+            // Nor does one that holds only null.
+            File.WriteAllText(Content.OverrideFile, "null");
+            Content.Reload();
+            Assert.StartsWith("Your content.json was left out", Content.Current.OverrideProblem);
         }
         finally
         {
@@ -93,9 +98,9 @@ public class ReplyParsingTests
         var v = AnalysisVerdict.Parse("""
             ```json
             {"consensus":"Use {braces} freely","confidence_percent":150,
-             "consensus_points":[{"point":"P","kind":" Shared ","providers":[{"provider":"A","stance":"maybe"},{"stance":"agrees"}]},
-                                 {"point":"","kind":"shared"},{"point":"Q","kind":"odd"}],
-             "unique_insights":[{"provider":"A","insight":""}]}
+             "consensus_points":[{"point":"P","kind":" Shared ","providers":[{"provider":"A","stance":"maybe"},{"stance":"agrees"},"B"]},
+                                 {"point":"","kind":"shared"},{"point":"Q","kind":"odd"},"R"],
+             "unique_insights":[{"provider":"A","insight":""},"A noticed it"]}
             {"consensus":"second"}
             ```
             """);
@@ -225,6 +230,11 @@ public class StoreTests
         Assert.Equal("stretch", back[once.Id].Text);
         Assert.Equal(new DateTime(2026, 3, 6, 9, 0, 0), back[daily.Id].Due);
         Assert.False(back[daily.Id].Shown);
+
+        // A file cut short is set aside, not overwritten by the next reminder.
+        File.WriteAllText(file, "[{\"Id\":");
+        new Reminders(file).Add(now, "later", "Ann", "/p", repeat: "once");
+        Assert.Equal("[{\"Id\":", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)!, "reminders.json.unreadable-*"))));
     }
 
     [Fact]
@@ -239,6 +249,20 @@ public class StoreTests
         Assert.Equal(saved.Id, back.Id);
         Assert.Equal(["shop.example.com"], back.Sites);
         Assert.Equal(["npm test"], back.AllowedCommands);
+    }
+
+    [Fact]
+    public void ContextProposalsWaitAcrossALoadAndAnUnreadableListIsMovedAside()
+    {
+        var store = ScratchProfile.NewFolder();
+        var project = ScratchProfile.NewFolder();
+        var first = StandingContext.Load(store, project).Propose("Claude", "Use tabs.");
+        Assert.Equal([first.Id], StandingContext.Load(store, project).Pending.Select(p => p.Id));
+
+        var sidecar = Assert.Single(Directory.GetFiles(store, "*.pending.json"));
+        File.WriteAllText(sidecar, "[{\"Id\":");
+        StandingContext.Load(store, project).Propose("Codex", "Tests run under Mono.");
+        Assert.Equal("[{\"Id\":", File.ReadAllText(Assert.Single(Directory.GetFiles(store, "*.pending.json.unreadable-*"))));
     }
 
     [Fact]
@@ -309,7 +333,7 @@ public class GitTests
     {
         Assert.NotNull(GitExe.Value);
         var repo = NewRepo("a.txt", "b.txt");
-        File.WriteAllText(Path.Combine(repo, "b.txt"), "dirty before the turn\n");
+        File.WriteAllText(Path.Combine(repo, "b.txt"), "-- dirty before the turn\n");
 
         var before = await TurnChanges.BeforeAsync(repo);
         Assert.NotNull(before);
@@ -320,6 +344,7 @@ public class GitTests
 
         Assert.Equal([("a.txt", "changed"), ("b.txt", "changed"), ("c.txt", "added")], changes.Select(c => (c.Path, c.Kind)));
         Assert.Contains("+turn edit", changes[1].Diff);
+        Assert.Contains("\n--- dirty before the turn\n", changes[1].Diff);
         var recycled = new List<string>();
         var outcome = await before!.Record.UndoAsync(recycled.Add);
 
@@ -327,7 +352,7 @@ public class GitTests
         Assert.Empty(outcome.Failed);
         Assert.Equal([Path.Combine(repo, "c.txt")], recycled);
         Assert.Equal("committed a.txt\n", File.ReadAllText(Path.Combine(repo, "a.txt")));
-        Assert.Equal("dirty before the turn\n", File.ReadAllText(Path.Combine(repo, "b.txt")));
+        Assert.Equal("-- dirty before the turn\n", File.ReadAllText(Path.Combine(repo, "b.txt")));
         await Assert.ThrowsAsync<InvalidOperationException>(() => before.Record.UndoAsync(recycled.Add));
     }
 
@@ -359,6 +384,16 @@ public class GitTests
 
 public class CliRunnerTests
 {
+    [Fact]
+    public void InsideKeepsToTheFolderAsItsFileSystemNamesIt()
+    {
+        var work = Path.Combine(ScratchProfile.NewFolder(), "work");
+        Assert.True(CliRunner.Inside("src/a.cs", work));
+        Assert.False(CliRunner.Inside("../work2/a.cs", work));
+        // Here names keep their case: "Work" beside "work" is another folder.
+        Assert.False(CliRunner.Inside(Path.Combine(Path.GetDirectoryName(work)!, "Work", "a.cs"), work));
+    }
+
     [Fact]
     public async Task APromptReachesTheToolInUtf8WhateverTheLocale()
     {

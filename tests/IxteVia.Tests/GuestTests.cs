@@ -55,6 +55,14 @@ public class GuestTests
     }
 
     [Fact]
+    public void AKeysFileHoldingNonStringsStartsEmpty()
+    {
+        var file = Path.Combine(ScratchProfile.NewFolder(), "guest-keys.json");
+        File.WriteAllText(file, "{\"keys\":[1,\"abc\"],\"names\":{\"abc\":2}}");
+        Assert.Empty(new GuestKeys(file).Keys);
+    }
+
+    [Fact]
     public void OnlyTheHomeNetworkIsLetIn()
     {
         Assert.False(GuestPage.HomeNetwork(IPAddress.Parse("203.0.113.7")));

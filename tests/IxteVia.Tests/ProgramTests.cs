@@ -49,8 +49,14 @@ public class ProgramTests
                 form.Show();
                 Pump(() => Field<RailBar>(form, "_rail").Controls.OfType<WebView2>().Any(w => w.CoreWebView2 is not null));
                 try { test(form); }
-                // The discussion is saved as it goes, in the person's own folder: the test's is taken away.
-                finally { File.Delete(Field<string>(form, "_transcriptFile")); }
+                // The discussion is saved as it goes, in the person's own folder: the test's is taken away, and with it
+                // the AIs' sessions, which a later window's discussion of the same name would otherwise carry on.
+                finally
+                {
+                    File.Delete(Field<string>(form, "_transcriptFile"));
+                    var symposium = Field<Symposium>(form, "_symposium");
+                    foreach (var agent in symposium.Agents) symposium.Sessions?.ForgetAgent(agent.Name);
+                }
             }
             catch (Exception e) { failed = e; }
             finally { done.Set(); }
@@ -109,6 +115,31 @@ public class ProgramTests
         Assert.Contains(replies, m => m.Speaker == "Claude" && m.Text.Contains("5"));
         Assert.Contains(replies, m => m.Speaker == "Codex" && m.Text.Contains("5"));
         Assert.Contains(replies, m => m.Speaker == "Gemini" && m.Text.Contains("5"));
+    });
+
+    [Fact]
+    public void AnAnalysisOfTheAnswersIsListedAndOneThatIsRefusedSaysWhy() => WithWindow(form =>
+    {
+        var symposium = Field<Symposium>(form, "_symposium");
+        Page(Field<MessageInput>(form, "_input")).Post("text:What is 2+3?");
+        Field<Button>(form, "_send").PerformClick();
+        Pump(() => !symposium.Busy && symposium.Messages.Count(m => m.Kind == MessageKind.Agent) >= 3);
+
+        using var analysis = new AnalysisForm(symposium);
+        analysis.Show();
+        var result = (TextBox)typeof(AnalysisForm).GetField("_result", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(analysis)!;
+        void Run()
+        {
+            var run = (Task)typeof(AnalysisForm).GetMethod("RunAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(analysis, [null])!;
+            Pump(() => run.IsCompleted);
+        }
+        Run();
+        Assert.Single(symposium.Analyses);
+
+        // With an analysis already listed, a run the discussion refuses still shows why.
+        symposium.Stopped = "Stopped for this test.";
+        Run();
+        Assert.Equal("Stopped for this test.", result.Text);
     });
 
     [Fact]

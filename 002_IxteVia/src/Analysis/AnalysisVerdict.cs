@@ -142,8 +142,10 @@ public sealed class AnalysisVerdict
         return allowed.Contains(v) ? v : fallback;
     }
 
+    // An element that isn't an object, such as an insight written as a bare string, has no
+    // properties, so it reads as empty and is dropped like any entry missing its text.
     private static string Str(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>
     /// Finds the one JSON object in a reply, and reads nothing past it.

@@ -165,8 +165,9 @@ public static class Blindfold
         foreach (var pair in mapping.Providers.OrderByDescending(static p => p.Key.Length))
         {
             // The \b anchors keep "Answer A" from matching inside "Answer AB" or a longer word;
-            // case is ignored because the model may change it.
-            string pattern = @"\b" + Regex.Escape(pair.Key) + @"\b";
+            // case is ignored because the model may change it, but not in the label's letter, so
+            // the plain phrase "answer a" is left as written.
+            string pattern = @"\b" + Regex.Escape(pair.Key[..^1]) + "(?-i:" + Regex.Escape(pair.Key[^1..]) + @")\b";
             // The value goes in as a replacement string, where $ is syntax. A provider name should not
             // be able to produce that.
             string replacement = pair.Value.Replace("$", "$$");
