@@ -102,13 +102,20 @@ public class ProgramTests
         Assert.Equal("settings", page.Showing);
     });
 
+    /// <summary>Sends <paramref name="question"/> from the message box, as the page posts it, and waits for the three AIs' answers.</summary>
+    static Symposium Ask(MainForm form, string question)
+    {
+        var symposium = Field<Symposium>(form, "_symposium");
+        Page(Field<MessageInput>(form, "_input")).Post("text:" + question);
+        Field<Button>(form, "_send").PerformClick();
+        Pump(() => !symposium.Busy && symposium.Messages.Count(m => m.Kind == MessageKind.Agent) >= 3);
+        return symposium;
+    }
+
     [Fact]
     public void AQuestionSentFromTheMessageBoxIsAnsweredByTheAIs() => WithWindow(form =>
     {
-        var symposium = Field<Symposium>(form, "_symposium");
-        Page(Field<MessageInput>(form, "_input")).Post("text:What is 2+3?");
-        Field<Button>(form, "_send").PerformClick();
-        Pump(() => !symposium.Busy && symposium.Messages.Count(m => m.Kind == MessageKind.Agent) >= 3);
+        var symposium = Ask(form, "What is 2+3?");
 
         Assert.Contains(symposium.Messages, m => m.Kind == MessageKind.User && m.Text == "What is 2+3?");
         var replies = symposium.Messages.Where(m => m.Kind == MessageKind.Agent).ToList();
@@ -120,10 +127,7 @@ public class ProgramTests
     [Fact]
     public void AnAnalysisOfTheAnswersIsListedAndOneThatIsRefusedSaysWhy() => WithWindow(form =>
     {
-        var symposium = Field<Symposium>(form, "_symposium");
-        Page(Field<MessageInput>(form, "_input")).Post("text:What is 2+3?");
-        Field<Button>(form, "_send").PerformClick();
-        Pump(() => !symposium.Busy && symposium.Messages.Count(m => m.Kind == MessageKind.Agent) >= 3);
+        var symposium = Ask(form, "What is 2+3?");
 
         using var analysis = new AnalysisForm(symposium);
         analysis.Show();
