@@ -79,7 +79,14 @@ public sealed class Checks
                 ? JsonSerializer.Deserialize(File.ReadAllText(file), ZenrilioJson.Default.CheckList) ?? []
                 : [];
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
+        catch (JsonException)
+        {
+            // A malformed file is set aside under a time-stamped name, so the next Write doesn't
+            // overwrite the checks in it.
+            File.Move(file, file + $".unreadable-{DateTime.Now:yyyyMMdd-HHmmss}");
+            return [];
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return []; }
     }
 
     /// <summary>A check a person has saved.</summary>

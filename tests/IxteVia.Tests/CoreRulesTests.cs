@@ -249,6 +249,11 @@ public class StoreTests
         Assert.Equal(saved.Id, back.Id);
         Assert.Equal(["shop.example.com"], back.Sites);
         Assert.Equal(["npm test"], back.AllowedCommands);
+
+        // A file cut short is set aside, not overwritten by the next check saved.
+        File.WriteAllText(file, "[{\"Id\":");
+        new Checks(file).Save(new Checks.Check("", "Later", "Any news?", []));
+        Assert.Equal("[{\"Id\":", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)!, "checks.json.unreadable-*"))));
     }
 
     [Fact]
