@@ -50,14 +50,14 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
         var lines = new List<string>();
         foreach (var raw in output.Split('\n'))
         {
-            var event_ = raw.Trim();
+            var line = raw.Trim();
             // Both shapes: a freestanding {"type":"error"} and the one stapled onto a failed turn.
-            if (!event_.StartsWith("{\"type\":\"error\"", StringComparison.Ordinal) &&
-                !event_.StartsWith("{\"type\":\"turn.failed\"", StringComparison.Ordinal))
+            if (!line.StartsWith("{\"type\":\"error\"", StringComparison.Ordinal) &&
+                !line.StartsWith("{\"type\":\"turn.failed\"", StringComparison.Ordinal))
                 continue;
             try
             {
-                using var document = JsonDocument.Parse(event_);
+                using var document = JsonDocument.Parse(line);
                 // A failed turn carries its sentence under "error"; a freestanding error under "message".
                 var root = document.RootElement;
                 // A "turn.failed" without an "error" object falls back to its top-level "message".
@@ -137,10 +137,9 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
             if (access.Session == null) args.Add("--ephemeral");
 
             // `resume` takes the session positionally -- no --cd.
-            string[] taker = resume ?
+            args.AddRange(resume ?
                 ["--json", "-o", last, access.Session!, "-"] :
-                ["--color", "never", "--json", "-C", folder, "-o", last, "-"];
-            args.AddRange(taker);
+                ["--color", "never", "--json", "-C", folder, "-o", last, "-"]);
             var (exit, output, errors) = await CliRunner.RunAsync(Exe!, args, prompt, folder, cancel, Authentication.EnvironmentOverrides());
 
             // A missing file counts as an empty reply, which the checks below treat as a failure.
@@ -193,7 +192,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
         JsonLines? session = null;
         int next = 0;
 
-        async Task<JsonElement> wait(string method, JsonObject @params)
+        async Task<JsonElement> Rpc(string method, JsonObject @params)
         {
             var id = ++next;
             await session!.SendAsync(new JsonObject
@@ -232,7 +231,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
             session = new JsonLines(
                 Exe!, ["app-server", .. WithoutExtras(), .. Authentication.CodexArguments()],
                 folder, cancel, Authentication.EnvironmentOverrides());
-            await wait("initialize", new JsonObject
+            await Rpc("initialize", new JsonObject
             {
                 ["clientInfo"] = new JsonObject { ["name"] = "zenrilio", ["title"] = "ZenrilioAI", ["version"] = "0.1" },
                 ["capabilities"] = null,
@@ -244,14 +243,14 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
             // Resume only when there is a kept id and resuming was asked for. Otherwise a new
             // thread starts, ephemeral when nothing is kept.
             if (keep != null && resume)
-                thread = await wait("thread/resume", new JsonObject
+                thread = await Rpc("thread/resume", new JsonObject
                 {
                     ["threadId"] = keep, ["cwd"] = folder,
                     ["approvalPolicy"] = "untrusted", ["sandbox"] = "workspace-write",
                     ["config"] = SandboxConfig(), ["excludeTurns"] = true,
                 });
             else
-                thread = await wait("thread/start", new JsonObject
+                thread = await Rpc("thread/start", new JsonObject
                 {
                     ["cwd"] = folder,
                     ["approvalPolicy"] = "untrusted", ["sandbox"] = "workspace-write",
@@ -299,7 +298,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
                 // stall the turn.
                 if (line.TryGetProperty("id", out var askId))
                 {
-                    string? problem2;
+                    string? declined;
                     JsonObject result;
                     switch (method)
                     {
@@ -310,16 +309,16 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
                             // network context or proposed network amendment, and only then the
                             // working folder. So a network request made inside the folder is still
                             // declined.
-                            problem2 = CliRunner.Str(@params, "kind") == "writeStdin" ? "typing into a running command" :
+                            declined = CliRunner.Str(@params, "kind") == "writeStdin" ? "typing into a running command" :
                                 @params.TryGetProperty("networkApprovalContext", out var net) &&
                                 net.ValueKind != JsonValueKind.Null ||
                                 @params.TryGetProperty("proposedNetworkPolicyAmendments", out var granted) &&
                                 granted.ValueKind == JsonValueKind.Array && granted.GetArrayLength() > 0 ?
                                     "network access" :
                                 CliRunner.Inside(cwd, folder) ? null : $"running a command in {cwd}";
-                            if (problem2 is { })
+                            if (declined is { })
                             {
-                                refused.Add($"ZenrilioAI declined {problem2} without asking (never allowed): {CliRunner.Short(command, 160)}");
+                                refused.Add($"ZenrilioAI declined {declined} without asking (never allowed): {CliRunner.Short(command, 160)}");
                                 result = new JsonObject { ["decision"] = "decline" };
                             }
                             else
@@ -421,8 +420,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
                         session.CloseInput();
                         if (string.IsNullOrWhiteSpace(reply))
                             throw new AgentException(problem == null ? "Codex finished without a reply." : $"Codex stopped with an error: {problem}");
-                        var final = reply!.Trim();
-                        return new AgentReply(final, refused, keep != null ? id : null,
+                        return new AgentReply(reply!.Trim(), refused, keep != null ? id : null,
                             usage.Count > 0 ? TokenUsage.Sum(usage) : null);
                 }
             }
@@ -678,7 +676,7 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
     /// </summary>
     private static List<string> Refused(string events)
     {
-        var cLogged = new List<string>();
+        var refused = new List<string>();
         foreach (var raw in events.Split('\n'))
         {
             if (!raw.Contains("\"item.completed\"", StringComparison.Ordinal)) continue;
@@ -694,14 +692,14 @@ public sealed class CodexConnector : IAgentConnector, IAuthenticatedConnector
                 // recognises. Other failed commands are the mind's own and are not listed.
                 if (kind == "command_execution" && status != "completed" &&
                     item.TryGetProperty("aggregated_output", out var shellOutput) &&
-                    BlockedBy(shellOutput.GetString() ?? "") is { } newsLabel)
-                    cLogged.Add($"{newsLabel} blocked the command {Short(item.TryGetProperty("command", out var words) ? words.GetString() ?? "" : "")}");
+                    BlockedBy(shellOutput.GetString() ?? "") is { } blocker)
+                    refused.Add($"{blocker} blocked the command {Short(item.TryGetProperty("command", out var words) ? words.GetString() ?? "" : "")}");
                 else if (kind == "file_change" && status == "failed")
-                    cLogged.Add($"the sandbox refused the file change {Short(item.TryGetProperty("changes", out var changes) ? changes.ToString() : "")}");
+                    refused.Add($"the sandbox refused the file change {Short(item.TryGetProperty("changes", out var changes) ? changes.ToString() : "")}");
             }
             catch (JsonException) { }
         }
-        return cLogged;
+        return refused;
     }
 
     /// <summary>

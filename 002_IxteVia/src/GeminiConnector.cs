@@ -43,7 +43,7 @@ public sealed class GeminiConnector : IAgentConnector
     /// The locator yields the command and its first argument; ToolPath keeps them as a two-item
     /// array, read back by Cli below.
     /// </summary>
-    private readonly ToolPath _path = new(() => AgentLocator.Gemini() is { } found ? new[] { found.Item1, found.Item2 } : null);
+    private readonly ToolPath _path = new(() => AgentLocator.Gemini() is { } found ? new[] { found.Node, found.Launcher } : null);
 
     // The starting model comes from the vendor content.
     public string Model { get; set; } = Content.Current.GeminiDefault;
@@ -141,8 +141,7 @@ public sealed class GeminiConnector : IAgentConnector
 
         try
         {
-            var onCli = await CliRunner.RunAsync(Cli.Value.Command, arguments, prompt, folder, cancel, Env());
-            var (exit, output, errors) = onCli;
+            var (exit, output, errors) = await CliRunner.RunAsync(Cli.Value.Command, arguments, prompt, folder, cancel, Env());
             // A lost session is its own exception so the caller can start over instead of showing
             // a plain error.
             if (errors.Contains("Error resuming session", StringComparison.OrdinalIgnoreCase))

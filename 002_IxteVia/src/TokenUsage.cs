@@ -29,14 +29,14 @@ public sealed record TokenUsage(
         // dollar figure.
         decimal? cost = list.All(u => u.CostUsd != null) ? list.Sum(u => u.CostUsd!.Value) : null;
         return new TokenUsage(
-            N(list, u => u.Input),
-            N(list, u => u.Cached),
-            N(list, u => u.Output),
-            N(list, u => u.Reasoning),
+            SumOf(list, u => u.Input),
+            SumOf(list, u => u.Cached),
+            SumOf(list, u => u.Output),
+            SumOf(list, u => u.Reasoning),
             cost);
 
         // A local function, so the same all-or-nothing rule holds for each of the four counts.
-        static long? N(List<TokenUsage> list, Func<TokenUsage, long?> field)
+        static long? SumOf(List<TokenUsage> list, Func<TokenUsage, long?> field)
             => list.All(u => field(u) != null) ? list.Sum(u => field(u)!.Value) : null;
     }
 
