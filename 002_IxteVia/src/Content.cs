@@ -56,18 +56,18 @@ public sealed class Content
             // Entries without both an id and a name are dropped; if none remain, the built list is
             // kept rather than emptied.
             var models = (o["models"] as JsonArray)?.OfType<JsonObject>()
-                .Select(x => new ModelChoice(pv(x["id"], ""), pv(x["name"], ""), pv(x["tip"], "")))
+                .Select(x => new ModelChoice(NonEmptyOr(x["id"], ""), NonEmptyOr(x["name"], ""), NonEmptyOr(x["tip"], "")))
                 .Where(x => x.Id.Length > 0 && x.Name.Length > 0).ToList() ?? [];
-            var list = models.Count > 0 ? (IReadOnlyList<ModelChoice>)models : ai.Models;
+            var list = models.Count > 0 ? models : ai.Models;
             // A default that names no model in the final list falls back to the first one, so an
             // override can't select a missing model. This assumes the built list is never empty.
-            var standard = pv(o["default"], ai.Default);
+            var standard = NonEmptyOr(o["default"], ai.Default);
             return ai with
             {
                 Models = list,
                 Default = list.Any(x => x.Id == standard) ? standard : list[0].Id,
-                Quick = pv(o["quick"], ai.Quick),
-                KeyPage = pv(o["keyPage"], ai.KeyPage),
+                Quick = NonEmptyOr(o["quick"], ai.Quick),
+                KeyPage = NonEmptyOr(o["keyPage"], ai.KeyPage),
             };
         }).ToList();
 
@@ -176,38 +176,38 @@ public sealed class Content
         // Models missing an id or name are dropped; an empty result gets a single "Flash" model so
         // GeminiDefault and models[0] always have something.
         var models = (j["gemini"]?["models"] as JsonArray)?.OfType<JsonObject>()
-            .Select(x => new ContentModel(ps(x["id"]), ps(x["name"]), ps(x["tip"])))
+            .Select(x => new ContentModel(StringOr(x["id"]), StringOr(x["name"]), StringOr(x["tip"])))
             .Where(x => x.Id.Length > 0 && x.Name.Length > 0).ToList() ?? [];
         if (models.Count == 0) models.Add(new ContentModel("flash", "Flash", ""));
         return new Content
         {
             Version = Int(j["version"]),
-            LatestVersion = ps(j["latest"]?["version"], "0.0.0"),
-            LatestPage = ps(j["latest"]?["page"]),
-            LatestNotes = ps(j["latest"]?["notes"]),
-            Notice = ps(j["notice"]),
-            GeminiKeyPage = ps(j["links"]?["geminiKeyPage"], "https://aistudio.google.com/apikey"),
-            Website = ps(j["links"]?["website"], "https://symposium.example/"),
-            GeminiDefault = models.Any(x => x.Id == ps(j["gemini"]?["default"]))
-                ? ps(j["gemini"]?["default"]) : models[0].Id,
-            GeminiQuick = ps(j["gemini"]?["quick"], "flash-lite"),
+            LatestVersion = StringOr(j["latest"]?["version"], "0.0.0"),
+            LatestPage = StringOr(j["latest"]?["page"]),
+            LatestNotes = StringOr(j["latest"]?["notes"]),
+            Notice = StringOr(j["notice"]),
+            GeminiKeyPage = StringOr(j["links"]?["geminiKeyPage"], "https://aistudio.google.com/apikey"),
+            Website = StringOr(j["links"]?["website"], "https://symposium.example/"),
+            GeminiDefault = models.Any(x => x.Id == StringOr(j["gemini"]?["default"]))
+                ? StringOr(j["gemini"]?["default"]) : models[0].Id,
+            GeminiQuick = StringOr(j["gemini"]?["quick"], "flash-lite"),
             GeminiModels = models,
-            ClaudeQuick = ps(j["claude"]?["quick"], "haiku"),
-            AboutTitle = ps(j["about"]?["title"]),
-            AboutSubtitle = ps(j["about"]?["subtitle"]),
+            ClaudeQuick = StringOr(j["claude"]?["quick"], "haiku"),
+            AboutTitle = StringOr(j["about"]?["title"]),
+            AboutSubtitle = StringOr(j["about"]?["subtitle"]),
             AboutCards = (j["about"]?["cards"] as JsonArray)?.OfType<JsonObject>()
-                .Select(x => new ContentCard(ps(x["title"]), ps(x["text"]))).ToArray() ?? [],
-            AboutFooter = ps(j["about"]?["footer"]),
-            ClaudePlaces = pt(j["tools"]?["claude"]),
-            CodexPlaces = pt(j["tools"]?["codex"]),
-            CancelButton = ps(j["words"]?["cancel"], "Cancel"),
-            CheckAndSaveButton = ps(j["words"]?["checkAndSave"], "Check and save"),
-            GeminiKeyAddTitle = ps(j["words"]?["geminiKeyAddTitle"]),
-            GeminiKeyReplaceTitle = ps(j["words"]?["geminiKeyReplaceTitle"]),
-            GeminiKeyStepGoogle = ps(j["words"]?["geminiKeyStepGoogle"]),
-            GeminiKeyInstruction = ps(j["words"]?["geminiKeyInstruction"]),
-            GeminiKeyStepPaste = ps(j["words"]?["geminiKeyStepPaste"]),
-            GeminiKeyPrivacy = ps(j["words"]?["geminiKeyPrivacy"]),
+                .Select(x => new ContentCard(StringOr(x["title"]), StringOr(x["text"]))).ToArray() ?? [],
+            AboutFooter = StringOr(j["about"]?["footer"]),
+            ClaudePlaces = Places(j["tools"]?["claude"]),
+            CodexPlaces = Places(j["tools"]?["codex"]),
+            CancelButton = StringOr(j["words"]?["cancel"], "Cancel"),
+            CheckAndSaveButton = StringOr(j["words"]?["checkAndSave"], "Check and save"),
+            GeminiKeyAddTitle = StringOr(j["words"]?["geminiKeyAddTitle"]),
+            GeminiKeyReplaceTitle = StringOr(j["words"]?["geminiKeyReplaceTitle"]),
+            GeminiKeyStepGoogle = StringOr(j["words"]?["geminiKeyStepGoogle"]),
+            GeminiKeyInstruction = StringOr(j["words"]?["geminiKeyInstruction"]),
+            GeminiKeyStepPaste = StringOr(j["words"]?["geminiKeyStepPaste"]),
+            GeminiKeyPrivacy = StringOr(j["words"]?["geminiKeyPrivacy"]),
             More = (j["more"]?.DeepClone()) as JsonObject,
             Source = source,
             OverrideProblem = problem,
@@ -218,19 +218,19 @@ public sealed class Content
     /// Reads a string value; a missing node, a non-string or a JSON null gives the fallback, but an
     /// empty string is kept as it is.
     /// </summary>
-    internal static string ps(JsonNode? n, string fallback = "")
+    internal static string StringOr(JsonNode? n, string fallback = "")
         => n is JsonValue v && v.TryGetValue(out string? s) ? s : fallback;
 
     /// <summary>
     /// Tool places need both a root and a path; incomplete entries are left out.
     /// </summary>
-    internal static IReadOnlyList<ContentPlace> pt(JsonNode? list)
+    internal static IReadOnlyList<ContentPlace> Places(JsonNode? list)
         => (list as JsonArray)?.OfType<JsonObject>()
-               .Select(p => new ContentPlace(ps(p["root"]), ps(p["path"])))
+               .Select(p => new ContentPlace(StringOr(p["root"]), StringOr(p["path"])))
                .Where(p => p.Root.Length > 0 && p.Path.Length > 0).ToArray() ?? [];
 
     /// <summary>A string only when there is one that isn't empty; otherwise the fallback.</summary>
-    internal static string pv(JsonNode? n, string fallback)
+    internal static string NonEmptyOr(JsonNode? n, string fallback)
         => n is JsonValue v && v.TryGetValue(out string? text) && text.Length > 0 ? text : fallback;
 }
 

@@ -61,11 +61,11 @@ internal static class CliRunner
         }
         SetEnvironment(start, env);
         using Process process = ChildProcess.Start(start);
-        using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         // Unlike JsonLines, this limit is never restarted, so it caps the whole run at ten minutes
         // rather than silence.
-        idle.CancelAfter(Timeout);
-        using CancellationTokenRegistration kill = idle.Token.Register(() =>
+        deadline.CancelAfter(Timeout);
+        using CancellationTokenRegistration kill = deadline.Token.Register(() =>
         {
             try
             {
@@ -87,10 +87,10 @@ internal static class CliRunner
         await process.StandardInput.WriteAsync(prompt);
         process.StandardInput.Close();
         await process.WaitForExitAsync(CancellationToken.None);
-        // The caller's cancellation is checked before the idle source, because the linked idle
+        // The caller's cancellation is checked before the deadline, because the linked deadline
         // source is also cancelled when the caller cancels and would otherwise report a timeout.
         cancel.ThrowIfCancellationRequested();
-        if (idle.IsCancellationRequested)
+        if (deadline.IsCancellationRequested)
         {
             throw new AgentException($"No reply after {Timeout.TotalMinutes:0} minutes, so it was stopped.", null);
         }

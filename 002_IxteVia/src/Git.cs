@@ -50,8 +50,8 @@ public static class Git
 
     public static async Task<GitState> LoadAsync(string git, string repo, string folder)
     {
-        (int ok, string raw, string err) = await RunAsync(git, repo, ["status", "--porcelain=v1", "-z", "--untracked-files=all"]);
-        if (ok != 0)
+        (int statusCode, string raw, string err) = await RunAsync(git, repo, ["status", "--porcelain=v1", "-z", "--untracked-files=all"]);
+        if (statusCode != 0)
             return new GitState(repo, [], [], null, null, [], [], null, "", "git status failed: " + CliRunner.Tail(err, 3));
 
         List<GitChange> all = Parse(raw);
@@ -62,8 +62,8 @@ public static class Git
             p => CliRunner.Inside(Path.Combine(repo, p), folder)))
             .Select(c => c.OldPath + " → " + c.Path).ToList();
 
-        (int used, string index, string indexErr) = await RunAsync(git, repo, ["ls-files", "--stage", "-z"]);
-        if (used != 0)
+        (int lsFilesCode, string index, string indexErr) = await RunAsync(git, repo, ["ls-files", "--stage", "-z"]);
+        if (lsFilesCode != 0)
             return new GitState(repo, [], [], null, null, [], [], null, "", "git ls-files failed: " + CliRunner.Tail(indexErr, 3));
 
         string? name = await ConfigAsync(git, repo, "user.name");
@@ -78,8 +78,8 @@ public static class Git
         var runs = new List<string>();
         var hooks = new List<string>();
         var unreadable = new List<string>();
-        (int gitPath, string hooksFolder, _) = await RunAsync(git, repo, ["rev-parse", "--git-path", "hooks"]);
-        if (gitPath != 0 || hooksFolder.Trim().Length == 0)
+        (int hooksCode, string hooksFolder, _) = await RunAsync(git, repo, ["rev-parse", "--git-path", "hooks"]);
+        if (hooksCode != 0 || hooksFolder.Trim().Length == 0)
         {
             // without a hooks location nothing can be said about what the commit would run,
             // so it is reported as a problem rather than taken as "no hooks"
@@ -107,16 +107,16 @@ public static class Git
         if ((await ConfigAsync(git, repo, "commit.gpgsign"))?.Equals("true", StringComparison.OrdinalIgnoreCase) == true)
             runs.Add("commit signing: " + (await ConfigAsync(git, repo, "gpg.program") ?? "gpg"));
 
-        (int cfg, string filterConfig, string cfgErr) = await RunAsync(git,
+        (int configCode, string filterConfig, string cfgErr) = await RunAsync(git,
             repo, ["config", "--show-origin", "-z", "--get-regexp", "^filter\\."]);
         // Exit 1 from --get-regexp only means no key matched, so no filters is a valid answer
         // there.
-        string? configProblem = cfg is 0 or 1 ? null :
-            $"git couldn't read the filter settings (exit {cfg}: {CliRunner.Tail(cfgErr, 3)}), " +
+        string? configProblem = configCode is 0 or 1 ? null :
+            $"git couldn't read the filter settings (exit {configCode}: {CliRunner.Tail(cfgErr, 3)}), " +
             "so it can't be checked which programs the commit would run. Nothing can be committed " +
             "until that's fixed.";
         // Filters are read only on exit 0. Exit 1 means no filters are configured.
-        List<GitFilter> filters = cfg == 0 ? ParseFilters(repo, filterConfig) : [];
+        List<GitFilter> filters = configCode == 0 ? ParseFilters(repo, filterConfig) : [];
 
         // A named filter only runs when an attribute points at it, so git is asked which filter
         // applies to each changed path.
@@ -126,11 +126,11 @@ public static class Git
         var files = changes.SelectMany(c => c.Paths).Distinct().ToList();
         if (files.Count > 0)
         {
-            (int asked, string answers, _) = await RunAsync(git, repo, ["check-attr", "-z", "--stdin", "filter"],
+            (int checkAttrCode, string answers, _) = await RunAsync(git, repo, ["check-attr", "-z", "--stdin", "filter"],
                 string.Concat(files.Select(p => p + "\0")));
             checkAttrOut = answers;
             // A failed check-attr leaves the filters of these paths unknown rather than empty.
-            if (asked != 0)
+            if (checkAttrCode != 0)
                 // unknown state, NOT "no filters".
                 filterOf = null!;
             else

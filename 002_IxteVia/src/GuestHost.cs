@@ -564,11 +564,11 @@ public sealed class GuestHost : IAsyncDisposable
 
         // The response does not wait for the round to finish, so a browser never times out
         // and a message sent while one is running is held as a question rather than refused.
-        var queued = Sent?.Invoke(who, text) ?? false;
+        var now = Sent?.Invoke(who, text) ?? false;
         await Respond(stream, 200, "application/json", Encoding.UTF8.GetBytes(ToJson(new()
         {
             ["ok"] = true,
-            ["queued"] = !queued
+            ["queued"] = !now
         })));
     }
 

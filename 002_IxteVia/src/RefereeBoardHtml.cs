@@ -11,9 +11,9 @@ namespace IxteVia;
 public static class RefereeBoardHtml
 {
     /// <summary>The board as one guest sees it; "source N" links jump to that transcript line.</summary>
-    public static string ForGuests(RefereeBoard? board, string referee, bool updating, string host,
+    public static string ForGuests(RefereeBoard? board, string referee, bool updating, string guest,
         ChangeReview? review = null) =>
-        Build(board, referee, updating, review, host, GuestColor);
+        Build(board, referee, updating, review, guest, GuestColor);
 
     /// <summary>Name color like the terminal's (Claude orange, Gemini blue, Codex green).</summary>
     public static string GuestColor(string name)

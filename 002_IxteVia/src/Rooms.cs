@@ -170,8 +170,7 @@ public sealed class Rooms
         // Records are immutable, so the list slot is replaced with a copy. The room keeps its Ais
         // list, which the log line and the saved file use to say who was there.
         _breakouts[i] = _breakouts[i] with { Closed = true }; // then the AIs are simply back in the main room
-        var room = roomId;
-        Log(room, $"\"{_breakouts[i].Name}\" closed; {string.Join(" and ", _breakouts[i].Ais)} {(_breakouts[i].Ais.Count == 1 ? "is" : "are")} back in the main room.");
+        Log(roomId, $"\"{_breakouts[i].Name}\" closed; {string.Join(" and ", _breakouts[i].Ais)} {(_breakouts[i].Ais.Count == 1 ? "is" : "are")} back in the main room.");
     }
 
     /// <summary>A human left: the room forgets them; an emptied room closes.</summary>

@@ -425,18 +425,18 @@ public sealed class StandingContext
 
     // The header comment names the folder the file belongs to; the model reads
     // the rest of it, not the file.
-    private static string Body(string file)
+    private static string Body(string text)
     {
         // Only the store's own header is stripped, under either name the product
         // has written it with; any other comment is part of the person's text.
-        if ((file.StartsWith("<!-- Zenrilio", StringComparison.Ordinal) ||
-             file.StartsWith("<!-- IxteVia", StringComparison.Ordinal)))
+        if ((text.StartsWith("<!-- Zenrilio", StringComparison.Ordinal) ||
+             text.StartsWith("<!-- IxteVia", StringComparison.Ordinal)))
         {
             // The header ends at the first newline. A file that is only a header line with no
             // newline is returned whole.
-            int end = file.IndexOf('\n');
-            if (end >= 0) return file[(end + 1)..].Trim();
+            int end = text.IndexOf('\n');
+            if (end >= 0) return text[(end + 1)..].Trim();
         }
-        return file.Trim();
+        return text.Trim();
     }
 }

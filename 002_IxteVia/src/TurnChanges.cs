@@ -44,35 +44,35 @@ public static class TurnChanges
     /// at all.</summary>
     public static async Task<IReadOnlyList<FileChange>> AfterAsync(Snapshot snapshot)
     {
-        var out_ = new List<FileChange>();
+        var changes = new List<FileChange>();
         var record = new List<TurnRecord.Entry>();
         int spent = 0;
         foreach (KeyValuePair<string, Dictionary<string, Before>> repoEntry in snapshot.Repos)
         {
-            string repo = repoEntry.Key; Dictionary<string, Before> b = repoEntry.Value;
+            string repo = repoEntry.Key; Dictionary<string, Before> before = repoEntry.Value;
             var after = await DirtyAsync(snapshot.Git, repo, snapshot.Folder);
             if (after == null) continue;
             // The union keeps files that were dirty at the start but clean now, such as ones the
             // turn reverted to HEAD; case-insensitive ordering keeps the output order stable.
-            foreach (string p in after.Union(b.Keys).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
+            foreach (string p in after.Union(before.Keys).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
             {
                 string full = Path.Combine(repo, p);
-                Before a = Read(full);
-                if (b.TryGetValue(p, out Before? w))
+                Before now = Read(full);
+                if (before.TryGetValue(p, out Before? was))
                 {
                     // Equal hashes mean the file ended the turn as it began, so it gets neither an
                     // undo entry nor a diff; "-" on both sides means it was absent before and
                     // after.
-                    if (w.Hash == a.Hash) continue;     // finished exactly as it was: forget the whole thing
-                    string kind = a.Hash == "-" ? "deleted" : w.Hash == "-" ? "added" : "changed";
+                    if (was.Hash == now.Hash) continue;     // finished exactly as it was: forget the whole thing
+                    string kind = now.Hash == "-" ? "deleted" : was.Hash == "-" ? "added" : "changed";
                     record.Add(new TurnRecord.Entry(repo, p, full,
-                        w.Hash == "-" ? TurnRecord.Was.Absent : w.Bytes == null ? TurnRecord.Was.Unknown : TurnRecord.Was.Snapshot,
-                        w.Bytes, a.Hash));
+                        was.Hash == "-" ? TurnRecord.Was.Absent : was.Bytes == null ? TurnRecord.Was.Unknown : TurnRecord.Was.Snapshot,
+                        was.Bytes, now.Hash));
                     // A null Text with a hash other than "-" means large, binary or unreadable; an
                     // absent file has null Text too but diffs as empty.
-                    string text = w.Text == null && w.Hash != "-" || a.Text == null && a.Hash != "-"
+                    string text = was.Text == null && was.Hash != "-" || now.Text == null && now.Hash != "-"
                         ? "(too large or not text to show)"
-                        : await DiffTextsAsync(snapshot.Git, repo, p, w.Text ?? "", a.Text ?? "");
+                        : await DiffTextsAsync(snapshot.Git, repo, p, was.Text ?? "", now.Text ?? "");
                     string body = text.Trim();
                     if (body.Length > MaxDiffPerFile)
                         body = body[..MaxDiffPerFile] + "\n[… the rest of this file's diff is left out for length …]";
@@ -84,36 +84,36 @@ public static class TurnChanges
                     string rel = Path.GetRelativePath(snapshot.Folder, full);
                     // A path outside the folder would start with "..", so the repository-relative
                     // path is shown instead.
-                    out_.Add(new FileChange(rel.StartsWith("..", StringComparison.Ordinal) ? p : rel, kind, body));
+                    changes.Add(new FileChange(rel.StartsWith("..", StringComparison.Ordinal) ? p : rel, kind, body));
                     // Shown ties the undo entry to the path the user saw, which relies on both
                     // lists having just grown by one.
-                    record[^1] = record[^1] with { Shown = out_[^1].Path };
+                    record[^1] = record[^1] with { Shown = changes[^1].Path };
                 }
                 else
                 {
                     // Not dirty when the turn began: it was absent or as committed, so an undo deletes or restores it.
-                    bool tracked = (await RunAsync(snapshot.Git, repo, new[] { "ls-files", "--error-unmatch", "--", p })).Item1 == 0;
-                    string kind = !tracked ? "added" : a.Hash == "-" ? "deleted" : "changed";
+                    bool tracked = (await RunAsync(snapshot.Git, repo, new[] { "ls-files", "--error-unmatch", "--", p })).Code == 0;
+                    string kind = !tracked ? "added" : now.Hash == "-" ? "deleted" : "changed";
                     record.Add(new TurnRecord.Entry(repo, p, full,
-                        tracked ? TurnRecord.Was.Committed : TurnRecord.Was.Absent, null, a.Hash));
-                    string text = a.Text == null && a.Hash != "-"
+                        tracked ? TurnRecord.Was.Committed : TurnRecord.Was.Absent, null, now.Hash));
+                    string text = now.Text == null && now.Hash != "-"
                         ? "(too large or not text to show)"
                         : tracked
-                            ? (await RunAsync(snapshot.Git, repo, new[] { "diff", "--no-color", "--no-ext-diff", "-U3", "HEAD", "--", p })).Item2
-                            : await DiffTextsAsync(snapshot.Git, repo, p, "", a.Text ?? "");
+                            ? (await RunAsync(snapshot.Git, repo, new[] { "diff", "--no-color", "--no-ext-diff", "-U3", "HEAD", "--", p })).Out
+                            : await DiffTextsAsync(snapshot.Git, repo, p, "", now.Text ?? "");
                     string body = text.Trim();
                     if (body.Length > MaxDiffPerFile)
                         body = body[..MaxDiffPerFile] + "\n[… the rest of this file's diff is left out for length …]";
                     if (spent + body.Length > MaxDiffPerTurn) body = "[diff left out: the turn's changes are longer than a review is sent]";
                     spent += body.Length;
                     string rel = Path.GetRelativePath(snapshot.Folder, full);
-                    out_.Add(new FileChange(rel.StartsWith("..", StringComparison.Ordinal) ? p : rel, kind, body));
-                    record[^1] = record[^1] with { Shown = out_[^1].Path };
+                    changes.Add(new FileChange(rel.StartsWith("..", StringComparison.Ordinal) ? p : rel, kind, body));
+                    record[^1] = record[^1] with { Shown = changes[^1].Path };
                 }
             }
         }
         snapshot.Record = new TurnRecord(snapshot.Git, record);
-        return out_;
+        return changes;
     }
 
     /// <summary>Options given to every git call: literal paths, no optional locks, no file system
@@ -127,7 +127,7 @@ public static class TurnChanges
     {
         var (code, o, _) = await RunAsync(git, repo, new[] { "status", "--porcelain=v1", "-z", "--untracked-files=all" });
         if (code != 0) return null;
-        var fName = new List<string>();
+        var paths = new List<string>();
         string[] f = o.Split('\0');
         for (int i = 0; i < f.Length; i++)
         {
@@ -140,12 +140,12 @@ public static class TurnChanges
             if (e.Length >= 4 && e[0] is 'R' or 'C' || e.Length >= 4 && e[1] is 'R' or 'C')
             {
                 string? old = i + 1 < f.Length ? f[++i] : null;
-                if (old is { Length: > 0 } && CliRunner.Inside(Path.Combine(repo, old), folder)) fName.Add(old);
+                if (old is { Length: > 0 } && CliRunner.Inside(Path.Combine(repo, old), folder)) paths.Add(old);
             }
             // Only the first three chars are the status letters (and a space), so any non-ASCII chars later are unaffected.
-            if (CliRunner.Inside(Path.Combine(repo, e[3..]), folder)) fName.Add(e[3..]);
+            if (CliRunner.Inside(Path.Combine(repo, e[3..]), folder)) paths.Add(e[3..]);
         }
-        return fName;
+        return paths;
     }
 
     private static Before Read(string path)
@@ -182,7 +182,7 @@ public static class TurnChanges
             // changed first line.
             await File.WriteAllTextAsync(a, before, new System.Text.UTF8Encoding(false));
             await File.WriteAllTextAsync(b, after, new System.Text.UTF8Encoding(false));
-            string o = (await RunAsync(git, repo, new[] { "diff", "--no-index", "--no-color", "--no-ext-diff", "-U3", "--", a, b })).Item2;
+            string o = (await RunAsync(git, repo, new[] { "diff", "--no-index", "--no-color", "--no-ext-diff", "-U3", "--", a, b })).Out;
             string unix = path.Replace('\\', '/');
             // The temporary file names are replaced by the real path so the diff reads as if it
             // came from the repository; an empty side becomes /dev/null, as in git's own added and
@@ -204,7 +204,6 @@ public static class TurnChanges
 
     internal static async Task<(int Code, string Out, string Err)> RunAsync(string git, string repo, IEnumerable<string> args)
     {
-        var r = await CliRunner.RunAsync(git, Always.Concat(args), "", repo, CancellationToken.None);
-        return (r.Code, r.Out, r.Err);
+        return await CliRunner.RunAsync(git, Always.Concat(args), "", repo, CancellationToken.None);
     }
 }

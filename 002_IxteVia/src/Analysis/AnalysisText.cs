@@ -78,9 +78,9 @@ public static class AnalysisText
 
         // Usage can be absent entirely; individual token counts can also be null and then print as
         // "?".
-        sb.AppendLine(r.Usage is not { } u2 ? "Used: not reported by the analyzer's tool"
-            : $"Used: {Num(u2.Input)} tokens in, {Num(u2.Output)} out" +
-              (u2.CostUsd is { } cost ? $", ${cost:0.####} at list price (a subscription isn't charged this)" : ""));
+        sb.AppendLine(r.Usage is not { } usage ? "Used: not reported by the analyzer's tool"
+            : $"Used: {Num(usage.Input)} tokens in, {Num(usage.Output)} out" +
+              (usage.CostUsd is { } cost ? $", ${cost:0.####} at list price (a subscription isn't charged this)" : ""));
         // Each section ends with a blank line, so the trailing one is trimmed.
         return sb.ToString().TrimEnd();
     }

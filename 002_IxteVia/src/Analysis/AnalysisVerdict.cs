@@ -113,17 +113,17 @@ public sealed class AnalysisVerdict
                     };
 
                     if (p.TryGetProperty("providers", out var stances) && stances.ValueKind == JsonValueKind.Array)
-                        foreach (var s2 in stances.EnumerateArray())
+                        foreach (var stance in stances.EnumerateArray())
                         {
-                            var provider = Str(s2, "provider");
+                            var provider = Str(stance, "provider");
                             // Stances without a provider are dropped, so a point can end up with
                             // no stances.
                             if (provider.Length == 0) continue;
                             cp.Stances.Add(new PointStance
                             {
                                 Provider = provider,
-                                Stance = Pick(Str(s2, "stance"), "silent", "agrees", "differs", "silent"),
-                                Note = Str(s2, "note")
+                                Stance = Pick(Str(stance, "stance"), "silent", "agrees", "differs", "silent"),
+                                Note = Str(stance, "note")
                             });
                         }
 
