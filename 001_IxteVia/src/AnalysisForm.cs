@@ -120,7 +120,7 @@ internal sealed class AnalysisForm : Form
             // The analyzer is chosen in this order: first an agent that gave no answer here, so it
             // doesn't judge its own answers; then a ClaudeCodeConnector agent; then the first
             // agent. With no usable agent nothing is selected, and ShowPlan disables Run.
-            HashSet<string> speakers = symposium.Messages.Where(m => m.Kind is MessageKind.Answer).Select(m => m.Speaker).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> speakers = symposium.Messages.Where(m => m.Kind is MessageKind.Agent).Select(m => m.Speaker).ToHashSet(StringComparer.OrdinalIgnoreCase);
             Choice? unused = _judge.Items.Cast<Choice>().FirstOrDefault(c => !speakers.Contains(((Agent)c.Value).Name));
             _judge.SelectedItem = unused ?? _judge.Items.Cast<Choice>().FirstOrDefault(c => ((Agent)c.Value).Connector is ClaudeCodeConnector) ?? (_judge.Items.Count > 0 ? _judge.Items[0] : null);
         }

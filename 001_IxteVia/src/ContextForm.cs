@@ -526,7 +526,7 @@ sealed class ContextForm : Form
             Text = $"{proposal.From} · {proposal.At:MMM d, h:mm tt}",
             AutoSize = true,
             Font = bold,
-            ForeColor = _p.For(proposal.From, MessageKind.Assistant)
+            ForeColor = _p.For(proposal.From, MessageKind.Agent)
         });
         // Starts at a fixed height; the page's resize then gives each box its share.
         var text = new TextBox

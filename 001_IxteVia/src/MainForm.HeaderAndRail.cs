@@ -37,7 +37,7 @@ sealed partial class MainForm : Form
                 ClosePage();
                 _approvalTitle.Text = !request.InFolder ? $"{agent.Name} wants to {request.Action}:"
                     : $"{agent.Name} wants to {request.Action} in {_symposium.Folder}:";
-                _approvalTitle.ForeColor = _p.For(agent.Name, MessageKind.Ai);
+                _approvalTitle.ForeColor = _p.For(agent.Name, MessageKind.Agent);
                 // CRLF is folded to LF first so that every line break becomes exactly one
                 // Environment.NewLine. "a\r\nb" becomes "a\nb" and then "a\r\nb". Replacing LF
                 // alone would turn it into "a\r\r\nb".
@@ -149,12 +149,12 @@ sealed partial class MainForm : Form
         _header.Render(new HeaderState(
             Path.GetFileNameWithoutExtension(_transcriptFile),
             _symposium.Agents.Where(a => a != referee).Select(a => new RoomChip(
-                a.Name, _p.For(a.Name, MessageKind.Ai), a.Enabled,
+                a.Name, _p.For(a.Name, MessageKind.Agent), a.Enabled,
                 a.Connector.Problem ?? (a.SignedOut ? a.Name + " needs you to sign in again: send it a message and QuaveRio offers the sign-in." : null),
                 a == _speaking,
                 a.Connector is GeminiConnector g ? Content.Current.GeminiName(g.Model) : ApiModelName(a))).ToList(),
             referee is null || _shown != "main" ? null : new RoomChip(
-                referee.Name, _p.For(referee.Name, MessageKind.Ai),
+                referee.Name, _p.For(referee.Name, MessageKind.Agent),
                 !_busy, null, false, (_refereeUpdating || referee == _speaking)
                     ? "updating the board" : "the board"),
             !_busy, ShortFolder(_symposium.Folder, 32),
@@ -173,7 +173,7 @@ sealed partial class MainForm : Form
         // AI the shown room doesn't hold.
         _mentions.Render(_symposium.Agents.Where(a => a != _symposium.Referee
                 && a.Connector.Problem == null && _symposium.Rooms.Holds(_shown, a.Name)).Select(a =>
-            new RoomChip(a.Name, _p.For(a.Name, MessageKind.Ai), a.Enabled, null, false, null)).ToList(), _leftOut,
+            new RoomChip(a.Name, _p.For(a.Name, MessageKind.Agent), a.Enabled, null, false, null)).ToList(), _leftOut,
             $"Each AI is sent the newest {_symposium.MaxTranscriptChars:N0} characters of the "
             + "discussion. The standing context (Context) is always sent in full.");
     }

@@ -576,7 +576,7 @@ internal sealed partial class MainForm : Form
     {
         // A discussion that hasn't been contributed to shouldn't leave an empty file behind (issue #170): it
         // isn't kept until there's something in it. Notices don't count (issue #200).
-        if (!_symposium.Messages.Any(m => m.Kind == MessageKind.Conversation))
+        if (!_symposium.Messages.Any(m => m.Kind == MessageKind.User))
             return;
         try
         {

@@ -256,7 +256,7 @@ sealed partial class MainForm : Form
             Append(m, true);
             Save();
             ShowLeftOut();
-            if (m.Kind == MessageKind.Steps) ShowSteps();
+            if (m.Kind == MessageKind.Agent) ShowSteps();
         });
         _symposium.AnalysisFinished += _ => OnUi(SaveAnalyses);
         _symposium.EditTurnFinished += (agent, fromUtc) => OnUi(() => TellFileSquirrelAsync(agent, fromUtc));

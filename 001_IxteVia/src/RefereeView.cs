@@ -214,6 +214,6 @@ internal sealed class RefereeView : UserControl
         var fromGuest = guest is null ? Steps.Html(_steps, _person, null) : Steps.Html(_steps.Where(l => !string.Equals(l.For, _person, StringComparison.OrdinalIgnoreCase)).ToList(), _person, guest);
         // The synthesis part appears only when the referee text is non-empty. A name's colour is
         // the palette's Verdict colour for that name, passed as hex.
-        return fromGuest + (_referee.Length > 0 ? RefereeBoardHtml.Build(_board, _referee, _updating, _review, guest, name => Web.Hex(_p.For(name, MessageKind.Verdict))) : "");
+        return fromGuest + (_referee.Length > 0 ? RefereeBoardHtml.Build(_board, _referee, _updating, _review, guest, name => Web.Hex(_p.For(name, MessageKind.Agent))) : "");
     }
 }

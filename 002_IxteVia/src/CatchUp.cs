@@ -57,7 +57,7 @@ public static class CatchUp
                 if (d == null) continue;
                 // Only human and assistant messages are kept; any other kind is not part of what
                 // was said.
-                var mine = d.Messages.Where(m => m.At >= since && m.Kind is MessageKind.Human or MessageKind.Assistant)
+                var mine = d.Messages.Where(m => m.At >= since && m.Kind is MessageKind.User or MessageKind.Agent)
                     .Select(m => new PastMessage(m.At, m.Speaker, m.Text)).ToList();
                 if (mine.Count > 0) items.Add(new CatchUpItem(
                     new PastConversation("ZenrilioAI", Path.GetFileNameWithoutExtension(f), d.Folder ?? "",
@@ -83,11 +83,11 @@ public static class CatchUp
         // Conversations are ranked shortest first, so short ones take only what they need and pass
         // the rest on. For example, with maxChars 1000 and lengths 100, 600 and 900, the shares
         // are 100, then min(600, 900/2)=450, then 450.
-        var whole = lengths.Select((length, index) => (length, index))
+        var ranked = lengths.Select((length, index) => (length, index))
             .OrderBy(x => x.length).Select((x, rank) => (x.index, rank)).ToArray();
         var budget = new int[items.Count];
         var left = maxChars;
-        foreach (var (i, rank) in whole)
+        foreach (var (i, rank) in ranked)
         {
             // items.Count - rank is at least 1 here, so the division never divides by zero.
             budget[i] = Math.Min(lengths[i], left / (items.Count - rank));
@@ -102,22 +102,22 @@ public static class CatchUp
             var kept = new List<string>();
             // This can go negative when the share is smaller than the opener, and then no whole
             // line fits.
-            var left1 = budget[j] - open.Length;
+            var leftHere = budget[j] - open.Length;
             foreach (var m in items[j].Messages.Reverse())
             {
                 var line = Line(m);
-                if (line.Length > left1)
+                if (line.Length > leftHere)
                 {
                     // The newest message is still shown, cut to at least 400 characters, even if
                     // that goes past the share. The total text can therefore exceed maxChars. A
                     // message no longer than that is kept whole, with no mark.
                     if (kept.Count == 0)
-                        kept.Add(line.Length <= Math.Max(left1, 400) ? line
-                            : line[..Math.Max(left1, 400)].TrimEnd() + " […the rest of this message is left out for length]\n\n");
+                        kept.Add(line.Length <= Math.Max(leftHere, 400) ? line
+                            : line[..Math.Max(leftHere, 400)].TrimEnd() + " […the rest of this message is left out for length]\n\n");
                     break;
                 }
                 kept.Add(line);
-                left1 -= line.Length;
+                leftHere -= line.Length;
             }
             if (kept.Count < items[j].Messages.Count)
                 text.Append($"[{items[j].Messages.Count - kept.Count} earlier message(s) from this conversation left out for length]\n\n");

@@ -66,7 +66,7 @@ public static class DecisionRecord
         for (var i = messages.Count - 1; i >= 0; i--)
         {
             var m = messages[i];
-            if (m.Kind is not (MessageKind.Person or MessageKind.Spoke)) continue;
+            if (m.Kind is not (MessageKind.User or MessageKind.Agent)) continue;
             // The number is the index into the full message list, not into the kept lines, so the
             // refs the writer cites can be checked against messages in Parse.
             var line = $"#{i} [{m.At:MMM d HH:mm}] {m.Speaker}: {m.Text}";
@@ -116,7 +116,7 @@ public static class DecisionRecord
                 // A ref survives only if it is an in-range index of a Person or Spoke message, the
                 // same kinds the prompt shows; at most 6 distinct refs are kept per line.
                 return r.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.Number && x.TryGetInt32(out _))
-                        .Select(x => x.GetInt32()).Where(i => i >= 0 && i < messages.Count && messages[i].Kind is MessageKind.Person or MessageKind.Spoke)
+                        .Select(x => x.GetInt32()).Where(i => i >= 0 && i < messages.Count && messages[i].Kind is MessageKind.User or MessageKind.Agent)
                         .Distinct().Take(6).ToList();
             }
 
@@ -134,7 +134,7 @@ public static class DecisionRecord
                 // Refs are already range-checked, so indexing messages is safe here. A decision
                 // counts only when it cites a Person message whose speaker matches the person
                 // case-insensitively; a guest's or an AI's message is not enough.
-                var cited = d.Refs.Any(i => messages[i].Kind == MessageKind.Person && string.Equals(messages[i].Speaker, person, System.StringComparison.OrdinalIgnoreCase));
+                var cited = d.Refs.Any(i => messages[i].Kind == MessageKind.User && string.Equals(messages[i].Speaker, person, System.StringComparison.OrdinalIgnoreCase));
                 // Every decision starts tentative; Final is never set from the model's reply.
                 if (cited) decided.Add(new(d.Text, d.Refs, false));
                 else uncited.Add(d); // a model's suggestion or a guess, put below as agreed
@@ -258,7 +258,7 @@ public static class DecisionRecord
         System.Collections.Generic.IReadOnlyList<RecordDecision> decisions, string discussion)
     {
         if (decisions.Count == 0) return; // no row for nothing: the point of the log is to be scanned
-        var rows = decisions.Select(d => $"| {when:d MMM yyyy} | {Row(d.Text)} | {(d.Final ? "Agreed" : "**Tentative**")} (ZenrilioAI: {Row(discussion)}) |").ToList();
+        var rows = decisions.Select(d => $"| {when:d MMM yyyy} | {Cell(d.Text)} | {(d.Final ? "Agreed" : "**Tentative**")} (ZenrilioAI: {Cell(discussion)}) |").ToList();
         var existing = System.IO.File.Exists(logFile) ? System.IO.File.ReadAllText(logFile) : "";
         // The whole file is rewritten, so the ending it already uses is kept rather than mixing
         // endings.
@@ -289,6 +289,6 @@ public static class DecisionRecord
     }
 
     // One table cell: on one line, with its pipes escaped.
-    internal static string Row(string s) =>
+    internal static string Cell(string s) =>
         s.Replace("\r", " ").Replace("\n", " ").Replace("|", "\\|").Trim();
 }

@@ -15,10 +15,10 @@ public static class Referee
     /// <summary>The prompt. <paramref name="previous"/> is the board from the last time this discussion was boarded, or null at the first.</summary>
     public static string Prompt(string referee, string person, IReadOnlyList<string> guests, IReadOnlyList<string> debaters, IReadOnlyList<ChatMessage> messages, RefereeBoard? previous)
     {
-        string pair = string.Join(" and ", guests.Prepend(person));
+        string people = string.Join(" and ", guests.Prepend(person));
         var sb = new StringBuilder();
         sb.AppendLine(
-            $"You are {referee}, the referee of a discussion between {pair} and the AIs {string.Join(", ", debaters)}. "
+            $"You are {referee}, the referee of a discussion between {people} and the AIs {string.Join(", ", debaters)}. "
             + "You don't take part: you never give your own opinion, never take sides, and never add facts of your own.");
         sb.AppendLine(
             $"Your job is a board that lets {person} keep up with a fast discussion at a glance: what's being decided now, where each AI stands, "
@@ -42,7 +42,7 @@ public static class Referee
             sb.AppendLine(new JsonObject
             {
                 ["on_the_table"] = previous.OnTheTable,
-                ["positions"] = new JsonArray(previous.Positions.Select(p => (JsonNode)new JsonObject { ["who"] = p.Who, ["text"] = p.Text }).ToArray()),
+                ["positions"] = new JsonArray(previous.Positions.Select(p => new JsonObject { ["who"] = p.Who, ["text"] = p.Text }).ToArray()),
                 ["agreed"] = ZenrilioJson.Strings(previous.Agreed.Select(l => l.Text)),
                 ["disputed"] = ZenrilioJson.Strings(previous.Disputed.Select(l => l.Text)),
                 ["waiting"] = ZenrilioJson.Strings(previous.Waiting.Select(w => w.Question)),
@@ -59,7 +59,7 @@ public static class Referee
             // Only Person and Ai messages are shown to the referee. Refs in Parse accept only
             // these kinds, so a cited number must point at a message that was actually in the
             // prompt's material.
-            if (m.Kind is not (MessageKind.Person or MessageKind.Ai)) continue;
+            if (m.Kind is not (MessageKind.User or MessageKind.Agent)) continue;
             // #i is the index into the full messages list, not the position among kept messages.
             // Skipped kinds leave gaps in the numbering, and Parse checks cited refs against this
             // same list.
@@ -130,7 +130,7 @@ public static class Referee
                 e.TryGetProperty("refs", out var r) && r.ValueKind == JsonValueKind.Array
                     ? r.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out _)).Select(x => x.GetInt32())
                         .Where(i => i >= 0 && i < messages.Count && messages[i].Kind
-                            is MessageKind.Person or MessageKind.Ai).Distinct().Take(6).ToList()
+                            is MessageKind.User or MessageKind.Agent).Distinct().Take(6).ToList()
                     : Array.Empty<int>();
 
             List<BoardLine> Lines(string name) =>

@@ -79,8 +79,8 @@ public class ReplyParsingTests
     static readonly DateTime At = new(2026, 1, 5, 10, 0, 0);
     static readonly IReadOnlyList<ChatMessage> Talk =
     [
-        new(At, "Ann", "Let's use Postgres.", MessageKind.Person),
-        new(At, "Claude", "I'd suggest SQLite.", MessageKind.Ai),
+        new(At, "Ann", "Let's use Postgres.", MessageKind.User),
+        new(At, "Claude", "I'd suggest SQLite.", MessageKind.Agent),
         new(At, "ZenrilioAI", "Claude changed 1 file this turn: a.cs.", MessageKind.System),
     ];
 
@@ -168,9 +168,9 @@ public class ReplyParsingTests
         const string again = "Again:\n```steps\n{\"list\":\"setup\",\"for\":\"Bo\",\"steps\":[{\"do\":\"Open the settings page\"},{\"do\":\"Paste the key\",\"copy\":\"abc\"}]}\n```\n```steps\n{broken\n```";
         var messages = new List<ChatMessage>
         {
-            new(At, "Ann", "How?", MessageKind.Person),
-            new(At, "Claude", first, MessageKind.Ai),
-            new(At.AddMinutes(1), "Claude", again, MessageKind.Ai),
+            new(At, "Ann", "How?", MessageKind.User),
+            new(At, "Claude", first, MessageKind.Agent),
+            new(At.AddMinutes(1), "Claude", again, MessageKind.Agent),
         };
         var state = new StepState();
         state.Done.Add(Steps.Key("Setup", "Open the settings page now"));

@@ -56,9 +56,9 @@ public sealed class SupportTests : IDisposable
         System.Drawing.Color claude = p.For("Claude", MessageKind.Agent), codex = p.For("Codex", MessageKind.Agent),
               gemini = p.For("Gemini", MessageKind.Agent), grok = p.For("Grok", MessageKind.Agent);
         Assert.Equal(4, new[] { claude, codex, gemini, grok }.Distinct().Count());
-        Assert.Equal(grok, p.For("Grok", MessageKind.Verdict));
+        Assert.Equal(grok, p.For("Grok", MessageKind.Agent));
         Assert.Equal(p.Accent, p.For("Ada", MessageKind.User));
-        Assert.Equal(p.Accent, p.For("Ada", MessageKind.Verdict));
+        Assert.Equal(p.Accent, p.For("Ada", MessageKind.Agent));
         Assert.Equal(p.Muted, p.For("Claude", MessageKind.System));
         Assert.Equal(p.Error, p.For("Gemini", MessageKind.Error));
         Assert.Contains("--claude:" + Web.Hex(claude), Web.Page(p, "", "", ""));
