@@ -1,6 +1,6 @@
 namespace IxteVia;
 
-/// <summary>Cache of an executable's handoff kit. Finds once on creation, then only verifies the files still exist, and rescans when they go missing; a scan that found nothing is not repeated for 30 seconds.</summary>
+/// <summary>Cache of an executable's files. Finds once on creation, then only verifies the files still exist, and rescans when they go missing; a scan that found nothing is not repeated for 30 seconds.</summary>
 public sealed class ToolPath(Func<string[]> find)
 {
     string[]? _files = find();

@@ -19,7 +19,7 @@ public sealed class GuestHost : IAsyncDisposable
     private const int MaxMessage = 20_000;
     private const int MaxHead = 16_384;
     private const int MaxBody = 256 * 1024;
-    private const long MaxUpload = 10 * 1024 * 1024;
+    private const long MaxUpload = Attachments.MaxGuestBytes;
 
     private readonly TcpListener _listener;
     private readonly Task _accepting;

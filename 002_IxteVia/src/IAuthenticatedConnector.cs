@@ -1,8 +1,3 @@
-using System.IO.Pipelines;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace IxteVia;
 
 /// <summary>

@@ -1,7 +1,5 @@
 namespace IxteVia;
 
-using System.Text.Json;
-
 /// <summary>A picture on disk: its bytes, and what it is called.</summary>
 /// <remarks>Paths keep the directory the person gave rather than being reduced to a name, so two
 /// screenshots both called <c>image.png</c> stay distinguishable.</remarks>

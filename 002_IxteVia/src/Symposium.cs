@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -881,7 +880,7 @@ public sealed partial class Symposium
             var projects = Directory.GetDirectories(folder).Where(d => Directory.Exists(Path.Combine(d, ".git"))).Select(Path.GetFileName).ToList();
             // One project alone is reported as none, so only folders holding at least two
             // repositories count.
-            return projects.Count > 1 ? (IReadOnlyList<string>)projects! : Array.Empty<string>();
+            return projects.Count > 1 ? projects : Array.Empty<string>();
         }
         catch (Exception) { return Array.Empty<string>(); }
     }
