@@ -260,12 +260,11 @@ internal sealed partial class MainForm : Form
     // Why the commit button can't be used right now, if it can't.
     private void ShowCommitButton()
     {
-        string? why = _symposium.Editors.Count == 0
+        _commitWhy = _symposium.Editors.Count == 0
             ? "Choose an Editor first: commits are only made while one is chosen."
             : _busy || _symposium.Busy ? "Wait until the AIs have finished (or Stop them)."
             : Git.Repositories(_symposium.Folder).Count == 0
                 ? "This folder isn't in a git repository and holds none." : null;
-        _commitWhy = why;
         ShowRail();
     }
 

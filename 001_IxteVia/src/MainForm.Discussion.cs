@@ -158,7 +158,7 @@ internal sealed partial class MainForm : Form
         // characters, long".
         var instructions = context is null || context.Text.Length == 0
             ? "This folder has no standing context yet: Context, in the rail, adds one."
-            : $"Each AI is sent this folder's standing context once a discussion, and again when it changes: {context.Text.Length:N0} characters" + (context.Text.Length > 6000 ? ", <span class=\"warn\">long</span>" : "") + ".";
+            : $"Each AI is sent this folder's standing context once a discussion, and again when it changes: {context.Text.Length:N0} characters" + (context.Text.Length > ContextForm.LongContext ? ", <span class=\"warn\">long</span>" : "") + ".";
 
         if (_symposium.DiscussionContext is { Text.Length: > 0 } discussion)
         {

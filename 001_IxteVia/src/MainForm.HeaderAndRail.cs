@@ -91,8 +91,8 @@ sealed partial class MainForm : Form
         // The rail is 224 logical pixels wide when the window is at least 1100 logical pixels
         // wide, and 60 otherwise. At 150% scaling, that means 336 or 90 device pixels, with the
         // switch at 1650.
-        int widths = LogicalToDeviceUnits(ClientSize.Width >= LogicalToDeviceUnits(1100) ? 224 : 60);
-        if (_rail.Width != widths) _rail.Width = widths;
+        int width = LogicalToDeviceUnits(ClientSize.Width >= LogicalToDeviceUnits(1100) ? 224 : 60);
+        if (_rail.Width != width) _rail.Width = width;
     }
 
     void ShowHeader()
@@ -191,14 +191,14 @@ sealed partial class MainForm : Form
         int pending = _symposium.Context?.Pending.Count ?? 0;
         // This is true when the context is longer than 6000 characters. It drives the "long" badge
         // and the warning in the tip.
-        bool changed = (_symposium.Context?.Text.Length ?? 0) > 6000;
+        bool longContext = (_symposium.Context?.Text.Length ?? 0) > ContextForm.LongContext;
         RailItem newItem = new("new", "New discussion",
             Tip("Start a fresh discussion in this folder. The one you're in is already saved.", idle),
             "Start fresh; this one is saved", idle);
         // This is false when there is no last review or no turn, and false once that turn has been
         // undone. Undo is enabled only while it is true and the AIs are idle.
-        bool editable = _symposium.LastReview?.Turn is { Undone: false };
-        List<(string, IReadOnlyList<RailItem>)> ghosts =
+        bool undoable = _symposium.LastReview?.Turn is { Undone: false };
+        List<(string, IReadOnlyList<RailItem>)> groups =
             [ ("Discussions", new RailItem[]
               { new("open", "Open…", Tip("Carry on a saved discussion: its messages come back, the AIs "
                     + "see them again, and it keeps saving to the same file.", idle),
@@ -233,10 +233,10 @@ sealed partial class MainForm : Form
                     "This folder's standing context: a short note each AI is sent in full at the start of "
                     + "every discussion in this folder, and again when it changes. The AIs' suggestions for "
                     + "it wait here for you. This discussion can also have a note of its own, sent only here."
-                    + (changed ? $"\n\nIt's long ({_symposium.Context!.Text.Length:N0} characters): every AI "
+                    + (longContext ? $"\n\nIt's long ({_symposium.Context!.Text.Length:N0} characters): every AI "
                         + "reads all of it in every discussion." : ""),
                     "The note every AI is sent in every discussion", true,
-                    pending > 0 ? pending + " to review" : changed ? "long" : null, Kind: "warn"),
+                    pending > 0 ? pending + " to review" : longContext ? "long" : null, Kind: "warn"),
                 new("record", "Decision record…", Tip(
                     "Write this discussion's decision record: what you decided (each citing your own message), "
                     + "what the AIs agreed and disputed, what's open, and the files changed. The referee drafts "
@@ -257,8 +257,8 @@ sealed partial class MainForm : Form
                     "Put the files the editor changed in its last turn back as they were just before it "
                     + "(files it added go to the Recycle Bin). You see the list first, with any file changed "
                     + "since. Works in git projects."
-                    + (editable ? "" : "\n\nNothing to undo yet: no editor turn has changed files in this discussion."), idle),
-                    "Put back what the editor changed", idle && editable),
+                    + (undoable ? "" : "\n\nNothing to undo yet: no editor turn has changed files in this discussion."), idle),
+                    "Put back what the editor changed", idle && undoable),
                 new("bringin", "Bring in…", Tip(
                     "Bring in an earlier conversation (Claude Code or Codex on this PC, or a ChatGPT or "
                     + "Claude export): an AI sums it up, and the "
@@ -274,8 +274,8 @@ sealed partial class MainForm : Form
                 { "log", "catchup", "checks", "record", "bringin", "analysis" };
             // The groups are tuples in a list, so each one is rebuilt and stored back rather than
             // changed in place.
-            for (int g = 0; g < ghosts.Count; g++)
-                ghosts[g] = (ghosts[g].Item1, ghosts[g].Item2.Select(i => asksAIs.Contains(i.Act)
+            for (int g = 0; g < groups.Count; g++)
+                groups[g] = (groups[g].Item1, groups[g].Item2.Select(i => asksAIs.Contains(i.Act)
                     ? i with { Enabled = false, Tip = i.Tip + "\n\n" + why } : i).ToList());
         }
         // The badge appears only when a newer version exists. The last argument marks the item as
@@ -285,24 +285,24 @@ sealed partial class MainForm : Form
             + "and where things are saved.",
             "What you rarely change", true,
             Content.Current.NewerVersion(AppVersion) ? "update" : null, "accent", _page.Showing == "settings");
-        _rail.Render(ghosts, newItem, settings, _help);
+        _rail.Render(groups, newItem, settings, _help);
     }
 
     void HeaderClicked(string act, Rectangle at)
     {
         // Menus open 2 logical pixels below the clicked header area.
-        var at2 = new Point(at.Left, at.Bottom + LogicalToDeviceUnits(2));
+        var below = new Point(at.Left, at.Bottom + LogicalToDeviceUnits(2));
         switch (act)
         {
             case "rename": RenameDiscussion(); break;
             case "folder": ChooseFolder(); break;
-            case "access": ShowMenu(_header, at2, AccessMenu()); break;
+            case "access": ShowMenu(_header, below, AccessMenu()); break;
             // While busy, this case doesn't match. "referee" then falls to default, matches
             // neither prefix, and the click is ignored.
-            case "referee" when !_busy: ShowMenu(_header, at2, RefereeMenu()); break;
-            case "discussion": ShowMenu(_header, at2, DiscussionMenu()); break;
+            case "referee" when !_busy: ShowMenu(_header, below, RefereeMenu()); break;
+            case "discussion": ShowMenu(_header, below, DiscussionMenu()); break;
             case "invite": OpenShare(); break;
-            case "rooms": ShowMenu(_header, at2, RoomsMenu()); break;
+            case "rooms": ShowMenu(_header, below, RoomsMenu()); break;
             case "help":
                 // The first click turns help mode off if it is on. Otherwise, help opens the about
                 // page, or closes it if it is already showing.
@@ -316,11 +316,11 @@ sealed partial class MainForm : Form
                 if (act.StartsWith("agent:", StringComparison.Ordinal)) ToggleAgent(act[6..]);
                 else if (act.StartsWith("model:", StringComparison.Ordinal)
                     && _symposium.Agents.FirstOrDefault(a => a.Name == act[6..])?.Connector is GeminiConnector g)
-                    ShowMenu(_header, at2, GeminiMenu(g));
+                    ShowMenu(_header, below, GeminiMenu(g));
                 else if (act.StartsWith("model:", StringComparison.Ordinal)
-                    && _symposium.Agents.FirstOrDefault(a => a.Name == act[6..]) is Agent api
-                    && api.Connector is ApiConnector ai)
-                    ShowMenu(_header, at2, ApiModelMenu(api, ai));
+                    && _symposium.Agents.FirstOrDefault(a => a.Name == act[6..]) is Agent agent
+                    && agent.Connector is ApiConnector api)
+                    ShowMenu(_header, below, ApiModelMenu(agent, api));
                 break;
         }
     }

@@ -28,7 +28,7 @@ sealed partial class MainForm : Form
         // Web links go to the shell as AbsoluteUri, the parsed and normalised form. Log pages and
         // records are passed as written, since they were already matched against known folders.
         try { Process.Start(new ProcessStartInfo(web ? uri!.AbsoluteUri : link) { UseShellExecute = true }); }
-        catch (Exception ex) { _ = ex; /* nothing to open the page; don't crash over a link */ }
+        catch (Exception) { /* nothing to open the page; don't crash over a link */ }
     }
 
     /// <summary>Whether a link from the chat is a record QuaveRio kept: a .md file in one of the folders the
@@ -52,7 +52,7 @@ sealed partial class MainForm : Form
                 .Any(f => string.Equals(folder, Path.TrimEndingDirectorySeparator(Path.GetFullPath(f)),
                     StringComparison.OrdinalIgnoreCase));
         }
-        catch (Exception ex) { _ = ex; return false; }
+        catch (Exception) { return false; }
     }
 
     /// <summary>Open a folder from Preferences. If it isn't there yet (the Plans folder before a Plan exists), make
@@ -64,7 +64,7 @@ sealed partial class MainForm : Form
             if (Directory.Exists(path)) Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             else { Directory.CreateDirectory(path); Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
         }
-        catch (Exception ex) { _ = ex; }
+        catch (Exception) { }
     }
 
     /// <summary>Point FileSquirrelAI at the turn that just ended, or explain itself once if it isn't here. FileSquirrelAI

@@ -598,8 +598,8 @@ internal sealed partial class MainForm
             case "change:decisions":
                 // Decision folders are kept per project, for the folder that is open.
                 if (PickFolder("Where decision records for " + ShortFolder(_symposium.Folder, 32) +
-                               " are saved", DecisionFolder(_symposium.Folder)) is { } dec)
-                    Settings.SetForFolder(_settings.DecisionFolders, _symposium.Folder, dec);
+                               " are saved", DecisionFolder(_symposium.Folder)) is { } folder)
+                    Settings.SetForFolder(_settings.DecisionFolders, _symposium.Folder, folder);
                 else return;
                 break;
             default:

@@ -131,7 +131,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>Rebuilds the HTML page that sits next to a log -- the daily log's or the decisions' --
     /// after being asked about the script (a script runs with the person's own permissions, outside anyone's sandbox), and
-    /// remembered only once EXACTLY the one that was agreed to (#167).</summary>
+    /// remembered only once EXACTLY the one that was agreed to.</summary>
     private async Task RebuildPageAsync(string folder, string file, string what)
     {
         string? generator = LogPages.Generator(folder);
@@ -262,7 +262,7 @@ internal sealed partial class MainForm : Form
         }
 
         // As suggestions for the standing context, for the person to approve there -- nothing added
-        // silently (#77).
+        // silently.
         if (form.AddToContext && chosen.Count > 0)
         {
             try
@@ -352,8 +352,8 @@ internal sealed partial class MainForm : Form
     }
 
     // Rooms are written alongside the transcript rather than inside it: the transcript is a place for
-    // reading and carries the title, the folder and the date in an unobtrusive first line (issues #23,
-    // #27), so machine state added to it by appending is something a person would have to know to ignore.
+    // reading and carries the title, the folder and the date in an unobtrusive first line,
+    // so machine state added to it by appending is something a person would have to know to ignore.
     private static string RoomsFile(string transcript)
         => RoomStore.FileFor(Path.Combine(AppInfo.Data, "rooms"), Path.GetFileNameWithoutExtension(transcript));
 
@@ -571,11 +571,11 @@ internal sealed partial class MainForm : Form
         return file;
     }
 
-    // What's said here should still be there, whenever someone comes back to it later (#23).
+    // What's said here should still be there, whenever someone comes back to it later.
     private void Save()
     {
-        // A discussion that hasn't been contributed to shouldn't leave an empty file behind (issue #170): it
-        // isn't kept until there's something in it. Notices don't count (issue #200).
+        // A discussion that hasn't been contributed to shouldn't leave an empty file behind: it
+        // isn't kept until there's something in it. Notices don't count.
         if (!_symposium.Messages.Any(m => m.Kind == MessageKind.User))
             return;
         try
@@ -583,7 +583,7 @@ internal sealed partial class MainForm : Form
             Directory.CreateDirectory(Settings.TranscriptFolder);
             File.WriteAllText(_transcriptFile, _symposium.ToMarkdown());
             // An ordinary discussion has none of these, so where nothing has ever been written here there's
-            // nothing to remember either -- and the folder stays free of empty ones (#166).
+            // nothing to remember either -- and the folder stays free of empty ones.
             if (_symposium.Rooms.All(_symposium.Agents.Select(a => a.Name)).Count > 1
                 || File.Exists(RoomsFile(_transcriptFile)))
                 RoomStore.Save(RoomsFile(_transcriptFile), _symposium.SaveRooms());
@@ -610,10 +610,10 @@ internal sealed partial class MainForm : Form
 
     // A long folder name doesn't fit, and what doesn't fit is cut off rather than wrapped (single
     // line, for the return it gives the rest of the window), so that part of it used to go with no
-    // way to read it (issue #45). Show as much of the front as fits; the whole path is in the tip.
-    private static string ShortFolder(string path, int room = 32)
+    // way to read it. Show as much of the front as fits; the whole path is in the tip.
+    private static string ShortFolder(string path, int maxLength = 32)
     {
-        if (path.Length <= room) return path;
+        if (path.Length <= maxLength) return path;
         string[] parts = path.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
         // Up to the first two parts are kept at the front. For example, a path with parts C,
         // Users, x, Projects, App that is too long is tried as C\Users\…\x\Projects\App, then
@@ -622,7 +622,7 @@ internal sealed partial class MainForm : Form
         for (int tail = parts.Length > 2 ? 2 : 1; tail < parts.Length; tail++)
         {
             string shown = head + "…\\" + string.Join("\\", parts.Skip(tail));
-            if (shown.Length <= room) return shown;
+            if (shown.Length <= maxLength) return shown;
         }
         // When even the last part with the head is too long, only the last part is shown after the
         // ellipsis, and it may still be longer than the room allowed.

@@ -19,7 +19,7 @@ sealed partial class MainForm : Form
     private readonly Reminders _reminders = new(Settings.RemindersFile);
     private readonly Checks _checks = new(Settings.ChecksFile);
     private readonly Queue<string> _checkQueue = new();
-    private readonly Queue<(string name, string path)> _guestQueue = new();
+    private readonly Queue<(string name, string text)> _guestQueue = new();
     private readonly SemaphoreSlim _oneUpload = new(1, 1);
     private readonly System.Windows.Forms.Timer _reminderClock = new() { Interval = 30_000 };
     private string _leftOut = "";

@@ -76,18 +76,17 @@ internal sealed partial class MainForm : Form
             warning ??= auth.ClaudeManagedWarning();
         }
         string method = auth.UseApiKey ? "API key (usage billed separately)" : "Subscription sign-in";
-        var rows = new List<SettingRow>
+        return new List<SettingRow>
         {
             new("choice", "Sign-in method", "Subscription sign-in uses your own plan under the vendor's terms; vendors may change what's allowed. API usage is billed separately. ZenrilioAI never switches billing automatically.", "auth:" + name, method, false, Enabled: !AuthenticationBusy, Tip: AuthenticationBusy ? "Wait until the AIs have finished (or Stop them)." : null),
-            // 2.2.0: adding or replacing the key is an explicit per-row action, never tied
+            // Adding or replacing the key is an explicit per-row action, never tied
             // to switching the sign-in method or to opening this page for viewing.
             new("button", name + "'s API key", "Your own key, kept encrypted for your Windows account on this PC. Saving a key doesn't switch the sign-in method or send a test request.", "auth:" + name + ":key", auth.Key is null ? "Not added" : "Saved in ZenrilioAI", Action: auth.Key is null ? "Add key…" : "Replace key…", Enabled: !AuthenticationBusy),
             new("note", "Current connection", warning ?? "Uses the installed CLI. Your vendor bills your own account; ZenrilioAI does not supply AI usage.", Warn: warning is not null)
         };
-        return rows;
     }
 
-    // 2.2.0: edit one AI's sign-in for the next message.
+    // Edit one AI's sign-in for the next message.
     void AuthenticationClicked(string action, Point under)
     {
         if (AuthenticationBusy) return;
