@@ -113,7 +113,7 @@ public static class DecisionRecord
             System.Collections.Generic.IReadOnlyList<int> Refs(System.Text.Json.JsonElement e)
             {
                 if (!e.TryGetProperty("refs", out var r) || r.ValueKind != System.Text.Json.JsonValueKind.Array) return System.Array.Empty<int>();
-                // A ref survives only if it is an in-range index of a Person or Spoke message, the
+                // A ref survives only if it is an in-range index of a User or Agent message, the
                 // same kinds the prompt shows; at most 6 distinct refs are kept per line.
                 return r.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.Number && x.TryGetInt32(out _))
                         .Select(x => x.GetInt32()).Where(i => i >= 0 && i < messages.Count && messages[i].Kind is MessageKind.User or MessageKind.Agent)
