@@ -9,19 +9,19 @@ internal sealed class AnalysisForm : Form
     {
         ComboBox Combo(int width, ComboBoxStyle style = ComboBoxStyle.DropDown)
         {
-            return new ComboBox { DropDownStyle = style, Width = width, FlatStyle = FlatStyle.Flat, BackColor = p.Surface, ForeColor = p.Text, Margin = new(0, 3, 14, 3) };
+            return new ComboBox { DropDownStyle = style, Width = width, FlatStyle = FlatStyle.Flat, BackColor = _p.Surface, ForeColor = _p.Text, Margin = new(0, 3, 14, 3) };
         }
-        Label Caption(string text) => new() { Text = text, AutoSize = true, ForeColor = p.Muted, Margin = new(0, 8, 6, 0) };
+        Label Caption(string text) => new() { Text = text, AutoSize = true, ForeColor = _p.Muted, Margin = new(0, 8, 6, 0) };
 
         _symposium = symposium;
         Text = "Analysis"; Font = new("Segoe UI", 10F);
         ClientSize = new(1_000, 820); MinimumSize = new(720, 560);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = p.Window; ForeColor = p.Text;
+        BackColor = _p.Window; ForeColor = _p.Text;
 
         TableLayoutPanel layout = new() { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new(14, 10, 14, 10) };
         layout.RowStyles.Add(new(SizeType.AutoSize));
-        layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new(960, 0), ForeColor = p.Muted,
+        layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new(960, 0), ForeColor = _p.Muted,
             Text = "An analyzer AI reads this discussion in its own session and gives a verdict. It's shown only here: " +
                    "never added to the discussion, never sent to the other AIs. " +
                    "It runs on your own AI, like any turn." });
@@ -47,14 +47,14 @@ internal sealed class AnalysisForm : Form
         _default = symposium.DefaultAnalysisRooms().ToList();
         _picked.UnionWith(_default);
         _roomsRow = new() { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Margin = new(0, 4, 0, 0) };
-        _roomsHint = new() { AutoSize = true, MaximumSize = new(960, 0), ForeColor = p.WarningText, Margin = new(0, 0, 0, 0), Visible = false };
-        IReadOnlyList<Room> others = symposium.Rooms.All(symposium.Agents.Select(a => a.Name));
+        _roomsHint = new() { AutoSize = true, MaximumSize = new(960, 0), ForeColor = _p.WarningText, Margin = new(0, 0, 0, 0), Visible = false };
+        IReadOnlyList<Room> rooms = symposium.Rooms.All(symposium.Agents.Select(a => a.Name));
         // Pills only appear when there is more than one room to choose between. With one room or
         // none, the row is hidden and the default rooms are used.
-        if (others.Count > 1)
+        if (rooms.Count > 1)
         {
             _roomsRow.Controls.Add(Caption("Reads from"));
-            foreach (Room room in others)
+            foreach (Room room in rooms)
             {
                 CheckBox pill = new()
                 {
@@ -62,8 +62,8 @@ internal sealed class AnalysisForm : Form
                     Checked = _picked.Contains(room.Id), AutoSize = true,
                     FlatStyle = FlatStyle.Flat, Padding = new(8, 1, 8, 1), Margin = new(0, 3, 6, 3), Cursor = Cursors.Hand, Tag = room.Id
                 };
-                pill.FlatAppearance.BorderColor = p.Border;
-                pill.FlatAppearance.CheckedBackColor = p.Accent;
+                pill.FlatAppearance.BorderColor = _p.Border;
+                pill.FlatAppearance.CheckedBackColor = _p.Accent;
                 StylePill(pill, room.Closed);
                 pill.CheckedChanged += (_, _) =>
                 {
@@ -83,7 +83,7 @@ internal sealed class AnalysisForm : Form
         layout.RowStyles.Add(new(SizeType.AutoSize)); layout.Controls.Add(_roomsRow);
         layout.RowStyles.Add(new(SizeType.AutoSize)); layout.Controls.Add(_roomsHint);
 
-        _about = new() { AutoSize = true, MaximumSize = new(960, 0), ForeColor = p.Muted, Margin = new(0, 2, 0, 0) };
+        _about = new() { AutoSize = true, MaximumSize = new(960, 0), ForeColor = _p.Muted, Margin = new(0, 2, 0, 0) };
         layout.RowStyles.Add(new(SizeType.AutoSize)); layout.Controls.Add(_about);
 
         FlowLayoutPanel around = new() { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Margin = new(0, 6, 0, 0) };
@@ -101,7 +101,7 @@ internal sealed class AnalysisForm : Form
         layout.RowStyles.Add(new(SizeType.AutoSize)); layout.Controls.Add(actions);
 
         _result = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
-            MaxLength = 0, BorderStyle = BorderStyle.FixedSingle, BackColor = p.Surface, ForeColor = p.Text,
+            MaxLength = 0, BorderStyle = BorderStyle.FixedSingle, BackColor = _p.Surface, ForeColor = _p.Text,
             Margin = new(0, 8, 0, 0) };
         layout.RowStyles.Add(new(SizeType.Percent, 100)); layout.Controls.Add(_result);
 
@@ -121,8 +121,8 @@ internal sealed class AnalysisForm : Form
             // doesn't judge its own answers; then a ClaudeCodeConnector agent; then the first
             // agent. With no usable agent nothing is selected, and ShowPlan disables Run.
             HashSet<string> speakers = symposium.Messages.Where(m => m.Kind is MessageKind.Agent).Select(m => m.Speaker).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            Choice? unused = _judge.Items.Cast<Choice>().FirstOrDefault(c => !speakers.Contains(((Agent)c.Value).Name));
-            _judge.SelectedItem = unused ?? _judge.Items.Cast<Choice>().FirstOrDefault(c => ((Agent)c.Value).Connector is ClaudeCodeConnector) ?? (_judge.Items.Count > 0 ? _judge.Items[0] : null);
+            Choice? nonAnswerer = _judge.Items.Cast<Choice>().FirstOrDefault(c => !speakers.Contains(((Agent)c.Value).Name));
+            _judge.SelectedItem = nonAnswerer ?? _judge.Items.Cast<Choice>().FirstOrDefault(c => ((Agent)c.Value).Connector is ClaudeCodeConnector) ?? (_judge.Items.Count > 0 ? _judge.Items[0] : null);
         }
 
         _type.SelectedIndexChanged += (_, _) => { _depthTouched = false; ShowPlan(); };
@@ -139,7 +139,7 @@ internal sealed class AnalysisForm : Form
         ShowRoomsHint();
         ShowPlan();
 
-        HandleCreated += (_, _) => p.StyleTitleBar(this);
+        HandleCreated += (_, _) => _p.StyleTitleBar(this);
         // The window can't close during a run. The Close button turns into Stop and cancels the
         // run instead, and closing works again once the finally block has cleared _running.
         FormClosing += (_, e) => { if (_running is not null) e.Cancel = true; };
@@ -150,8 +150,8 @@ internal sealed class AnalysisForm : Form
 
     void StylePill(CheckBox pill, bool closed)
     {
-        pill.BackColor = pill.Checked ? p.Accent : p.Surface;
-        pill.ForeColor = pill.Checked ? Color.White : closed ? p.Muted : p.Text;
+        pill.BackColor = pill.Checked ? _p.Accent : _p.Surface;
+        pill.ForeColor = pill.Checked ? Color.White : closed ? _p.Muted : _p.Text;
     }
 
     // Reading across rooms where the AIs saw each other's answers may show agreement
@@ -182,14 +182,14 @@ internal sealed class AnalysisForm : Form
         if (_judge.SelectedItem is not Choice { Value: Agent judge })
         {
             _plan.Text = "No AI is available to analyze: check that one is installed and signed in.";
-            _plan.ForeColor = p.Muted;
+            _plan.ForeColor = _p.Muted;
             _run.Enabled = false;
             return;
         }
         if (_picked.Count is 0)
         {
             _plan.Text = "Pick at least one room to read.";
-            _plan.ForeColor = p.Muted;
+            _plan.ForeColor = _p.Muted;
             _run.Enabled = false;
             return;
         }
@@ -200,7 +200,7 @@ internal sealed class AnalysisForm : Form
             // the default rooms, it means nothing has been answered yet.
             _plan.Text = PickedRooms is not null ? "Pick rooms with at least two answers to compare."
                                                  : "Nothing to analyse yet: ask something, and analyse once the AIs have answered.";
-            _plan.ForeColor = p.Muted;
+            _plan.ForeColor = _p.Muted;
             _run.Enabled = false;
             return;
         }
@@ -230,17 +230,16 @@ internal sealed class AnalysisForm : Form
             lines.Add($"{judge.Name} also answered here, so it would analyze its own answers too. " +
                       "Hidden names reduce that, but can't remove it. Another analyzer avoids it.");
         _plan.Text = string.Join(Environment.NewLine, lines);
-        _plan.ForeColor = plan.JudgeTookPart ? p.WarningText : p.Text;
+        _plan.ForeColor = plan.JudgeTookPart ? _p.WarningText : _p.Text;
         // Run stays off during a run, even when ShowPlan is called because a setting changed.
         _run.Enabled = _running is null;
     }
 
     void FillEarlier(AnalysisResult? select)
     {
-        IReadOnlyList<AnalysisResult> analyses = _symposium.Analyses;
         _earlier.Items.Clear();
         // The newest analysis comes first in the list.
-        foreach (AnalysisResult analysis in analyses.AsEnumerable().Reverse())
+        foreach (AnalysisResult analysis in _symposium.Analyses.AsEnumerable().Reverse())
             _earlier.Items.Add(new Choice($"{analysis.At:MMM d h:mm tt} · {analysis.Request.Type.Name} · {analysis.Judge}{(analysis.RerunOf is null ? "" : " · rerun")}", analysis));
         _earlier.Enabled = _earlier.Items.Count > 0 && _running is null;
         _again.Enabled = _earlier.Items.Count > 0 && _running is null;
@@ -327,15 +326,15 @@ internal sealed class AnalysisForm : Form
         Button button = new()
         {
             Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat,
-            BackColor = accent ? p.Accent : p.SurfaceAlt, ForeColor = accent ? Color.White : p.Text,
+            BackColor = accent ? _p.Accent : _p.SurfaceAlt, ForeColor = accent ? Color.White : _p.Text,
             Margin = new(3), Padding = new(8, 2, 8, 2), MinimumSize = new(0, 30), Cursor = Cursors.Hand
         };
-        button.FlatAppearance.BorderColor = accent ? p.Accent : p.Border;
+        button.FlatAppearance.BorderColor = accent ? _p.Accent : _p.Border;
         button.Click += (_, _) => click();
         return button;
     }
 
-    readonly Palette p = Palette.Current;
+    readonly Palette _p = Palette.Current;
     readonly Symposium _symposium;
     readonly ComboBox _type, _scope, _judge, _depth, _earlier;
     readonly CheckBox _hide;

@@ -285,14 +285,14 @@ internal sealed partial class ChatView : UserControl
         } + (m.Kind == MessageKind.Agent && Symposium.NothingNew(m.Text) ? " quiet" : "");
         // For an error message this text follows the time in the header, as in "3:05 PM   didn't
         // answer".
-        var soFar = m.Kind == MessageKind.Error ? "   didn't answer" : "";
+        var didntAnswer = m.Kind == MessageKind.Error ? "   didn't answer" : "";
         var share = m.Kind is MessageKind.User or MessageKind.Agent
             ? $"<button class=\"sh\" data-act=\"share:{index}\" title=\"Share this message into another room\">Share into…</button>"
             : "";
         // The speaker name is HTML-encoded, since it is written straight into the markup. data-n
         // carries the index that goTo() looks up.
         return $"<section class=\"msg {role}\" data-n=\"{index}\"><header><b style=\"color:{Web.Hex(_p.For(m.Speaker, m.Kind))}\">" +
-               $"{WebUtility.HtmlEncode(m.Speaker)}</b><span>{m.At:h:mm tt}{soFar}</span>{share}</header>" +
+               $"{WebUtility.HtmlEncode(m.Speaker)}</b><span>{m.At:h:mm tt}{didntAnswer}</span>{share}</header>" +
                $"<div class=\"body\">{Body(m.Kind == MessageKind.Agent ? Steps.ForChat(m.Text, "") : m.Text)}</div>" +
                (changes
                    ? "<div class=\"acts\"><button data-act=\"undo\" title=\"Put these files back as they were before this turn (you see the list first)\">↶ Undo</button>" +

@@ -91,7 +91,7 @@ sealed class ContextForm : Form
         };
         layout.Controls.Add(_about);
 
-        var tabsAndFind = new FlowLayoutPanel
+        var tabs = new FlowLayoutPanel
             { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 6) };
         _noteTab = Tab(own == null ? "Note" : "For every discussion");
         _suggestionsTab = Tab(context.Pending.Count == 0
@@ -99,12 +99,12 @@ sealed class ContextForm : Form
             : $"Suggestions from the AIs · {context.Pending.Count} to review");
         _noteTab.Click += (_, _) => ShowTab(0);
         _suggestionsTab.Click += (_, _) => ShowTab(1);
-        tabsAndFind.Controls.AddRange(new Control[] { _noteTab, _suggestionsTab });
+        tabs.Controls.AddRange(new Control[] { _noteTab, _suggestionsTab });
         if (own != null)
         {
             _ownTab = Tab(own.Text.Length == 0 ? "For this discussion only · empty" : "For this discussion only");
             _ownTab.Click += (_, _) => ShowTab(2);
-            tabsAndFind.Controls.Add(_ownTab);
+            tabs.Controls.Add(_ownTab);
         }
 
         _find = new TextBox
@@ -136,7 +136,7 @@ sealed class ContextForm : Form
         };
         tabBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         tabBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        tabBar.Controls.Add(tabsAndFind, 0, 0);
+        tabBar.Controls.Add(tabs, 0, 0);
         tabBar.Controls.Add(findLine, 1, 0);
         layout.Controls.Add(tabBar);
 
@@ -458,7 +458,7 @@ sealed class ContextForm : Form
                 if (_find.Focused && _find.Text.Length > 0)
                 {
                     _find.Clear();
-                    (_tab == 1 ? (Control)_cardsPanel : Editing).Focus();
+                    (_tab == 1 ? _cardsPanel : Editing).Focus();
                     return true;
                 }
                 break;
@@ -551,13 +551,13 @@ sealed class ContextForm : Form
         {
             // Appended after the existing text rather than tucked in: this is the
             // note that will be sent, so a suggestion reads as a last line.
-            var note = text.Text.Trim();
+            var suggestion = text.Text.Trim();
             // Trailing blank lines are removed before the suggestion is appended, so approving
             // several in a row leaves one line between them; an empty note starts directly with
             // the suggestion.
-            var script = _text.Text.TrimEnd();
-            _text.Text = (script.Length > 0 ? script + Environment.NewLine : "")
-                       + note + Environment.NewLine;
+            var current = _text.Text.TrimEnd();
+            _text.Text = (current.Length > 0 ? current + Environment.NewLine : "")
+                       + suggestion + Environment.NewLine;
             // Ids go into sets, so a proposal is counted only once; its buttons are also disabled
             // after the first decision.
             _approved.Add(proposal.Id);

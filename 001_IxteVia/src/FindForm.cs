@@ -170,7 +170,7 @@ internal sealed class FindForm : Form
             hits = await Task.Run(() => Search.Everywhere(query, name, Settings.TranscriptFolder,
                                                           _symposium.Parse, store, progress, token, log), token);
             _status.Text = hits.Count == 0 ? "Nothing found for " + query + "."
-                : $"{hits.Count}{(hits.Count == 1_000 ? "+" : "")} found in {(DateTime.Now - started).TotalSeconds:0.0} s, "
+                : $"{hits.Count}{(hits.Count == Search.MaxHits ? "+" : "")} found in {(DateTime.Now - started).TotalSeconds:0.0} s, "
                   + "newest first. Double-click one to open its discussion or bring its session in.";
         }
         catch (OperationCanceledException)

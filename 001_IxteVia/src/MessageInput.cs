@@ -11,16 +11,16 @@ internal sealed class MessageInput : UserControl
     /// <summary>
     /// One cap for pictures and files together; the page counts both kinds in the same row.
     /// </summary>
-    private const int MaxPictures = 10;
+    private const int MaxPictures = IxteVia.Attachments.MaxPerMessage;
     /// <summary>
     /// This is 25 MiB = 26,214,400 bytes, the limit the page's "over 25 MB" notes refer to.
     /// </summary>
-    private const long MaxBytes = 25L * 1024 * 1024;
+    private const long MaxBytes = IxteVia.Attachments.MaxBytes;
     private const string Style = """
         html,body{height:100%;margin:0;overflow:hidden;background:var(--surface)}
-        /* 3px all round: the focus ring is drawn 2px outside the box, and was cut off on the right and bottom (9 Nov). */
+        /* 3px all round: the focus ring is drawn 2px outside the box, and was cut off on the right and bottom. */
         #wrap{display:flex;flex-direction:column;height:100%;box-sizing:border-box;padding:3px}
-        #pics{display:none;gap:8px;padding:6px 0 4px 2px} /* compact: chips and the box share 96px without scrolling (9 Nov) */
+        #pics{display:none;gap:8px;padding:6px 0 4px 2px} /* compact: chips and the box share 96px without scrolling */
         #pics.on{display:flex}
         .pic{position:relative}
         .pic img{display:block;height:30px;max-width:120px;object-fit:cover;border:1px solid var(--border);border-radius:3px}
@@ -127,7 +127,7 @@ internal sealed class MessageInput : UserControl
           if(md){e.preventDefault();insertTable(md);return;} // a table wins over Excel's picture of the same cells
           const files=[...data.items].filter(i=>i.kind==='file').map(i=>i.getAsFile());
           if(files.length){e.preventDefault();files.forEach(add);}});
-        // 📎: ZenrilioAI's own Open dialog (the page's file picker didn't open here, 9 Nov); each file chosen
+        // 📎: ZenrilioAI's own Open dialog (the page's file picker didn't open here); each file chosen
         // comes back through hostFile and is added the same as a file dropped on the box.
         document.getElementById('clip').addEventListener('click',()=>post('pick'));
         function hostFile(name,type,b64){const s=atob(b64),a=new Uint8Array(s.length);for(let i=0;i<s.length;i++)a[i]=s.charCodeAt(i);add(new File([a],name,{type}));}
@@ -139,10 +139,10 @@ internal sealed class MessageInput : UserControl
     private readonly Palette _p;
     private readonly List<string> _waiting = [];
     /// <summary>
-    /// Clientid is the page's "p1", "p2"… id used by remove messages, File is the saved file name,
+    /// ClientId is the page's "p1", "p2"… id used by remove messages, File is the saved file name,
     /// and Name is the name shown.
     /// </summary>
-    private readonly List<(string Clientid, string File, string Name, bool Picture)> _items = [];
+    private readonly List<(string ClientId, string File, string Name, bool Picture)> _items = [];
     private string _text = "";
     private bool _ready;
     /// <summary>
@@ -248,8 +248,7 @@ internal sealed class MessageInput : UserControl
         };
         try
         {
-            var env = await Web.EnvironmentAsync();
-            await _web.EnsureCoreWebView2Async(env);
+            await _web.EnsureCoreWebView2Async(await Web.Environment);
             // The page is built from the palette, style and script, with no address of its own.
             _web.NavigateToString(Web.Page(_p, Style, Script));
         }
@@ -309,7 +308,7 @@ internal sealed class MessageInput : UserControl
     }
     private void RemovePicture(string id)
     {
-        int i = _items.FindIndex(p => p.Clientid == id);
+        int i = _items.FindIndex(p => p.ClientId == id);
         if (i < 0) return;
         // The item is dropped from the list even if deleting the file fails with an IOException.
         try { File.Delete(Path.Combine(AttachmentFolder, _items[i].File)); } catch (IOException) { }

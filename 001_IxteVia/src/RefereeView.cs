@@ -211,9 +211,9 @@ internal sealed class RefereeView : UserControl
     string Html(string? guest = null)
     {
         // A guest's view leaves out the lists meant for this panel's own person.
-        var fromGuest = guest is null ? Steps.Html(_steps, _person, null) : Steps.Html(_steps.Where(l => !string.Equals(l.For, _person, StringComparison.OrdinalIgnoreCase)).ToList(), _person, guest);
+        var stepsHtml = guest is null ? Steps.Html(_steps, _person, null) : Steps.Html(_steps.Where(l => !string.Equals(l.For, _person, StringComparison.OrdinalIgnoreCase)).ToList(), _person, guest);
         // The synthesis part appears only when the referee text is non-empty. A name's colour is
-        // the palette's Verdict colour for that name, passed as hex.
-        return fromGuest + (_referee.Length > 0 ? RefereeBoardHtml.Build(_board, _referee, _updating, _review, guest, name => Web.Hex(_p.For(name, MessageKind.Agent))) : "");
+        // the palette's colour for that AI, passed as hex.
+        return stepsHtml + (_referee.Length > 0 ? RefereeBoardHtml.Build(_board, _referee, _updating, _review, guest, name => Web.Hex(_p.For(name, MessageKind.Agent))) : "");
     }
 }

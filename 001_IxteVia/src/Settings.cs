@@ -72,7 +72,6 @@ internal sealed class Settings
     public int SharePort { get; set; } = 8765;
     /// <summary>What a guest who gave no name is called.</summary>
     public string GuestName { get; set; } = "Guest";
-    /// <summary>The guests' devices, as hashed keys, and the name each joined under.</summary>
 
     // Updates, the licence, the taste and the beta.
     public bool CheckUpdates { get; set; } = true;

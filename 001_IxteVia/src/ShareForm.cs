@@ -174,10 +174,10 @@ internal sealed class ShareForm : Form
             {
                 // The start call returns null on success, or a message to show the host when
                 // sharing could not start.
-                var stop = await _start();
-                if (stop is not null)
+                var problem = await _start();
+                if (problem is not null)
                 {
-                    MessageBox.Show(this, stop, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, problem, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
             else
@@ -386,7 +386,7 @@ internal sealed class ShareForm : Form
 
     private Button Button(string text, bool accent)
     {
-        var button = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -398,6 +398,5 @@ internal sealed class ShareForm : Form
             MinimumSize = new Size(0, 30),
             Cursor = Cursors.Hand,
         };
-        return button;
     }
 }

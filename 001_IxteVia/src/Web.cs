@@ -15,9 +15,6 @@ internal static class Web
     public static Task<CoreWebView2Environment> Environment =>
         _environment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(AppInfo.LocalData, "WebView2"));
 
-    /// <inheritdoc cref="Environment"/>
-    public static Task<CoreWebView2Environment> EnvironmentAsync() => Environment;
-
     /// <summary>A page of the window is no browser: no developer tools, no browser menu, no status
     /// bar, and no keys that reload, print or find in it. Copy and paste still work.</summary>
     public static void Lock(CoreWebView2 core)

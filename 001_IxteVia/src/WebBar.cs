@@ -13,7 +13,7 @@ internal abstract class WebBar : UserControl
     /// <summary>Mono's WinForms has no per-monitor DPI: the bar is laid out at 96 dpi.</summary>
     private int DeviceDpi => 96;
 
-    protected readonly Palette P;
+    protected readonly Palette _p;
     private readonly string _style;
     private bool _ready;
     private string? _pending;
@@ -50,7 +50,7 @@ internal abstract class WebBar : UserControl
 
     protected WebBar(Palette palette, string style, Color background)
     {
-        P = palette;
+        _p = palette;
         _style = style;
         BackColor = background;
         _web.DefaultBackgroundColor = background;
@@ -101,7 +101,7 @@ internal abstract class WebBar : UserControl
             if (_pending is { } html) core.ExecuteScriptAsync($"show({Web.Json(html)})");
             _pending = null;
         };
-        core.NavigateToString(Web.Page(P, Base + _style, "<div id=\"page\"></div>", Script + PageScript));
+        core.NavigateToString(Web.Page(_p, Base + _style, "<div id=\"page\"></div>", Script + PageScript));
     }
 
     /// <summary>Replaces the page's content. Echoes become a swap of a fragment instead
