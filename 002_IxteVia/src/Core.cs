@@ -30,7 +30,14 @@ internal static class ChildProcess
         if (!OperatingSystem.IsIOS() || OperatingSystem.IsMacCatalyst())
         {
             // Kills the whole tree so helper processes started by the assistant do not outlive it.
-            process.Kill(entireProcessTree: true);
+            try
+            {
+                process.Kill(entireProcessTree: true);
+            }
+            // Under Mono a process that exits just before the kill is reported as a failure.
+            catch (AggregateException) when (process.HasExited)
+            {
+            }
         }
     }
 }
