@@ -161,7 +161,7 @@ public sealed class BrowserTool : IAsyncDisposable
             using var soon = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             await _playwright.WaitForExitAsync(soon.Token);
         }
-        catch (Exception) { try { _playwright.Kill(true); } catch (InvalidOperationException) { } }
+        catch (Exception) { try { ChildProcess.Kill(_playwright); } catch (InvalidOperationException) { } }
         _playwright.Dispose();
         await _web.StopAsync();
         _web.Dispose();
